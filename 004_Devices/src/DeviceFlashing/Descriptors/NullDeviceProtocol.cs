@@ -1,0 +1,40 @@
+using ZennoRix.Devices;
+using ZennoRix.Flashers;
+using ZennoRix.Tools;
+namespace DeviceFlashing.Descriptors
+{
+	partial class NullDeviceProtocol : DeviceTransport
+	{
+		/// <summary>
+		/// Every request builder here returns null, so this variant produces no frames for the
+		/// device.
+		/// </summary>
+		public byte[] CreateSyncRequest(DevDescr device)
+		{
+			return null;
+		}
+		public byte[] CreateResetRequest(DevDescr device)
+		{
+			return null;
+		}
+		public byte[] CreateVersionRequest(DevDescr device)
+		{
+			return null;
+		}
+		public byte[] BuildWriteFrame(DevDescr device, byte[] data, uint offset, int size, bool first_pkt)
+		{
+			return null;
+		}
+		/// <summary>
+		/// Replies are never interpreted; callers always get null back.
+		/// </summary>
+		public object ParseResponse(DevDescr device, BlockMode cmd, byte[] response)
+		{
+			return null;
+		}
+		public NullDeviceProtocol()
+		{
+			InitializeTransport(this);
+		}
+	}
+}

@@ -1,0 +1,353 @@
+using FlashProtocol;
+using ZennoRix.Devices;
+using ZennoRix.Flashers;
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Firmware.Flashing
+{
+    partial class DeviceFlasher : IFlasher
+    {
+        public DeviceFlasher(DevDescr DeviceDescr, CommChannel Com, DeviceTransport Programmer)
+        {
+            this.DeviceDescr = DeviceDescr;
+            this.Com = Com;
+            this.Programmer = Programmer;
+        }
+
+        private object DeviceDescr;
+        private object Com;
+        private object Programmer;
+        private FlasherProgress ProgressHandler;
+
+        public event FlasherProgress OnProgress
+        {
+            add
+            {
+                // Lock-free subscribe: it retries until no other thread has changed the delegate
+                // between the read and the swap.
+                FlasherProgress CompareExchanged, Comperand, Delegate;
+
+                CompareExchanged = ProgressHandler;
+                do
+                {
+                    Comperand = CompareExchanged;
+                    Delegate = (FlasherProgress)System.Delegate.Combine(Comperand, value);
+                    CompareExchanged = Interlocked.CompareExchange(ref ProgressHandler, Delegate, Comperand);
+                } while (CompareExchanged != Comperand);
+            }
+
+            remove
+            {
+                FlasherProgress CompareExchanged, Comperand, Delegate;
+
+                CompareExchanged = ProgressHandler;
+                do
+                {
+                    Comperand = CompareExchanged;
+                    Delegate = (FlasherProgress)System.Delegate.Remove(Comperand, value);
+                    CompareExchanged = Interlocked.CompareExchange(ref ProgressHandler, Delegate, Comperand);
+                } while (CompareExchanged != Comperand);
+            }
+        }
+
+        private FlasherCompleted CompletedHandler;
+
+        public event FlasherCompleted OnCompeleted
+        {
+            add
+            {
+                FlasherCompleted CompareExchanged, Comperand, Delegate;
+
+                CompareExchanged = CompletedHandler;
+                do
+                {
+                    Comperand = CompareExchanged;
+                    Delegate = (FlasherCompleted)System.Delegate.Combine(Comperand, value);
+                    CompareExchanged = Interlocked.CompareExchange(ref CompletedHandler, Delegate, Comperand);
+                } while (CompareExchanged != Comperand);
+            }
+
+            remove
+            {
+                FlasherCompleted CompareExchanged, Comperand, Delegate;
+
+                CompareExchanged = CompletedHandler;
+                do
+                {
+                    Comperand = CompareExchanged;
+                    Delegate = (FlasherCompleted)System.Delegate.Remove(Comperand, value);
+                    CompareExchanged = Interlocked.CompareExchange(ref CompletedHandler, Delegate, Comperand);
+                } while (CompareExchanged != Comperand);
+            }
+        }
+
+        /// <summary>
+        /// Returns at once. The work runs on a thread-pool delegate, and CompletedThree closes the
+        /// channel once it ends.
+        /// </summary>
+        public void Program(byte[] FwBody)
+        {
+            WriteCallback Async = BoostThree;
+            AsyncCallback Completed = CompletedThree;
+
+            Async.BeginInvoke(FwBody, Completed, null);
+        }
+
+        /// <summary>
+        /// Calls the completed handler exactly once on each path that returns, with success only
+        /// when the final code is NULL. Other exception types are not caught and leave the handler
+        /// uncalled.
+        /// </summary>
+        private bool BoostThree(byte[] FwBody)
+        {
+            FlashResult Boost = 0;
+            try
+            {
+                ((CommChannel)Com).Open();
+
+                Boost = Concatenate();
+
+                if (Boost != 0)
+                {
+                    ThrowException(Boost, "Could not open port");
+                    return false;
+                }
+
+                Boost = Steps(FwBody);
+
+                if (Boost != 0)
+                {
+                    ThrowException(Boost, "Could not load firmware");
+                    return false;
+                }
+
+                Boost = Call2();
+
+                if (Boost == FlashResult.REBOOT)
+                    Boost = 0;
+
+                ThrowException();
+                return true;
+            }
+            catch (FlasherException FlasherEx)
+            {
+                // A FlasherException before any step has set a code is reported as UNKNOWN_ERROR.
+                FlashResult BoostThree = (Boost != 0) ? Boost : FlashResult.UNKNOWN_ERROR;
+                ThrowException(BoostThree, FlasherEx.Message);
+
+                return false;
+            }
+            catch (IOException IOEx)
+            {
+                FlashResult Exception = (Boost != 0) ? Boost : FlashResult.UNKNOWN_ERROR;
+                ThrowException(Exception, IOEx.Message);
+
+                return false;
+            }
+        }
+
+        private void CompletedThree(IAsyncResult Result)
+        {
+            ((CommChannel)Com).Close();
+        }
+
+        /// <summary>
+        /// If the first reset request fails on the channel, it waits 500 ms and tries once more.
+        /// Any error on that second try is reported as TIMEOUT.
+        /// </summary>
+        private FlashResult Concatenate()
+        {
+            UInt32? Offset = null;
+
+            FlashResult Result = FlashResult.NULL;
+            bool Retry = false;
+
+            try
+            {
+                Result = Assert((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
+            }
+            catch (ChannelException)
+            {
+                Thread.Sleep(500);
+                Retry = true;
+            }
+
+            if (Retry)
+            {
+                try
+                {
+                    Result = Assert((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
+                }
+                catch (Exception E2)
+                {
+                    Result = FlashResult.TIMEOUT;
+                    ThrowException(Result, E2.Message);
+                    return Result;
+                }
+            }
+
+            return Result;
+        }
+
+        private FlashResult Call2()
+        {
+            UInt32? Call = default(UInt32?);
+
+            try
+            {
+                return Assert((byte[])((DeviceTransport)Programmer).BuildStartRequest((DevDescr)DeviceDescr), ref Call);
+            }
+            catch (ChannelException)
+            {
+                return FlashResult.REBOOT;
+            }
+        }
+
+        /// <summary>
+        /// Writes the image in chunks of at most 1024 bytes. The device's reply gives the next
+        /// offset, so a chunk it did not take is sent again from where it stopped.
+        /// </summary>
+        private FlashResult Steps(byte[] FwBody)
+        {
+            int TotalBytes = FwBody.Length;
+            // Starts at 0 rather than null so that Assert updates it from each reply.
+            UInt32? Fiends = 0;
+
+            while (TotalBytes > 0)
+            {
+                if (ProgressHandler != null)
+                {
+                    ProgressHandler(FwBody.Length, TotalBytes);
+                }
+
+                // For 2500 bytes the chunks are 1024, 1024 and 452, and only the last one is
+                // flagged as final.
+                int Amount = (TotalBytes > 1024) ? 1024 : TotalBytes;
+
+                byte[] Buffer = (byte[])((DeviceTransport)Programmer).BuildWritePacket((DevDescr)DeviceDescr, FwBody, Fiends.Value, Amount, Amount == TotalBytes);
+
+                FlashResult Step = Assert(Buffer, ref Fiends);
+
+                if (Step != 0)
+                {
+                    return Step;
+                }
+
+                // If the reply moves no offset forward, the same chunk is sent again.
+                TotalBytes = (int)(FwBody.Length - Fiends.Value);
+            }
+
+            // Always reports zero remaining, which also covers an empty image that never enters
+            // the loop.
+            if (ProgressHandler != null)
+            {
+                ProgressHandler(FwBody.Length, 0);
+            }
+
+            return FlashResult.NULL;
+        }
+
+        /// <summary>
+        /// Sends one packet and waits for its reply. The write is tried up to four times and up to
+        /// six reads are done per write; a reply that is not a FlashResult ends both loops with
+        /// NULL. When Offset has a value and the reply is a ResultWrite, Offset becomes its
+        /// next_offset.
+        /// </summary>
+        private FlashResult Assert(byte[] Buffer, ref UInt32? Offset)
+        {
+            BlockMode PacketCode;
+
+            object CalcLength = null;
+            FlashResult ResultCode = FlashResult.NULL;
+
+            ResultWrite CalculateHeader = null;
+
+            int Retries = 3;
+
+            if (Programmer is FlashPacketBuilder)
+            {
+                // The block code sits at byte 6 for this builder and at byte 0 otherwise, so the
+                // buffer must hold at least that many bytes.
+                PacketCode = (BlockMode)Buffer[6];
+            }
+            else
+            {
+                PacketCode = (BlockMode)Buffer[0];
+            }
+
+            do
+            {
+                ((CommChannel)Com).Write(Buffer);
+
+                int Attempts = 5;
+
+                do
+                {
+                    // A USB device with a SPLIT block gets 10000 for the read, every other case
+                    // gets 2000.
+                    int Amount = (((DevDescr)DeviceDescr).MediaType == DevMediaType.Usb && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
+
+                    byte[] Response = (byte[])((CommChannel)Com).Read(Amount);
+
+                    int Length = (Response != null) ? Response.Length : 0;
+
+                    // An empty or null read ends this write's read loop, and the write is sent
+                    // again unless the retries are used up.
+                    if (Length <= 0)
+                    {
+                        break;
+                    }
+
+                    CalcLength = ((DeviceTransport)Programmer).ParseResponse((DevDescr)DeviceDescr, PacketCode, Response);
+
+                    if (CalcLength is FlashResult)
+                    {
+                        ResultCode = (FlashResult)CalcLength;
+
+                        // UART_TIMEOUT stops reading and goes straight to resending the packet.
+                        if (ResultCode == FlashResult.UART_TIMEOUT)
+                        {
+                            break;
+                        }
+                    }
+                    else
+                    {
+                        ResultCode = FlashResult.NULL;
+
+                        if (Offset.HasValue)
+                        {
+                            CalculateHeader = CalcLength as ResultWrite;
+
+                            if (CalculateHeader != null)
+                            {
+                                Offset = CalculateHeader.next_offset;
+                            }
+                        }
+
+                        break;
+                    }
+                } while (Attempts-- > 0);
+            } while (Retries-- > 0 && ResultCode != FlashResult.NULL);
+
+            return ResultCode;
+        }
+
+        private void ThrowException(string msg)
+        {
+            throw new FlasherException(msg);
+        }
+
+        /// <summary>
+        /// Reports completion, not an error; success means ResultCode is NULL.
+        /// </summary>
+        private void ThrowException(FlashResult ResultCode = FlashResult.NULL, string Exception = null)
+        {
+            if (CompletedHandler != null)
+            {
+                CompletedHandler((DevDescr)DeviceDescr, ResultCode == FlashResult.NULL, Exception);
+            }
+        }
+    }
+}

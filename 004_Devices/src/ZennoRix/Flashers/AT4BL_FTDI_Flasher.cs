@@ -1,0 +1,168 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
+using ZennoRix.Devices;
+using ZennoRix.Communication;
+using ZennoRix.Tools;
+using ZennoRix.Flashers;
+
+using Devices.Packets;
+
+namespace ZennoRix.Flashers
+{
+    public class EFTDIException : Exception { }
+
+    public class ResultVersion
+    {
+        public FlashVer version;
+
+
+    }
+    public class ResultWrite
+    {
+        public UInt32 next_offset; 
+    }
+
+}
+namespace UdpTransport
+{
+    class UdpChannel : CommChannel
+    {
+        private CommUDP m_UDP;
+        private IPAddress m_IPAddress;
+
+        public UdpChannel(IPAddress addr)
+        {
+            m_UDP = new CommUDP();
+            m_IPAddress = addr;
+        }
+        public bool Open()
+        {
+            return m_UDP.open(m_IPAddress.ToString(), 5002);
+        }
+        public void Close()
+        {
+            m_UDP.close();
+        }
+
+        public void Send(Byte[] request)
+        {
+            m_UDP.send(request);
+        }
+
+        /// <summary>
+        /// A null read or a timeout both become ChannelException, while other communication errors
+        /// become FlasherException.
+        /// </summary>
+        public Byte[] Receive(Int32 t)
+        {
+            m_UDP.read_timeout = t;
+            try
+            {
+                Byte[] result = (Byte[])m_UDP.read();
+                if (result == null)
+                    throw new ChannelException();
+                return result;
+            }
+            catch (CommTimeoutException)
+            {
+                throw new ChannelException();
+            }
+            catch (CommException ex)
+            {
+                throw new FlasherException(ex.ToString());
+            }
+        }
+
+    }
+}
+namespace UdpBroadcast
+{
+    class UdpBroadcastChannel : CommChannel
+    {
+        private UdpClient m_UDP;
+        private IPacketChecker m_Checker;
+
+        public UdpBroadcastChannel(DevDescr dd)
+        {
+            // Binds to the interface address from the IPDevDescr with port 0, letting the system
+            // pick the local port. The cast throws if dd is not an IPDevDescr.
+            m_UDP = new UdpClient(new IPEndPoint(((IPDevDescr)dd).Interface, 0));
+            m_Checker = new DevicePacketChecker(dd);
+        }
+        public bool Open()
+        {
+            return true;
+        }
+        public void Close()
+        {
+        }
+
+        public void Send2(Byte[] request)
+        {
+            m_UDP.Send(request, request.Length, new IPEndPoint(IPAddress.Broadcast, 5002));
+        }
+
+        /// <summary>
+        /// Waits up to timeOut ms in total, but each socket read is capped at 150 ms, so a reply
+        /// the checker rejects doesn't use up the whole wait. Example: timeOut 1000 means several
+        /// reads of at most 150 ms each until about 1000 ms have passed.
+        /// </summary>
+        public Byte[] Receive(Int32 timeOut)
+        {
+            DateTime t, end;
+            int readTimeOut = timeOut;
+            if (readTimeOut > 150)
+                readTimeOut = 150;
+            t = DateTime.Now;
+            end = t.AddMilliseconds(timeOut);
+            t = DateTime.Now;
+            // A timeout or a rejected packet only starts another read. Any other CommException
+            // ends the wait as a FlasherException.
+            while (t.Ticks < end.Ticks)
+            {
+                Byte[] res = null;
+                try
+                {
+                    res = receive(readTimeOut);
+                    if (res != null)
+                        return res;
+                }
+                catch (CommTimeoutException)
+                {
+                }
+                catch (CommException ex)
+                {
+                    throw new FlasherException(ex.ToString());
+                }
+                t = DateTime.Now;
+            }
+            // The overall time ran out with no reply passing validation.
+            throw new ChannelException();
+        }
+
+        private byte[] receive(int timeOut)
+        {
+            try
+            {
+                m_UDP.Client.ReceiveTimeout = timeOut;
+                IPEndPoint ep = new IPEndPoint(IPAddress.Any, 5002);
+
+                // Replies from any sender are accepted. Only packets that m_Checker.parse accepts
+                // are returned, and a null result is treated like a timeout so the caller reads
+                // again.
+                Object res = m_Checker.parse(m_UDP.Receive(ref ep));
+                if (res == null)
+                    throw new CommTimeoutException();
+
+                return (Byte[])res;
+            }
+            catch (SocketException)
+            {
+                throw new CommTimeoutException();
+            }
+        }
+
+    }
+}

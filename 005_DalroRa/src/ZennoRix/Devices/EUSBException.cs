@@ -1,0 +1,9 @@
+namespace ZennoRix.Devices
+{
+    /// <summary>
+    /// Adds nothing to EMediaException and serves only as a distinct type to catch.
+    /// </summary>
+    public class EUSBException : EMediaException
+    {
+    }
+}

@@ -1,0 +1,419 @@
+namespace App.Data
+{
+	using System;
+	using System.Collections;
+	using System.Collections.Generic;
+	using System.Collections.Specialized;
+	using System.Data;
+	using System.Text;
+	using System.Windows.Forms;
+	using System.Xml;
+	using System.Text.RegularExpressions;
+	using System.IO;
+	using System.Security;
+	using System.Runtime.InteropServices;
+
+	public class XmlProfile
+	{
+        public XmlDocument Document;
+        public string ProfilePath;
+        public string RootElementName;
+        public bool UseSlashPaths;
+        public MemoryStream ContentStream;
+        public XmlReader Reader;
+        public XmlWriter Writer;
+        public XmlReaderSettings ReaderSettings;
+        public XmlWriterSettings WriterSettings;
+
+		public XmlProfile(string Filename, string Root, [MarshalAs(UnmanagedType.U1)] bool splitKey)
+		{
+            string strFileText = null;
+			byte[] tempBytes = null;
+            this.ProfilePath = Filename;
+			this.RootElementName = Root;
+            this.UseSlashPaths = splitKey;
+			// The whole file is read and cleaned here, but nothing is parsed until LoadDocument
+			// runs.
+			strFileText = File.ReadAllText(Filename, Encoding.UTF8);
+			tempBytes = Encoding.UTF8.GetBytes(this.RemoveInvalidXmlChars(strFileText));
+            this.ContentStream = new MemoryStream(tempBytes);
+            this.ContentStream.Flush();
+            this.ContentStream.Position = 0;
+            this.Document = new XmlDocument();
+            this.ReaderSettings = new XmlReaderSettings();
+            // Character checks are off because invalid characters were already stripped from the
+            // text.
+            this.ReaderSettings.CheckCharacters = false;
+            this.WriterSettings = new XmlWriterSettings();
+            this.WriterSettings.Indent = true;
+            this.WriterSettings.NewLineOnAttributes = true;
+            this.WriterSettings.CheckCharacters = false;
+            this.WriterSettings.Encoding = Encoding.UTF8;
+		}
+
+		public string RemoveInvalidXmlChars(string strFileText)
+		{
+			Match match = null;
+			IEnumerator matchEnumerator = null;
+			StringBuilder report = null;
+			Regex regex = null;
+			// This matches every UTF-16 code unit outside the XML 1.0 ranges. Both halves of a
+			// surrogate pair fall outside them, so characters above U+FFFF are removed too.
+			string InvalidXmlChars = "[^\\u0009\\u000a\\u000d\\u0020-\\uD7FF\\uE000-\\uFFFD]";
+			regex = new Regex(InvalidXmlChars);
+			try
+			{
+				if ((regex.IsMatch(strFileText)))
+				{
+					report = new StringBuilder();
+					matchEnumerator = regex.Matches(strFileText).GetEnumerator();
+					while (matchEnumerator.MoveNext())
+					{
+						match = (Match)(matchEnumerator.Current);
+						report.AppendLine((string.Format("- Found \'{0}\' at position {1} with length {2}", match.Value, match.Index, match.Length)));
+					}
+					// This shows a modal box listing every removed match before the cleaned text
+					// is returned.
+					MessageBox.Show(null, "Invalid XML characters detected in profile " + this.ProfilePath + "\n" + "\n" + report.ToString()+"\nThese characters will be automatically deleted!", "XMLNetProfile", MessageBoxButtons.OK,MessageBoxIcon.Exclamation);
+						string tep_InvXml = System.Text.RegularExpressions.Regex.Replace(strFileText, InvalidXmlChars, string.Empty);
+					return tep_InvXml;
+				}
+				return strFileText;
+			}
+			catch (ArgumentNullException ae)
+			{
+				// A null text argument is reported as an XmlException, so callers handle one
+				// exception type.
+				throw new XmlException("from 'CleanInvalidXmlChars()': Error in XML profile validator", ae);
+			}
+
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool LoadDocument()
+		{
+			bool tep_Tag = true;
+			XmlException error = null;
+			try
+			{
+				try
+				{
+					// The stream is read from its current position and never rewound, so a second
+					// load starts at its end.
+					this.Reader = XmlReader.Create(this.ContentStream, this.ReaderSettings);
+					this.Document.Load(this.Reader);
+				}
+				catch (XmlException Ex)
+				{
+					error = Ex;
+					// Only XmlException is turned into a warning and a false result. Other
+					// exceptions propagate.
+					MessageBox.Show("Warning - " + error.Message, "XMLNetProfile");
+					tep_Tag = false;
+				}
+			}
+			finally
+			{
+				if ((this.Reader != null))
+				{
+					this.Reader.Close();
+				}
+			}
+			bool f_Tag = tep_Tag;
+			return f_Tag;
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool SaveDocument()
+		{
+			bool tep_Tag = true;
+			XmlException error = null;
+			try
+			{
+				try
+				{
+                    // This overwrites the profile file. Only XmlException is caught, so I/O errors
+                    // propagate.
+                    this.Writer = XmlWriter.Create(this.ProfilePath, this.WriterSettings);
+					this.Document.WriteTo(this.Writer);
+				}
+				catch (XmlException Ex)
+				{
+					error = Ex;
+					MessageBox.Show("Warning - " + error.Message, "XMLNetProfile");
+					tep_Tag = false;
+				}
+			}
+			finally
+			{
+				if ((this.Writer != null))
+				{
+					this.Writer.Close();
+				}
+				if ((this.ContentStream != null))
+				{
+					// The content stream is closed here, so LoadDocument cannot be used again
+					// after a save.
+					this.ContentStream.Close();
+				}
+			}
+			bool f_Tag = tep_Tag;
+			return f_Tag;
+		}
+
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool GetBoolOrDefault(string Key, [MarshalAs(UnmanagedType.U1)] bool DefValue)
+		{
+			bool tep_Tag = false;
+			XmlNode node = null;
+			node = this.FindNode(Key);
+			tep_Tag = DefValue;
+			if ((node != null))
+			{
+				// The match is exact and case-sensitive against "True", which is what SetBool
+				// writes. "true" or any other text in an existing node gives false, not DefValue.
+				if ((node.InnerText == (true).ToString()))
+				{
+					tep_Tag = true;
+				}
+				else
+				{
+					tep_Tag = false;
+				}
+			}
+			bool f_Tag = tep_Tag;
+			return f_Tag;
+		}
+
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool GetBool(string Key)
+		{
+			bool value = this.GetBoolOrDefault(Key, false);
+			return value;
+		}
+
+		public int GetIntOrDefault(string Key, int DefValue)
+		{
+			XmlNode node = null;
+			node = this.FindNode(Key);
+			int tep_Tag = DefValue;
+			if ((node != null))
+			{
+				// This uses the current culture. Empty or non-numeric text throws FormatException,
+				// and values outside Int32 throw OverflowException, instead of returning DefValue.
+				tep_Tag = System.Convert.ToInt32(node.InnerText);
+			}
+			int f_Tag = tep_Tag;
+			return f_Tag;
+		}
+
+		public int GetInt(string Key)
+		{
+			int value = this.GetIntOrDefault(Key, 0);
+			return value;
+		}
+
+		public double GetDoubleOrDefault(string Key, double DefValue)
+		{
+			XmlNode node = null;
+			node = this.FindNode(Key);
+			double tep_Tag = DefValue;
+			if ((node != null))
+			{
+				// This parses with the current culture, matching SetDouble. A file written as
+				// "1,5" under one culture can fail or misread under another.
+				tep_Tag = System.Convert.ToDouble(node.InnerText);
+			}
+			double f_Tag = tep_Tag;
+			return f_Tag;
+		}
+
+		public double GetDouble(string Key)
+		{
+			double value = this.GetDoubleOrDefault(Key, 0);
+			return value;
+		}
+
+		public string GetStringOrDefault(string Key, string DefValue)
+		{
+			string tep_Tag = null;
+			XmlNode node = null;
+			tep_Tag = null;
+			node = this.FindNode(Key);
+			tep_Tag = DefValue;
+			if ((node != null))
+			{
+
+				tep_Tag = node.InnerText;
+
+			}
+			string f_Tag = tep_Tag;
+			return f_Tag;
+		}
+
+		public string GetString(string Key)
+		{
+			string value = this.GetStringOrDefault(Key, "");
+			return value;
+		}
+
+		public void SetBool(string Key, [MarshalAs(UnmanagedType.U1)] bool Value)
+		{
+			bool tep_Tag = Value;
+			this.SetString(Key, tep_Tag.ToString());
+		}
+
+		public void SetInt(string Key, int Value)
+		{
+			int tep_Tag = Value;
+			this.SetString(Key, tep_Tag.ToString());
+		}
+
+		public void SetDouble(string Key, double Value)
+		{
+			double tep_Tag = Value;
+			// The value is formatted with the current culture, e.g. 1.5 becomes "1,5" under a
+			// comma-decimal culture.
+			this.SetString(Key, tep_Tag.ToString());
+		}
+
+		public void SetString(string Key, string Value)
+		{
+			this.WriteValueAtPath(Key, Value);
+		}
+
+		/// <summary>
+		/// Find a node in the Xml Tree
+		/// </summary>
+		/// <param name="key">Path to the Node</param>
+		/// <returns>XmlNode describing the Node, or null if it does not exist</returns>
+		public XmlNode FindNode(string key)
+		{
+			XmlNode tep_Tag = null, tep_Tag2 = null;
+            StringCollection strc = new StringCollection();
+
+            tep_Tag2 = null;
+            IEnumerator enumerator = null;
+            char[] KeySep = {'/'};
+            String strTmp = null;
+            tep_Tag = null;
+
+            // The path always starts with RootElementName, matched among the document element's
+            // children. For root "Settings" and key "Net/Port", the search is Settings, then Net,
+            // then Port.
+            strc.Add(this.RootElementName);
+            if (UseSlashPaths)
+                strc.AddRange(key.Split(KeySep));
+            else
+                strc.Add(key);
+            tep_Tag2 = this.Document.DocumentElement;
+            try
+            {
+                enumerator = ((IEnumerable)strc).GetEnumerator();
+                while (enumerator.MoveNext())
+                {
+                    strTmp = (string)enumerator.Current;
+                    if (tep_Tag2 != null)
+                    {
+                        tep_Tag = tep_Tag2.FirstChild;
+                        while (tep_Tag != null)
+                        {
+                            // Only the first child with a matching name is used. Later duplicates
+                            // are never reached.
+                            if (tep_Tag.Name == strTmp)
+                            {
+                                break;
+                            }
+                            tep_Tag = tep_Tag.NextSibling;
+                        }
+                        // After one segment misses, this stays null and the rest are skipped, so
+                        // the result is null.
+                        tep_Tag2 = tep_Tag;
+                    }
+                }
+            }
+            finally
+            {
+                IDisposable disposable = enumerator as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+            XmlNode tep_Tag4 = null;
+            tep_Tag4 = tep_Tag2;
+			XmlNode f_Tag = tep_Tag4;
+			return f_Tag;
+		}
+
+		/// <summary>
+		/// Write value to the node of the Xml tree
+		/// </summary>
+		/// <param name="key">Path to the Node</param>
+		/// <param name="value">value to write at the Node</param>
+		public void WriteValueAtPath(string key, string value)
+		{
+			XmlNode tep_Tag2 = null, tep_Tag3 = null;
+            StringCollection strc = new StringCollection();
+            IEnumerator enumerator = null;
+            string strItem = null;
+            char[] KeySep = {'/'};
+            tep_Tag2 = null;
+            enumerator = null;
+            strItem = null;
+            tep_Tag3 = null;
+            strc.Add(this.RootElementName);
+            if (UseSlashPaths)
+                strc.AddRange(key.Split(KeySep));
+            else
+                strc.Add(key);
+            tep_Tag2 = this.Document.DocumentElement;
+            if (tep_Tag2 == null)
+            {
+                // A document with no root element gets a "profile" element, and the path is then
+                // built beneath it.
+                tep_Tag2 = this.Document.CreateElement("profile");
+                this.Document.AppendChild(tep_Tag2);
+            }
+        
+            enumerator = ((IEnumerable)strc).GetEnumerator();
+            try
+            {
+                while (enumerator.MoveNext())
+                {
+                    strItem = (string)enumerator.Current;
+                    tep_Tag3 = tep_Tag2.FirstChild;
+                    while (tep_Tag3 != null)
+                    {
+                        if (tep_Tag3.Name == strItem)
+                        {
+                            break;
+                        }
+                        tep_Tag3 = tep_Tag3.NextSibling;
+                    }
+                    // Missing elements along the path are created, so a write always succeeds in
+                    // memory.
+                    if (tep_Tag3 == null)
+                    {
+                        tep_Tag3 = this.Document.CreateElement(strItem);
+                        tep_Tag2.AppendChild(tep_Tag3);
+                    }
+                    tep_Tag2 = tep_Tag3;
+                }
+            }
+            finally
+            {
+                IDisposable disposable = enumerator as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+            // Setting InnerText replaces any child elements of the target node.
+            tep_Tag2.InnerText = value;
+
+		}
+	}
+}
