@@ -188,7 +188,7 @@ namespace ZennoRix.Communication
                         System.Net.NetworkInformation.UnicastIPAddressInformation uip = ip_ifs.Current;
                         // Only IPv4 addresses are kept, because IPv6 has no broadcast and the
                         // sockets below are InterNetwork only.
-                        if (uip.Address.AddressFamily != DalroRa.InterNetwork) continue;
+                        if (uip.Address.AddressFamily != AddressFamily.InterNetwork) continue;
                         adrs.Add(uip.Address);
                     }
                 }
@@ -199,7 +199,7 @@ namespace ZennoRix.Communication
             {
                 while (bi.MoveNext())
                 {
-                    using (Socket bcast_socket = new Socket(DalroRa.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                    using (Socket bcast_socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                     {
                         try
                         {

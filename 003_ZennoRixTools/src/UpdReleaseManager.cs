@@ -16,6 +16,19 @@ namespace ZennoRix.Tools
         private Type MyResourceType;
 
         /// <summary>
+        /// Looks resources up in the calling assembly first and in the language assembly when the
+        /// calling one does not hold them.
+        /// </summary>
+        public CustomComponentRM(Assembly main_ass, Assembly lang_ass, Type res_type) : base(res_type)
+        {
+            MyMainAssembly = main_ass;
+            MyLangAssembly = lang_ass;
+            MyResourceType = res_type;
+            MainAssembly = MyMainAssembly;
+            GetStr();
+        }
+
+        /// <summary>
         /// Reads the form name resource and falls back to the language assembly if that fails.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

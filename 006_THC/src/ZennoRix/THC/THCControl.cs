@@ -189,7 +189,7 @@ namespace ZennoRix.THC {
                     ni[i].NetworkInterfaceType == NetworkInterfaceType.Ethernet) {
 
                     foreach (UnicastIPAddressInformation unicastAddress in ni[i].GetIPProperties().UnicastAddresses) {
-                        if (unicastAddress.Address.AddressFamily == DalroRa.InterNetwork) {
+                        if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork) {
                             ipaddrs.Add(unicastAddress.Address);
                         }
                     }
@@ -208,7 +208,7 @@ namespace ZennoRix.THC {
             try {
 
                 foreach (IPAddress ipaddr in ipaddrs) {
-                    ss[num_adapters] = new System.Net.Sockets.Socket(DalroRa.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    ss[num_adapters] = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     try {
                         // If Bind fails, the slot is reused for the next address because
                         // num_adapters is not advanced. Unused slots stay null and are skipped
