@@ -1,12 +1,12 @@
 #!/usr/bin/env bash
-# Runs a command inside a network namespace of its own ("cnc-host"), joined by a veth pair to a
-# second one ("cnc-dev") where the device stand-ins run, so broadcasts never leave this machine.
+# Runs a command inside a network namespace of its own ("cnc-h<pid>"), joined by a veth pair to a
+# second one ("cnc-d<pid>") where the device stand-ins run, so broadcasts never leave this machine.
 # The host side is 10.77.0.1/24; the devices side holds 10.77.0.2 to 10.77.0.9. Exports
 # CNC_DEV_NS for the tests and, when built, LD_PRELOAD of the pty shim (stubs/ptyshim).
 # Usage (as root): stubs/netns-run.sh COMMAND [ARGS...]
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-host=cnc-host; dev=cnc-dev
+host=cnc-h$$; dev=cnc-d$$
 cleanup() { ip netns del $host 2>/dev/null || true; ip netns del $dev 2>/dev/null || true; }
 cleanup; trap cleanup EXIT
 ip netns add $host; ip netns add $dev
