@@ -2,6 +2,7 @@ using ZennoRix.Devices;
 using ZennoRix.Flashers;
 using ZennoRix.Tools;
 using System;
+using S0d7c3wqG8aFiQbguU;
 
 namespace FlashProtocol
 {
@@ -32,12 +33,12 @@ namespace FlashProtocol
             return packet;
         }
 
-        public byte[] BuildStartRequest(DevDescr device)
+        public override byte[] BuildStartRequest(DevDescr device)
         {
             return BuildRequest(FlashCommand.Start, device);
         }
 
-        public byte[] BuildResetRequest(DevDescr device)
+        public override byte[] BuildResetRequest(DevDescr device)
         {
             return BuildRequest(FlashCommand.Reset, device);
         }
@@ -47,7 +48,7 @@ namespace FlashProtocol
             return BuildRequest(FlashCommand.Version, device);
         }
 
-        public byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool isLast)
+        public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool isLast)
         {
             // The length counts the 12-byte header plus data, but not the checksum. For example,
             // size 256 gives length 268 and a 270-byte packet. The ushort cast wraps if size is
@@ -71,6 +72,8 @@ namespace FlashProtocol
             packet[length + 1] = (byte)(crc >> 8);
             return packet;
         }
+
+        public override object ParseResponse(DevDescr device, BlockMode cmd, byte[] response) { return ParseResponse(device, (FlashCommand)cmd, response); }
 
         public object ParseResponse(DevDescr device, FlashCommand command, byte[] response)
         {

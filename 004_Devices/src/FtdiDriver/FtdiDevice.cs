@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using ZennoRix.Flashers;
-using a7b6n1UqtluJiLTJIJ;
 using S0d7c3wqG8aFiQbguU;
 
 namespace FtdiDriver {
@@ -255,11 +254,15 @@ namespace FtdiDriver {
 			return response.StartsWith(GetString(1812));
 		}
 
-		public byte[] ReadBlock(int count) {
+		public bool Open() { return OpenDevice(); }
+
+		public void Close() { CloseDevice(); }
+
+		public byte[] Read(int count) {
 			return null;
 		}
 
-		public void WriteBlock(byte[] data) {
+		public void Write(byte[] data) {
 		}
 
 		private static string GetString(int id) {

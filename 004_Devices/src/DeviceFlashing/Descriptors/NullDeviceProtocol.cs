@@ -9,11 +9,11 @@ namespace DeviceFlashing.Descriptors
 		/// Every request builder here returns null, so this variant produces no frames for the
 		/// device.
 		/// </summary>
-		public byte[] CreateSyncRequest(DevDescr device)
+		public override byte[] BuildStartRequest(DevDescr device)
 		{
 			return null;
 		}
-		public byte[] CreateResetRequest(DevDescr device)
+		public override byte[] BuildResetRequest(DevDescr device)
 		{
 			return null;
 		}
@@ -21,14 +21,14 @@ namespace DeviceFlashing.Descriptors
 		{
 			return null;
 		}
-		public byte[] BuildWriteFrame(DevDescr device, byte[] data, uint offset, int size, bool first_pkt)
+		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool first_pkt)
 		{
 			return null;
 		}
 		/// <summary>
 		/// Replies are never interpreted; callers always get null back.
 		/// </summary>
-		public object ParseResponse(DevDescr device, BlockMode cmd, byte[] response)
+		public override object ParseResponse(DevDescr device, BlockMode cmd, byte[] response)
 		{
 			return null;
 		}

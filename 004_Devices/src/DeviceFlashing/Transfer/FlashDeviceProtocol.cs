@@ -3,6 +3,7 @@ using ZennoRix.Devices;
 using ZennoRix.Tools;
 using ZennoRix.Flashers;
 using System.Text;
+using S0d7c3wqG8aFiQbguU;
 
 namespace DeviceFlashing.Transfer
 {
@@ -25,12 +26,12 @@ namespace DeviceFlashing.Transfer
 			return result;
 		}
 
-		public byte[] CreateSyncRequest(DevDescr device)
+		public override byte[] BuildStartRequest(DevDescr device)
 		{
 			return RefCmd(BlockMode.CMD_EXIT);
 		}
 
-		public byte[] CreateResetRequest(DevDescr device)
+		public override byte[] BuildResetRequest(DevDescr device)
 		{
 			return RefCmd(BlockMode.CMD_ERASE);
 		}
@@ -40,7 +41,7 @@ namespace DeviceFlashing.Transfer
 			return RefCmd(BlockMode.CMD_VERSION);
 		}
 		
-		public byte[] BuildWriteFrame(DevDescr device, byte[] data, uint offset, int size, bool first_pkt)
+		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool first_pkt)
 		{
 			// Frame layout: 4-byte constant 2, 4-byte offset, 4-byte checksum, then the payload,
 			// so 12 header bytes precede the data.
@@ -62,7 +63,7 @@ namespace DeviceFlashing.Transfer
 			return buf;
 		}
 
-		public object ParseResponse(DevDescr device, BlockMode cmd, byte[] response)
+		public override object ParseResponse(DevDescr device, BlockMode cmd, byte[] response)
 		{
 			// Any reply not exactly 16 bytes is read as ASCII version text; a version number of
 			// zero means none was found.

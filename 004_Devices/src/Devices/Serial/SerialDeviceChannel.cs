@@ -3,6 +3,7 @@ using ZennoRix.Devices;
 using ZennoRix.Flashers;
 using ZennoRix.Tools;
 using PacketCheckers;
+using S0d7c3wqG8aFiQbguU;
 using System;
 using System.IO;
 using System.IO.Ports;
@@ -22,7 +23,7 @@ namespace Devices.Serial {
             port.BaudRate = 57600;
             checker = new PacketChecker(descriptor);
         }
-        public bool Open2() {
+        public bool Open() {
             // A port that cannot be opened reports false rather than throwing.
             try {
                 port.Open();
@@ -33,10 +34,10 @@ namespace Devices.Serial {
             baseStream = port.BaseStream;
             return true;
         }
-        public void Close2() {
+        public void Close() {
             port.Close();
         }
-        public void Write2(byte[] data) {
+        public void Write(byte[] data) {
             port.Write(data, 0, data.Length);
         }
         /// <summary>

@@ -3,6 +3,7 @@ using ZennoRix.Devices;
 using ZennoRix.Flashers;
 using ZennoRix.Tools;
 using System;
+using S0d7c3wqG8aFiQbguU;
 using System.Windows.Forms;
 namespace Devices.Usb {
     class UsbChannel : CommChannel {
@@ -20,7 +21,7 @@ namespace Devices.Usb {
         /// </summary>
         public bool Open() {
             bool opened = usb.open(vendorId, productId, (string)serial);
-            usb.write_timeout = 300;
+            usb.set_write_timeout(300);
             return opened;
         }
         public void Close() {
@@ -43,7 +44,7 @@ namespace Devices.Usb {
         /// FlasherException carrying the error text.
         /// </summary>
         public byte[] Read(int timeout) {
-            usb.read_timeout = timeout;
+            usb.set_read_timeout(timeout);
             try {
                 byte[] data = (byte[])usb.read();
                 if (data != null) return data;

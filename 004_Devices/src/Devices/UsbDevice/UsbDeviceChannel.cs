@@ -21,7 +21,7 @@ namespace Devices.UsbDevice {
         }
         public bool Open() {
             bool opened = usb.open(vendorId, productId, (string)serial);
-            usb.write_timeout = 300;
+            usb.set_write_timeout(300);
             return opened;
         }
         public void Close() {
@@ -35,7 +35,7 @@ namespace Devices.UsbDevice {
         /// constructor is not applied here.
         /// </summary>
         public byte[] Read(int timeout) {
-            usb.read_timeout = timeout;
+            usb.set_read_timeout(timeout);
             try {
                 byte[] data = (byte[])usb.read();
                 if (data != null) return data;

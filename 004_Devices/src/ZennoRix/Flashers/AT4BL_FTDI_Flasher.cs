@@ -11,7 +11,7 @@ using Devices.Packets;
 
 namespace ZennoRix.Flashers
 {
-    public class EFTDIException : Exception { }
+    public class EFTDIException : Exception { public EFTDIException(string message) : base(message) { } }
 
     public class ResultVersion
     {
@@ -46,7 +46,7 @@ namespace UdpTransport
             m_UDP.close();
         }
 
-        public void Send(Byte[] request)
+        public void Write(Byte[] request)
         {
             m_UDP.send(request);
         }
@@ -55,9 +55,9 @@ namespace UdpTransport
         /// A null read or a timeout both become ChannelException, while other communication errors
         /// become FlasherException.
         /// </summary>
-        public Byte[] Receive(Int32 t)
+        public Byte[] Read(Int32 t)
         {
-            m_UDP.read_timeout = t;
+            m_UDP.set_read_timeout(t);
             try
             {
                 Byte[] result = (Byte[])m_UDP.read();
@@ -99,7 +99,7 @@ namespace UdpBroadcast
         {
         }
 
-        public void Send2(Byte[] request)
+        public void Write(Byte[] request)
         {
             m_UDP.Send(request, request.Length, new IPEndPoint(IPAddress.Broadcast, 5002));
         }
@@ -109,7 +109,7 @@ namespace UdpBroadcast
         /// the checker rejects doesn't use up the whole wait. Example: timeOut 1000 means several
         /// reads of at most 150 ms each until about 1000 ms have passed.
         /// </summary>
-        public Byte[] Receive(Int32 timeOut)
+        public Byte[] Read(Int32 timeOut)
         {
             DateTime t, end;
             int readTimeOut = timeOut;

@@ -154,7 +154,7 @@ namespace ZennoRix.Flashers
 			// fall through to the generic flasher.
 			if(a_device.MediaType == DevMediaType.FTDI)
 			{
-				ProbeResult probe = CreateFtdiFlasher(a_device);
+				DeviceFlasher probe = CreateFtdiFlasher(a_device);
 				if(probe != null)
 					return probe;
 			}
@@ -204,7 +204,7 @@ namespace ZennoRix.Flashers
 		}
 
 		/// <summary>Returns the flasher for FTDI connected devices or null if the device type is not handled here.</summary>
-		private ProbeResult CreateFtdiFlasher(DevDescr a_device)
+		private DeviceFlasher CreateFtdiFlasher(DevDescr a_device)
 		{
 			DevMediaType flash_media = a_device.MediaType;
 			DevDescr device = WaitForBootloader(a_device, flash_media);
@@ -217,7 +217,7 @@ namespace ZennoRix.Flashers
 			NullDeviceProtocol flash_protocol = new NullDeviceProtocol();
 			FtdiDevice flash_hw = new FtdiDevice();
 
-			return new ProbeResult(device, flash_hw, flash_protocol);
+			return new DeviceFlasher(device, flash_hw, flash_protocol);
 		}
 	}
 }
