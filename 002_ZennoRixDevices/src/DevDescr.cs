@@ -161,6 +161,10 @@ namespace ZennoRix.Devices
 		}
 	}
 
+	/// <summary>
+	/// A device on a serial port. One that answered the binary search sequence (the frames of the
+	/// version 3 bootloader, at 57600 baud) is in bootloader mode.
+	/// </summary>
 	public class UARTDevDescr : DevDescr
 	{
 		public string PortName { get; private set; }
@@ -168,7 +172,7 @@ namespace ZennoRix.Devices
 		public bool BinarySearch { get; private set; }
 
 		public UARTDevDescr(DevTypes a_type, DevMediaType a_media, FlashVer a_version, uint a_id, bool a_isBinary, string a_port, bool a_binarySearch)
-			: base(a_type, a_media, a_version, a_id, false)
+			: base(a_type, a_media, a_version, a_id, a_isBinary)
 		{
 			PortName = a_port;
 			IsBinary = a_isBinary;

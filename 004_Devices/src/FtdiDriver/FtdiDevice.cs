@@ -258,11 +258,35 @@ namespace FtdiDriver {
 
 		public void Close() { CloseDevice(); }
 
-		public byte[] Read(int count) {
-			return null;
+		/// <summary>
+		/// Reads up to count bytes, waiting at most the read timeout; what came by then is
+		/// returned, an empty array when nothing did.
+		/// </summary>
+		public unsafe byte[] Read(int count) {
+			if (handle.Pointer == null) {
+				throw new EFTDIException(GetString(1492));
+			}
+			byte[] data = new byte[count];
+			uint read = 0u;
+			fixed (byte* buffer = data) {
+				if (FT_Read(handle.Pointer, buffer, (uint)count, &read) != 0u) {
+					throw new EFTDIException(GetString(1548));
+				}
+			}
+			Array.Resize(ref data, (int)read);
+			return data;
 		}
 
-		public void Write(byte[] data) {
+		public unsafe void Write(byte[] data) {
+			if (handle.Pointer == null) {
+				throw new EFTDIException(GetString(1700));
+			}
+			uint written = 0u;
+			fixed (byte* buffer = data) {
+				if (FT_Write(handle.Pointer, buffer, (uint)data.Length, &written) != 0u || written != data.Length) {
+					throw new EFTDIException(GetString(1752));
+				}
+			}
 		}
 
 		private static string GetString(int id) {

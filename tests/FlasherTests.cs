@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using DeviceFlashing.Transfer;
+using Devices.Packets;
+using FlashProtocol;
+using PacketCheckers;
+using Tests.Support;
+using Xunit;
+using ZennoRix.Devices;
+using ZennoRix.Flashers;
+using ZennoRix.Tools;
+
+namespace Tests
+{
+    public class FlasherTests
+    {
+        private static readonly byte[] Image = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7 + i / 256)).ToArray();
+        private static readonly DevDescr Device = new DevDescr(DevTypes.GC1, DevMediaType.UDP, null, "07000031", true);
+
+        /// <summary>A socat pty pair in the current directory, ends A and B.</summary>
+        private sealed class PtyPair : IDisposable
+        {
+            public readonly string A = Path.GetFullPath("ptyA"), B = Path.GetFullPath("ptyB");
+            private readonly Process socat;
+            public PtyPair()
+            {
+                socat = Process.Start("socat", "pty,raw,echo=0,link=" + A + " pty,raw,echo=0,link=" + B);
+                for (int i = 0; i < 50 && !(File.Exists(A) && File.Exists(B)); i++) Thread.Sleep(100);
+            }
+            public void Dispose() { socat.Kill(); socat.WaitForExit(); }
+        }
+
+        /// <summary>Runs Program and gives the progress reports and the completion.</summary>
+        private static Tuple<bool, string, List<int>> Flash(IFlasher flasher)
+        {
+            var left = new List<int>();
+            var done = new ManualResetEvent(false);
+            bool ok = false;
+            string message = null;
+            flasher.OnProgress += (total, l) => { Assert.Equal(Image.Length, total); lock (left) left.Add(l); };
+            flasher.OnCompeleted += (d, s, m) => { ok = s; message = m; done.Set(); };
+            flasher.Program(Image);
+            Assert.True(done.WaitOne(30000), "no completion");
+            return Tuple.Create(ok, message, left);
+        }
+
+        [Theory]
+        [InlineData("udp", "02010003", -1)]
+        [InlineData("udp", "03000001", 1024)]
+        [InlineData("serial", "03000001", -1)]
+        public void ProgramWritesTheImageToTheDeviceInBootloader(string link, string version, int busy)
+        {
+            string[] extra = busy < 0 ? new string[0] : new[] { "busy=" + busy };
+            using (PtyPair pty = link == "serial" ? new PtyPair() : null)
+            using (var dev = link == "serial"
+                ? new StandIn(false, new[] { "Bootloader", "serial", pty.B, "07000031", version }.Concat(extra).ToArray())
+                : new StandIn(true, new[] { "Bootloader", "udp", "10.77.0.4", "07000031", version }.Concat(extra).ToArray()))
+            {
+                DevDescr device = link == "serial"
+                    ? new UARTDevDescr(DevTypes.GC1, DevMediaType.UART, null, 0x07000031, false, pty.A, false)
+                    : DiscoveryUDP.Search().Single();
+                IFlasher flasher = new FlasherFactory().CreateFlasher(device);
+                var result = Flash(flasher);
+
+                Assert.True(result.Item1, result.Item2);
+                var expected = new List<int> { 3000, 1976, 952, 0 };
+                if (busy >= 0)
+                {
+                    expected.Insert(2, 1976);
+                    Assert.NotNull(dev.WaitFor(l => l == "not taken 1024"));
+                }
+                Assert.Equal(expected, result.Item3);
+                Assert.NotNull(dev.WaitFor(l => l == "write 2048 952 flagged"));
+                using (SHA256 sha = SHA256.Create())
+                    Assert.NotNull(dev.WaitFor(l => l == "start 3000 " + BitConverter.ToString(sha.ComputeHash(Image)).Replace("-", "")));
+            }
+        }
+
+        [Fact]
+        public void DeviceThatNeverEntersBootloaderIsNotFound()
+        {
+            using (new StandIn(true, "UdpController", "10.77.0.5", "07000032", "03000001"))
+            {
+                DevDescr device = DiscoveryUDP.Search().Single();
+                var ex = Assert.Throws<FlasherException>(() => new FlasherFactory().CreateFlasher(device));
+                Assert.Equal(string.Format(FlashRC.Get()[Error.NOT_IN_BOOTLOADER], device), ex.Message);
+            }
+        }
+
+        private static byte[] ReplyV2(BlockMode cmd, uint status, uint next)
+        {
+            byte[] r = new byte[16];
+            Convertor.UInt32ToArray((uint)cmd, r, 0);
+            Convertor.UInt32ToArray(status, r, 4);
+            Convertor.UInt32ToArray(next, r, 12);
+            return r;
+        }
+
+        [Fact]
+        public void Version2RepliesAreCheckedForCommandAndStatus()
+        {
+            var v2 = new FlashDeviceProtocol();
+            Assert.Equal(FlashResult.FLASH_WRONG_ANSWER, v2.ParseResponse(Device, BlockMode.CMD_ERASE, ReplyV2(BlockMode.CMD_EXIT, 0, 0)));
+            Assert.Throws<FlasherException>(() => v2.ParseResponse(Device, BlockMode.CMD_ERASE, ReplyV2(BlockMode.CMD_ERASE, 5, 0)));
+            Assert.Null(v2.ParseResponse(Device, BlockMode.CMD_EXIT, ReplyV2(BlockMode.CMD_EXIT, 0, 0)));
+            Assert.Equal(2048u, ((ResultWrite)v2.ParseResponse(Device, BlockMode.CMD_PROG, ReplyV2(BlockMode.CMD_PROG, 0, 2048))).next_offset);
+            Assert.Equal("2.1.7", ((ResultVersion)v2.ParseResponse(Device, BlockMode.CMD_VERSION, new byte[] { 50, 46, 49, 46, 55 })).version.VerStr);
+            Assert.Throws<FlasherException>(() => v2.ParseResponse(Device, BlockMode.CMD_VERSION, new byte[] { 63 }));
+        }
+
+        /// <summary>A version 3 reply: serial (3 bytes), type, length, command, status, code, next offset.</summary>
+        private static byte[] ReplyV3(uint id, FlashCommand cmd, ResponseStatus status)
+        {
+            byte[] r = new byte[12];
+            Convertor.UInt32ToArray(id, r, 0);
+            r[4] = 12;
+            r[5] = (byte)cmd;
+            r[6] = (byte)status;
+            Convertor.UInt32ToArray(1024, r, 8);
+            return r;
+        }
+
+        [Fact]
+        public void Version3RepliesAreCheckedForDeviceCommandAndStatus()
+        {
+            var v3 = new FlashPacketBuilder();
+            Assert.Equal(FlashResult.WrongDevice, v3.ParseResponse(Device, BlockMode.CMD_PROG, ReplyV3(0x07000032, FlashCommand.Write, 0)));
+            Assert.Equal(FlashResult.WrongDevice, v3.ParseResponse(Device, BlockMode.CMD_PROG, ReplyV3(0x08000031, FlashCommand.Write, 0)));
+            Assert.Equal(FlashResult.WrongCommand, v3.ParseResponse(Device, BlockMode.CMD_PROG, ReplyV3(0x07000031, FlashCommand.Start, 0)));
+            Assert.Throws<FlasherException>(() => v3.ParseResponse(Device, FlashCommand.Write, ReplyV3(0x07000031, FlashCommand.Write, ResponseStatus.Error)));
+            Assert.Throws<Flashing.FlasherDetail>(() => v3.ParseResponse(Device, FlashCommand.Write, ReplyV3(0x07000031, FlashCommand.Write, ResponseStatus.Detailed)));
+            Assert.Throws<FlasherException>(() => v3.ParseResponse(Device, FlashCommand.Write, new byte[7]));
+            Assert.Null(v3.ParseResponse(Device, FlashCommand.Reset, ReplyV3(0x07000031, FlashCommand.Reset, 0)));
+            Assert.Equal(1024u, ((ResultWrite)v3.ParseResponse(Device, FlashCommand.Write, ReplyV3(0x07000031, FlashCommand.Write, 0))).next_offset);
+        }
+
+        [Fact]
+        public void PacketCheckersKeepOnlyRepliesFromTheDevice()
+        {
+            var device = new DevicePacketChecker(Device);
+            byte[] ok = ReplyV3(0x07000031, FlashCommand.Write, 0);
+            Assert.Same(ok, device.parse(ok));
+            Assert.Null(device.parse(ReplyV3(0x07000032, FlashCommand.Write, 0)));
+            Assert.Null(device.parse(ReplyV3(0x08000031, FlashCommand.Write, 0)));
+            Assert.Null(device.parse(new byte[] { 0x31, 0, 0, 7, 7, 1, 0 }));
+            var any = new PacketChecker(Device);
+            Assert.Same(ok, any.parse(ok));
+            Assert.Null(any.parse(new byte[7]));
+        }
+    }
+}
