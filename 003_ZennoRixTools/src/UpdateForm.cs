@@ -88,6 +88,7 @@ namespace ZennoRix.Tools
 				this.Close();
 				return;
 			}
+			downloadComplete = true;
 			if (File.Exists(tempFileName))
 				ExtractAndStartUpdate();
 			this.Close();
