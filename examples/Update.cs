@@ -1,0 +1,28 @@
+// update [SAVED]: the update reminder and the update download. Shows the reminder
+// (UpdReleaseManager.UpdReleaseNeeded); answered Yes, the update form downloads the archive from
+// the URL the run sets as hidden string 692, extracts it into the temp directory, starts the
+// installer it holds and raises UpdateForm.OnMachCloseRequest, printed here. SAVED is the reminder
+// time an earlier call returned for saving (seconds since 1970), 0 when none.
+using System;
+using System.Windows.Forms;
+using ZennoRix.Tools;
+
+namespace Examples
+{
+    public class Update : IExample
+    {
+        public int Run(string[] args)
+        {
+            int saved = args.Length > 0 ? int.Parse(args[0]) : 0;
+            bool closeRequest = false;
+            UpdateForm.OnMachCloseRequest += (s, e) => { closeRequest = true; Console.WriteLine("close request: the update's installer has started"); };
+            var manager = new UpdReleaseManager(typeof(Update).Assembly);
+            manager.GetUpdForm.FormClosed += (s, e) => Application.ExitThread();
+            Console.WriteLine("reminder time to save: " + manager.UpdReleaseNeeded(DateTime.Now, saved));
+            bool shown = manager.GetUpdForm.Visible;
+            if (shown)
+                Application.Run();
+            return shown && !closeRequest ? 1 : 0;
+        }
+    }
+}
