@@ -118,6 +118,7 @@ namespace Tests
             {
                 socat.Kill();
                 socat.WaitForExit();
+                Directory.Delete(dir, true);
             }
         }
 
