@@ -220,7 +220,7 @@ namespace App.Data
         {
             bool res;
 
-            if ((this.fFaceData->Debug_Flags[0] == 0) && (fDevC.State.Job == DalroRa.JobStates.jsReady) &&
+            if ((this.fFaceData->Debug_Flags[0] == 0) && (fDevC.State.Job == DalroRa.DevJobs.jobIdle) &&
                 (this.fFaceData->Execution_Mode == this.fFaceData->Execution_Mode_Ack) &&
                 (fJogRate == 0))
             {

@@ -10,6 +10,7 @@ using DalroRa.Parsers;
 using System.Reflection;
 
 using ZennoRix.THC;
+using Commands = DalroRa.Packets.Commands;
 
 namespace DalroRa
 {

@@ -1,7 +1,5 @@
 using System;
 using ZennoRix.Devices;
-using ZennoRix.DevS3;
-using ZennoRix.Files;
 
 
 namespace DalroRa

@@ -5,6 +5,7 @@ using DalroRa.Packets;
 using DalroRa.Parsers;
 using ZennoRix.Tools;
 using ZennoRix.THC;
+using Commands = DalroRa.Packets.Commands;
 using DalroRa;
 using System.IO;
 

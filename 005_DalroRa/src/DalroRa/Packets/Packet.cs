@@ -1,5 +1,4 @@
 using System;
-using Communication;
 using System.Runtime.CompilerServices;
 
 namespace DalroRa.Packets

@@ -3,9 +3,10 @@ using System;
 namespace DalroRa.Parsers
 {
     /// <summary>
-    /// Declares no members, so it carries only what System.Exception provides.
+    /// Thrown by the parsers for a packet they cannot read.
     /// </summary>
     public class EParser : System.Exception
     {
+        public EParser(string aMessage) : base(aMessage) { }
     }
 }

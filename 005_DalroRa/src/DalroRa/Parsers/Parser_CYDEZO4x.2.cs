@@ -3,10 +3,6 @@ using System.Runtime.CompilerServices;
 using ZennoRix.Tools;
 using DalroRa;
 using DalroRa.Packets;
-using DalroRa.PCBs;
-using DalroRa.PCRs;
-using DalroRa.Registers;
-using DalroRa.SWRegisters;
 
 
 namespace DalroRa.Parsers

@@ -3,12 +3,12 @@ using System.Collections;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 
-using DalroRa.GlobalDefs;
 using DalroRa.Packets;
 using ZennoRix.Tools;
 using ZennoRix.THC;
 
 using PinDescriptor = DalroRa.PinDescriptor;
+using Commands = DalroRa.Packets.Commands;
 
 namespace DalroRa.Parsers
 {

@@ -18,6 +18,11 @@ namespace ZennoRix.Devices
         /// </summary>
         public DevMediaFTDI.FT_STATUS FTCode { get { return mFTCode; } }
 
+        public EFTDIException(ExCases aCase, DevMediaFTDI.FT_STATUS aCode) : base(aCase, (int)aCode, null)
+        {
+            mFTCode = aCode;
+        }
+
         /// <summary>
         /// Строковое описание кода завершения библиотеки
         /// </summary>

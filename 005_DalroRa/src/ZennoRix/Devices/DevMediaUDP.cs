@@ -87,7 +87,7 @@ namespace ZennoRix.Devices
                 mComm.open(ipDev.Address.ToString(), cPort);
                 // Set after open, so every read on this link waits up to 300 for a reply before
                 // CommTimeoutException.
-                mComm.read_timeout = 300;
+                mComm.set_read_timeout(300);
                 mDevice = ipDev;
                 return Connected;
             }

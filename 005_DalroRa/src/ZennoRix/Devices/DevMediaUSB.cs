@@ -1,5 +1,4 @@
 using System;
-using ZennoRix.Files;
 using ZennoRix.Communication;
 
 namespace ZennoRix.Devices
@@ -49,8 +48,8 @@ namespace ZennoRix.Devices
                 if (devUSB.open(0x0403, 0x8961, aDevice.SerialStr))
                 {
                     // Timeouts are set only after a successful open, 300 each.
-                    devUSB.read_timeout = 300;
-                    devUSB.write_timeout = 300;
+                    devUSB.set_read_timeout(300);
+                    devUSB.set_write_timeout(300);
 
                     dev = aDevice;
                     return dev;

@@ -5,5 +5,6 @@ namespace ZennoRix.Devices
     /// </summary>
     public class EUSBException : EMediaException
     {
+        public EUSBException(ExCases aCase, string aMessage) : base(aMessage, aCase) { }
     }
 }
