@@ -67,7 +67,7 @@ namespace Tests
                 IFlasher flasher = new FlasherFactory().CreateFlasher(device);
                 var result = Flash(flasher);
 
-                Assert.True(result.Item1, result.Item2);
+                Assert.True(result.Item1, result.Item2 + string.Join("|", dev.Lines));
                 var expected = new List<int> { 3000, 1976, 952, 0 };
                 if (busy >= 0)
                 {

@@ -141,7 +141,7 @@ namespace DeviceStandIn
         /// </summary>
         private void Serial(string tty)
         {
-            using (FileStream line = new FileStream(tty, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
+            using (FileStream line = Open(tty, FileAccess.Read), output = Open(tty, FileAccess.Write))
             {
                 Program.Say("ready");
                 byte[] head = new byte[8];
@@ -170,8 +170,8 @@ namespace DeviceStandIn
                     }
                     if (reply != null)
                     {
-                        line.Write(reply, 0, reply.Length);
-                        line.Flush();
+                        output.Write(reply, 0, reply.Length);
+                        output.Flush();
                     }
                 }
             }
@@ -181,7 +181,7 @@ namespace DeviceStandIn
         private void Ftdi(string tty)
         {
             string command = HiddenStrings.Table.Get(812), answer = HiddenStrings.Table.Get(1812) + "\n";
-            using (FileStream line = new FileStream(tty, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1))
+            using (FileStream line = Open(tty, FileAccess.Read), output = Open(tty, FileAccess.Write))
             {
                 Program.Say("ready");
                 string seen = "";
@@ -193,11 +193,17 @@ namespace DeviceStandIn
                         continue;
                     seen = "";
                     byte[] r = Encoding.ASCII.GetBytes(answer);
-                    line.Write(r, 0, r.Length);
-                    line.Flush();
+                    output.Write(r, 0, r.Length);
+                    output.Flush();
                     Program.Say("handshake");
                 }
             }
+        }
+
+        /// <summary>One stream for each direction: Mono's FileStream writes back read bytes on a tty opened for both.</summary>
+        private static FileStream Open(string tty, FileAccess access)
+        {
+            return new FileStream(tty, FileMode.Open, access, FileShare.ReadWrite, 1);
         }
 
         private static void ReadFull(Stream s, byte[] b, int at, int n)
