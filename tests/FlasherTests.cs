@@ -92,6 +92,20 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void FtdiRouterGetsTheFlasherOfItsPathAfterTheHandshake()
+        {
+            using (var pty = new PtyPair())
+            using (var dev = new StandIn(false, "Bootloader", "ftdi", pty.B))
+            {
+                Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "FT0042|Router|" + pty.A);
+                var device = new FTDIDevDescr(DevTypes.PMRouter, new FlashVer(0), "FT0042", false);
+                Assert.IsType<Firmware.Flashing.DeviceFlasher>(new FlasherFactory().CreateFlasher(device));
+                Assert.True(device.BLMode);
+                Assert.NotNull(dev.WaitFor(l => l == "handshake"));
+            }
+        }
+
         private static byte[] ReplyV2(BlockMode cmd, uint status, uint next)
         {
             byte[] r = new byte[16];

@@ -136,12 +136,14 @@ namespace ZennoRix.Devices
 		}
 
 		/// <summary>
-		/// The same device: same type and serial (the name where there is no serial), and the same
-		/// link unless a_anyMedia.
+		/// The same device: same type (a side whose type is Unknown, as FTDI discovery gives for most
+		/// names, matches any) and serial (the name where there is no serial), and the same link
+		/// unless a_anyMedia.
 		/// </summary>
 		public bool Equals(DevDescr a_other, bool a_anyMedia)
 		{
-			return a_other != null && a_other.Type == Type && (a_anyMedia || a_other.MediaType == MediaType)
+			return a_other != null && (a_other.Type == Type || a_other.Type == DevTypes.Unknown || Type == DevTypes.Unknown)
+				&& (a_anyMedia || a_other.MediaType == MediaType)
 				&& a_other.SerialStr == SerialStr && (SerialStr != null || a_other.Name == Name);
 		}
 
@@ -152,7 +154,7 @@ namespace ZennoRix.Devices
 
 		public override int GetHashCode()
 		{
-			return ((int)Type << 24) ^ (SerialStr ?? Name ?? "").GetHashCode();
+			return (SerialStr ?? Name ?? "").GetHashCode();
 		}
 
 		public override string ToString()
