@@ -6,6 +6,7 @@ using ZennoRix.Devices;
 
 namespace Tests
 {
+    [Collection("DiscoveryUDP")]
     public class DiscoveryUdpTests
     {
         [Fact]

@@ -17,6 +17,8 @@ using ZennoRix.Tools;
 
 namespace Tests
 {
+    /// <summary>Its devices answer DiscoveryUDP, so it shares the collection of the discovery tests.</summary>
+    [Collection("DiscoveryUDP")]
     public class FlasherTests
     {
         private static readonly byte[] Image = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7 + i / 256)).ToArray();
@@ -63,7 +65,7 @@ namespace Tests
             {
                 DevDescr device = link == "serial"
                     ? new UARTDevDescr(DevTypes.GC1, DevMediaType.UART, null, 0x07000031, false, pty.A, false)
-                    : DiscoveryUDP.Search().Single();
+                    : DiscoveryUDP.Search().Single(d => d.SerialStr == "07000031");
                 IFlasher flasher = new FlasherFactory().CreateFlasher(device);
                 var result = Flash(flasher);
 
@@ -86,7 +88,7 @@ namespace Tests
         {
             using (new StandIn(true, "UdpController", "10.77.0.5", "07000032", "03000001"))
             {
-                DevDescr device = DiscoveryUDP.Search().Single();
+                DevDescr device = DiscoveryUDP.Search().Single(d => d.SerialStr == "07000032");
                 var ex = Assert.Throws<FlasherException>(() => new FlasherFactory().CreateFlasher(device));
                 Assert.Equal(string.Format(FlashRC.Get()[Error.NOT_IN_BOOTLOADER], device), ex.Message);
             }
