@@ -95,6 +95,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ResetWithoutAnswerIsReportedOnce()
+        {
+            using (new StandIn(true, "UdpController", "10.77.0.5", "07000033", "03000001", "bl"))
+            {
+                IFlasher flasher = new FlasherFactory().CreateFlasher(DiscoveryUDP.Search().Single(d => d.SerialStr == "07000033"));
+                var reports = new List<bool>();
+                flasher.OnCompeleted += (d, s, m) => { lock (reports) reports.Add(s); };
+                flasher.Program(Image);
+                Thread.Sleep(6500);
+                Assert.Equal(new[] { false }, reports);
+            }
+        }
+
+        [Fact]
         public void FtdiRouterGetsTheFlasherOfItsPathAfterTheHandshake()
         {
             using (var pty = new PtyPair())

@@ -183,7 +183,6 @@ namespace Firmware.Flashing
                 catch (Exception E2)
                 {
                     Result = FlashResult.TIMEOUT;
-                    ThrowException(Result, E2.Message);
                     return Result;
                 }
             }
