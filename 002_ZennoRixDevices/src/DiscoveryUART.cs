@@ -619,7 +619,9 @@ namespace ZennoRix.Devices
 						buffer[offset] = (char)port.ReadChar();
 						offset++;
 						port.ReadTimeout = 20;
-						offset += port.Read(buffer, offset, buffer.Length - offset);
+						// Mono's Read(char[]) reads until count or the timeout, and a timeout loses
+						// what it read: it is asked for only what is buffered.
+						offset += port.Read(buffer, offset, Math.Min(port.BytesToRead, buffer.Length - offset));
 					}
 					catch(TimeoutException)
 					{
