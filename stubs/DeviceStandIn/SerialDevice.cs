@@ -21,7 +21,7 @@ namespace DeviceStandIn
     /// <c>socat pty,raw,echo=0,link=LINK pty,raw,echo=0,link=/tmp/serialdevice-PID</c> and serves
     /// the second end. PROTOCOL is legacy (57600 byte sequence), framed (921600 packets; badcrc
     /// spoils the CRC of its replies), ascii (19200 text) or plc (the PLC text request); ID and
-    /// VERSION in hex, the device type in the top byte of ID.
+    /// VERSION in hex, the device type in the top byte of ID. Any other PROTOCOL (none) answers nothing.
     /// </summary>
     public class SerialDevice : IStandIn
     {
