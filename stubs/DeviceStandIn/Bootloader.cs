@@ -4,7 +4,7 @@
 //     VERSION 2.x.x it takes version 2 frames sent to ADDRESS:5002, with 3.x.x version 3 frames
 //     broadcast to port 5002.
 //   Bootloader serial TTY ID VERSION [busy=OFFSET]: on a serial line (one end of a pty pair); answers
-//     the binary search sequence of DiscoveryUART and takes version 3 frames.
+//     the legacy search sequence of DiscoveryUART (57600 baud) and takes version 3 frames.
 //   Bootloader ftdi TTY: the far end of an FTDI adapter; answers the handshake of FtdiDevice.Initialize
 //     (the command and answer are hidden strings, looked up as the flasher does).
 // busy=OFFSET: the first write at OFFSET is not taken (the reply gives OFFSET again as next offset).
@@ -136,11 +136,14 @@ namespace DeviceStandIn
         }
 
         /// <summary>
-        /// The serial line: the 8-byte frames of the search sequence ({1, 0, 0, type, 8, 0, 0, 0},
-        /// command 0), answered with id and version when the type is this device's, and version 3 frames.
+        /// The serial line: the 8-byte frames {1, 0, 0, b, 8, 0, 0, 0} (command 0) of DiscoveryUART,
+        /// whose search sequence gives the id and whose device type byte alone the id and version,
+        /// and version 3 frames.
         /// </summary>
         private void Serial(string tty)
         {
+            byte[] search = { 0x55, 0xAA, 0x33, 0xCC };
+            int matched = 0;
             using (FileStream line = Open(tty, FileAccess.Read), output = Open(tty, FileAccess.Write))
             {
                 Program.Say("ready");
@@ -151,13 +154,14 @@ namespace DeviceStandIn
                     byte[] reply;
                     if (head[6] == 0)
                     {
-                        if (head[3] != id >> 24)
+                        matched = head[3] == search[matched] ? matched + 1 : head[3] == search[0] ? 1 : 0;
+                        if (matched < search.Length && (matched > 0 || head[3] != id >> 24))
                             continue;
                         reply = new byte[12];
                         Convertor.UInt32ToArray(id, reply, 0);
-                        reply[4] = 12;
                         Convertor.UInt32ToArray(version, reply, 8);
-                        Program.Say("search");
+                        Program.Say(matched > 0 ? "search" : "version");
+                        matched = 0;
                     }
                     else
                     {
