@@ -11,6 +11,7 @@ using ZennoRix.Communication;
 
 namespace Tests
 {
+    [Collection("Links")]
     public class CommunicationTests
     {
         /// <summary>Prefixes 0xA5 to what goes out; takes only replies that start with it.</summary>

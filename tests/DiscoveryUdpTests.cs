@@ -6,6 +6,7 @@ using ZennoRix.Devices;
 
 namespace Tests
 {
+    [Collection("Links")]
     public class DiscoveryUdpTests
     {
         [Fact]

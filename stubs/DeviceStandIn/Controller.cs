@@ -50,6 +50,7 @@ namespace DeviceStandIn
         private readonly uint[] ports = new uint[3];
         private uint trajIndex, trajCount;
         private readonly Queue<int[]> traj = new Queue<int[]>();
+        private int featuresDue;                       // ticks the features packet goes instead of the state
         private bool softLimits;
         private readonly int[] lowLim = new int[6], highLim = new int[6];
         private readonly List<ushort> features = new List<ushort> { 1 };
@@ -87,7 +88,8 @@ namespace DeviceStandIn
                 lock (sync)
                 {
                     Tick(0.02);
-                    state = (toHost == null || bootloader) ? null : State();
+                    state = (toHost == null || bootloader) ? null : featuresDue > 0 ? Features() : State();
+                    featuresDue = Math.Max(featuresDue - 1, 0);
                 }
                 if (state != null)
                     try { toHost(state); } catch (Exception e) { Program.Say("send failed: {0}", e.Message); }
@@ -248,7 +250,7 @@ namespace DeviceStandIn
                 case Commands.cmdFeatures:
                     for (int i = 4; i + 1 < p.Length - 2; i += 2)
                         if (!features.Contains(Convertor.ToUInt16(p, i))) features.Add(Convertor.ToUInt16(p, i));
-                    toHost(Features());
+                    featuresDue = 5;
                     return string.Join(",", features);
                 case Commands.cmdTHC:
                     return string.Format("delta={0} max={1} min={2}", I(p, 4), I(p, 8), I(p, 12));
