@@ -4,8 +4,8 @@
 // to that host every 20 ms: length-prefixed, CRC16 at the end, 78 bytes (90 for PLCME3, type 6).
 // It takes numbered commands in order (a full trajectory buffer refuses one, and everything after
 // it until that one comes again), reports the last index taken, and acts on them; it answers
-// cmdFeatures with a features packet and takes the broadcasts (Ethernet parameters, bootloader,
-// lock) on port 5000. One line is printed per packet.
+// cmdFeatures with its features packet (sent instead of the state for 100 ms) and takes the
+// broadcasts (Ethernet parameters, bootloader, lock) on port 5000. One line is printed per packet.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
