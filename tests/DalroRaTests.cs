@@ -15,7 +15,7 @@ using ZennoRix.Tools;
 
 namespace Tests
 {
-    [Collection("Links")]
+    [Collection("DiscoveryUDP")]
     public class DalroRaTests
     {
         /// <summary>Updates the state until it matches, as a host's loop does; false after ms.</summary>

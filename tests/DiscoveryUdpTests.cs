@@ -6,7 +6,7 @@ using ZennoRix.Devices;
 
 namespace Tests
 {
-    [Collection("Links")]
+    [Collection("DiscoveryUDP")]
     public class DiscoveryUdpTests
     {
         [Fact]

@@ -136,12 +136,14 @@ namespace ZennoRix.Devices
 		}
 
 		/// <summary>
-		/// The same device: same type and serial (the name where there is no serial), and the same
-		/// link unless a_anyMedia.
+		/// The same device: same type (a side whose type is Unknown, as FTDI discovery gives for most
+		/// names, matches any) and serial (the name where there is no serial), and the same link
+		/// unless a_anyMedia.
 		/// </summary>
 		public bool Equals(DevDescr a_other, bool a_anyMedia)
 		{
-			return a_other != null && a_other.Type == Type && (a_anyMedia || a_other.MediaType == MediaType)
+			return a_other != null && (a_other.Type == Type || a_other.Type == DevTypes.Unknown || Type == DevTypes.Unknown)
+				&& (a_anyMedia || a_other.MediaType == MediaType)
 				&& a_other.SerialStr == SerialStr && (SerialStr != null || a_other.Name == Name);
 		}
 
@@ -152,7 +154,7 @@ namespace ZennoRix.Devices
 
 		public override int GetHashCode()
 		{
-			return ((int)Type << 24) ^ (SerialStr ?? Name ?? "").GetHashCode();
+			return (SerialStr ?? Name ?? "").GetHashCode();
 		}
 
 		public override string ToString()
@@ -161,6 +163,10 @@ namespace ZennoRix.Devices
 		}
 	}
 
+	/// <summary>
+	/// A device on a serial port. One that answered the binary search sequence (the frames of the
+	/// version 3 bootloader, at 57600 baud) is in bootloader mode.
+	/// </summary>
 	public class UARTDevDescr : DevDescr
 	{
 		public string PortName { get; private set; }
@@ -168,7 +174,7 @@ namespace ZennoRix.Devices
 		public bool BinarySearch { get; private set; }
 
 		public UARTDevDescr(DevTypes a_type, DevMediaType a_media, FlashVer a_version, uint a_id, bool a_isBinary, string a_port, bool a_binarySearch)
-			: base(a_type, a_media, a_version, a_id, false)
+			: base(a_type, a_media, a_version, a_id, a_isBinary)
 		{
 			PortName = a_port;
 			IsBinary = a_isBinary;
