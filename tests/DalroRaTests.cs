@@ -126,6 +126,7 @@ namespace Tests
             }
             finally
             {
+                Environment.SetEnvironmentVariable("FTD2XX_DEVICES", null);
                 socat.Kill();
                 socat.WaitForExit();
                 Directory.Delete(dir, true);
@@ -201,7 +202,7 @@ namespace Tests
                 dc.Bootloader();
                 Assert.NotNull(one.WaitFor(l => l == "broadcast cmdBootloader"));
                 Assert.Null(dc.DeviceOpen);
-                Assert.Equal(new[] { true, false }, dc.GetPorts(DevFamily.UDP).OrderBy(d => d.SerialStr).Select(d => d.BLMode));
+                Assert.Equal(new[] { true, false }, dc.GetPorts(DevFamily.UDP).OfType<IPDevDescr>().OrderBy(d => d.SerialStr).Select(d => d.BLMode));
                 Assert.DoesNotContain(two.Lines, l => l.Contains("BCast") || l.Contains("Bootloader"));
             }
         }
