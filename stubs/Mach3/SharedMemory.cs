@@ -1,0 +1,145 @@
+// Stand-in for the CNC host's shared memory, as the plug-in (007 MachineController) reads it
+// through the pointers the host hands over: the interface block `i`, the common block `u` (with
+// the host's message log at byte offset 1161996), the configuration block `ConfigBlock` and the
+// extension block `t`, plus the host's log append function Module1.pm. Only the fields the
+// plug-in reads are here; a host (stubs/Mach3Host, the tests) allocates the blocks zeroed.
+using System;
+using System.Runtime.InteropServices;
+
+/// <summary>One axis of the interface block: motor pins, slaving and homing state.</summary>
+[StructLayout(LayoutKind.Sequential, Size = 48)]
+public struct AxisControl
+{
+    public int Enabled;
+    public int AxisActive;      // a slave axis, moving with its master Link_with
+    public int Link_with;
+    public int Coord;           // steps
+    public int StepPort, StepLine, StepInverted;
+    public int DirPort, DirLine, DirInverted;
+    public int Step_rev;        // steps per revolution (spindle)
+    public bool Home_Sense;
+}
+
+/// <summary>One input (debug) or output pin definition; Port and Line count from 1, 0 is none.</summary>
+[StructLayout(LayoutKind.Sequential, Size = 28)]
+public struct PinDef
+{
+    public int Active, Port, Line, Inverted, Locked, State;
+    public sbyte Debug;
+}
+
+/// <summary>The 7 axis controls (X, Y, Z, A, B, C, spindle), indexed in place.</summary>
+public unsafe struct AxisControls
+{
+    public const int Count = 7;
+    private fixed byte mData[Count * 48];
+
+    public ref AxisControl this[int n]
+    {
+        get
+        {
+            if ((uint)n >= Count) throw new IndexOutOfRangeException();
+            fixed (byte* p = mData) return ref ((AxisControl*)p)[n];
+        }
+    }
+}
+
+/// <summary>The 53 pin definitions of one kind, indexed in place.</summary>
+public unsafe struct PinDefs
+{
+    public const int Count = 53;
+    private fixed byte mData[Count * 28];
+
+    public ref PinDef this[int n]
+    {
+        get
+        {
+            if ((uint)n >= Count) throw new IndexOutOfRangeException();
+            fixed (byte* p = mData) return ref ((PinDef*)p)[n];
+        }
+    }
+}
+
+/// <summary>The interface block: axis setup, pins, debug and execution flags.</summary>
+[StructLayout(LayoutKind.Sequential)]
+public unsafe struct i
+{
+    public AxisControls Control;
+    public fixed int Axis_Reverse[AxisControls.Count];
+    public fixed int Home_Speed[AxisControls.Count];     // steps per second
+    public PinDefs Debug_Pins;
+    public PinDefs Output_Pins;
+    public fixed sbyte Debug_Flags[4];
+    public int Debug_Mode;
+    public int Execution_Mode, Execution_Mode_Ack;
+    public int Option_Mask;
+}
+
+/// <summary>The common block: units, homing, spindle, program state and the host's log.</summary>
+[StructLayout(LayoutKind.Explicit)]
+public unsafe struct u
+{
+    [FieldOffset(0)] public int DebugDone;
+    [FieldOffset(4)] public int DoubleFeedrate;
+    [FieldOffset(8)] public int GcodeLoaded;
+    [FieldOffset(12)] public int Spindle;
+    [FieldOffset(16)] public int SpindleDirection;
+    [FieldOffset(20)] public int StartHomingAxis;
+    [FieldOffset(24)] public int Step_Dir_Chng;
+    [FieldOffset(32)] public long Mread_PosLimits;
+    [FieldOffset(40)] public double SpindleSpeed;
+    [FieldOffset(48)] public fixed double HomeCoord[AxisControls.Count];
+    [FieldOffset(104)] public fixed double StepsPerUnitN[AxisControls.Count];
+    [FieldOffset(160)] public fixed double Unit_mul[AxisControls.Count];   // percent
+    [FieldOffset(216)] public fixed int Home_Direction[AxisControls.Count];
+    [FieldOffset(244)] public fixed sbyte GcodePath[260];
+    [FieldOffset(504)] public fixed sbyte MdiPath[260];
+    [FieldOffset(1161996)] public ATL.LogBuffer Log;
+}
+
+/// <summary>The configuration block.</summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct ConfigBlock
+{
+}
+
+/// <summary>The extension block.</summary>
+[StructLayout(LayoutKind.Sequential)]
+public struct t
+{
+}
+
+namespace ATL
+{
+    /// <summary>The host's message log: the last Lines messages, Count written in all.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public unsafe struct LogBuffer
+    {
+        public const int Lines = 32, LineLength = 256;
+        public int Count;
+        public fixed sbyte Text[Lines * LineLength];
+
+        /// <summary>Message number n (0 is the first ever written), while still held.</summary>
+        public string Message(int n)
+        {
+            fixed (sbyte* p = Text) return new string(p + (n % Lines) * LineLength);
+        }
+    }
+}
+
+public static unsafe class Module1
+{
+    /// <summary>Appends a NUL-terminated message to the host's log, cut to a line.</summary>
+    public static void pm(ATL.LogBuffer* aLog, sbyte* aMessage)
+    {
+        sbyte* line = aLog->Text + (aLog->Count % ATL.LogBuffer.Lines) * ATL.LogBuffer.LineLength;
+        int n = 0;
+        while (n < ATL.LogBuffer.LineLength - 1 && aMessage[n] != 0)
+        {
+            line[n] = aMessage[n];
+            n++;
+        }
+        line[n] = 0;
+        aLog->Count++;
+    }
+}
