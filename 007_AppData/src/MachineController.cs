@@ -11,7 +11,6 @@ using System.Xml.Serialization;
 using ZennoRix.Devices;
 using DalroRa;
 using DalroRa.Packets;
-using ZennoRix.ExceptionManager;
 
 using System.Diagnostics;
 
@@ -816,8 +815,8 @@ namespace App.Data
                 {
                     // Home speed gets the same reversal sign as the target so both point the same
                     // way.
-                    fDevC.HomeStart(AxisSet(axis), value * LocalAxisState(aMachAxis),
-                        fFaceData->Home_Speed[aMachAxis] * LocalAxisState(aMachAxis));
+                    fDevC.HomeStart(AxisSet(axis), fFaceData->Home_Speed[aMachAxis] * LocalAxisState(aMachAxis),
+                        value * LocalAxisState(aMachAxis));
                     this.fCommonData->StartHomingAxis = 0;
                     fCanProbe = false;
                     fWasHoming = true;

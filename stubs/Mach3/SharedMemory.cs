@@ -1,6 +1,6 @@
 // Stand-in for the CNC host's shared memory, as the plug-in (007 MachineController) reads it
 // through the pointers the host hands over: the interface block `i`, the common block `u` (with
-// the host's message log at byte offset 1161996), the configuration block `ConfigBlock` and the
+// the host's message log at byte offset 1161996 of it), the configuration block `ConfigBlock` and the
 // extension block `t`, plus the host's log append function Module1.pm. Only the fields the
 // plug-in reads are here; a host (stubs/Mach3Host, the tests) allocates the blocks zeroed.
 using System;
@@ -75,35 +75,46 @@ public unsafe struct i
     public int Option_Mask;
 }
 
-/// <summary>The common block: units, homing, spindle, program state and the host's log.</summary>
-[StructLayout(LayoutKind.Explicit)]
+/// <summary>
+/// The common block: units, homing, spindle, program state. The host's log lies in the same
+/// block at byte LogOffset, past what a value type may hold, so a host allocates BlockSize bytes.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
 public unsafe struct u
 {
-    [FieldOffset(0)] public int DebugDone;
-    [FieldOffset(4)] public int DoubleFeedrate;
-    [FieldOffset(8)] public int GcodeLoaded;
-    [FieldOffset(12)] public int Spindle;
-    [FieldOffset(16)] public int SpindleDirection;
-    [FieldOffset(20)] public int StartHomingAxis;
-    [FieldOffset(24)] public int Step_Dir_Chng;
-    [FieldOffset(32)] public long Mread_PosLimits;
-    [FieldOffset(40)] public double SpindleSpeed;
-    [FieldOffset(48)] public fixed double HomeCoord[AxisControls.Count];
-    [FieldOffset(104)] public fixed double StepsPerUnitN[AxisControls.Count];
-    [FieldOffset(160)] public fixed double Unit_mul[AxisControls.Count];   // percent
-    [FieldOffset(216)] public fixed int Home_Direction[AxisControls.Count];
-    [FieldOffset(244)] public fixed sbyte GcodePath[260];
-    [FieldOffset(504)] public fixed sbyte MdiPath[260];
-    [FieldOffset(1161996)] public ATL.LogBuffer Log;
+    public const int LogOffset = 1161996;
+    public static readonly int BlockSize = LogOffset + sizeof(ATL.LogBuffer);
+
+    public int DebugDone;
+    public int DoubleFeedrate;
+    public int GcodeLoaded;
+    public int Spindle;
+    public int SpindleDirection;
+    public int StartHomingAxis;
+    public int Step_Dir_Chng;
+    public long Mread_PosLimits;
+    public double SpindleSpeed;
+    public fixed double HomeCoord[AxisControls.Count];
+    public fixed double StepsPerUnitN[AxisControls.Count];
+    public fixed double Unit_mul[AxisControls.Count];   // percent
+    public fixed int Home_Direction[AxisControls.Count];
+    public fixed sbyte GcodePath[260];
+    public fixed sbyte MdiPath[260];
+
+    /// <summary>The host's log in the block that starts at aBlock.</summary>
+    public static ATL.LogBuffer* Log(u* aBlock)
+    {
+        return (ATL.LogBuffer*)((byte*)aBlock + LogOffset);
+    }
 }
 
-/// <summary>The configuration block.</summary>
+/// <summary>The configuration block (the plug-in reads none of its fields).</summary>
 [StructLayout(LayoutKind.Sequential)]
 public struct ConfigBlock
 {
 }
 
-/// <summary>The extension block.</summary>
+/// <summary>The extension block (the plug-in reads none of its fields).</summary>
 [StructLayout(LayoutKind.Sequential)]
 public struct t
 {

@@ -2,9 +2,10 @@
 // permission before a program or MDI command runs and to which it reports stops. The server
 // can't be had: the licence that would say whether a machine is managed can't be read, so
 // management is always needed, and every request is refused. The refusal comes back as the
-// server's answer would, through OnMachineStatusChanged on another thread.
+// server's answer would, through OnMachineStatusChanged on another thread once the request has
+// gone out (the caller finishes its request after the call returns).
 using System;
-using System.Threading;
+using System.Threading.Tasks;
 using ZennoRix.Devices;
 
 namespace SecureManagement
@@ -19,6 +20,8 @@ namespace SecureManagement
 
     public class SecManager
     {
+        private const int AnswerMs = 50;
+
         public enum ActionType
         {
             Unknown,
@@ -50,7 +53,7 @@ namespace SecureManagement
 
         private void Refuse()
         {
-            ThreadPool.QueueUserWorkItem(_ => OnMachineStatusChanged?.Invoke(MachineStatus.WorkProhibited));
+            Task.Delay(AnswerMs).ContinueWith(_ => OnMachineStatusChanged?.Invoke(MachineStatus.WorkProhibited));
         }
     }
 }
