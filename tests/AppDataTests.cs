@@ -111,7 +111,7 @@ namespace Tests
                 Assert.Equal(new[] { Messages.GetString("statHomeDiabled") }, host.NewMessages());
                 host.Face->Execution_Mode_Ack = 1;
                 host.Controller.HomeAxis(1);
-                Assert.NotNull(dev.WaitFor(l => l == "#4 cmdHome axis=2 freq=-1000 ref=1000"));
+                Assert.NotNull(dev.WaitFor(l => l == "#4 cmdHome mask=2 freq=-1000 ref=1000"));
                 Assert.Empty(host.NewMessages());
             }
         }

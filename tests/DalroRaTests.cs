@@ -59,7 +59,7 @@ namespace Tests
                 Assert.True(Until(dc, s => s.AxisState[0] == AxisStates.axisJogging && s.Position[0] > 0 && s.AxesActive == 1));
                 dc.StopAxes(1);
                 Assert.True(Until(dc, s => s.AxisState[0] == AxisStates.axisIdle && s.AxesActive == 0));
-                dc.HomeStart(1, 500, 777);
+                dc.HomeStart(2, 500, 777);
                 Assert.True(Until(dc, s => s.AxisState[1] == AxisStates.axisHomeing));
                 Assert.True(Until(dc, s => s.AxisState[1] == AxisStates.axisIdle && s.Position[1] == 777 && s.Referenced == 2));
                 dc.SetCoords(new[] { 1, 2, 3, 4, 5, 6 });

@@ -194,9 +194,14 @@ namespace DeviceStandIn
                     jog[p[8]] = I(p, 4);
                     return string.Format("axis={0} freq={1}", p[8], I(p, 4));
                 case Commands.cmdHome:
-                    Start(p[12], 2, 200);
-                    refPos[p[12]] = I(p, 8);
-                    return string.Format("axis={0} freq={1} ref={2}", p[12], I(p, 4), I(p, 8));
+                    // The axis byte is a mask: an axis homes together with those linked to it.
+                    for (int a = 0; a < 6; a++)
+                        if ((p[12] & (1 << a)) != 0)
+                        {
+                            Start(a, 2, 200);
+                            refPos[a] = I(p, 8);
+                        }
+                    return string.Format("mask={0:X} freq={1} ref={2}", p[12], I(p, 4), I(p, 8));
                 case Commands.cmdProbe:
                     Start(p[56], 3, 200);
                     refPos[p[56]] = pos[p[56]] + I(p, 8 + 4 * p[56]);
