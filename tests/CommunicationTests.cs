@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Tests.Support;
 using Xunit;
 using ZennoRix.Communication;
 
@@ -80,13 +81,9 @@ namespace Tests
         [Fact]
         public void FtdiListsOpensSendsReadsWholePacketsAndFlushes()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "ftdi" + Process.GetCurrentProcess().Id);
-            Directory.CreateDirectory(dir);
-            string a = Path.Combine(dir, "A"), b = Path.Combine(dir, "B");
-            var socat = Process.Start("socat", "pty,raw,echo=0,link=" + a + " pty,raw,echo=0,link=" + b);
-            try
+            using (var pty = new PtyPair())
             {
-                for (int i = 0; i < 50 && !(File.Exists(a) && File.Exists(b)); i++) Thread.Sleep(100);
+                string a = pty.A, b = pty.B;
                 Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "ZR0001|Controller|" + a);
                 var ftdi = new CommFTDI();
                 Assert.Equal(new[] { "ZR0001" }, ftdi.GetPorts());
@@ -114,12 +111,6 @@ namespace Tests
                 }
                 ftdi.close();
                 Assert.Throws<CommClosedException>(() => ftdi.flush());
-            }
-            finally
-            {
-                socat.Kill();
-                socat.WaitForExit();
-                Directory.Delete(dir, true);
             }
         }
 

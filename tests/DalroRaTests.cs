@@ -99,13 +99,9 @@ namespace Tests
         [Fact]
         public void FtdiControllerIsListedWithTheVersionOfItsStateAndTakesCommands()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "dalrora" + Process.GetCurrentProcess().Id);
-            Directory.CreateDirectory(dir);
-            string host = Path.Combine(dir, "A"), far = Path.Combine(dir, "B");
-            Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + host + " pty,raw,echo=0,link=" + far);
-            try
+            using (var pty = new PtyPair())
             {
-                for (int i = 0; i < 50 && !(File.Exists(host) && File.Exists(far)); i++) Thread.Sleep(100);
+                string host = pty.A, far = pty.B;
                 Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "MCrypt M4xN0001|Controller|" + host);
                 using (StandIn dev = new StandIn(false, "Controller", far, "04000001", "02030007"))
                 {
@@ -123,13 +119,6 @@ namespace Tests
                     Assert.True(dc.Connected);
                     dc.Disconnect();
                 }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("FTD2XX_DEVICES", null);
-                socat.Kill();
-                socat.WaitForExit();
-                Directory.Delete(dir, true);
             }
         }
 

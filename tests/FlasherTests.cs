@@ -24,19 +24,6 @@ namespace Tests
         private static readonly byte[] Image = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7 + i / 256)).ToArray();
         private static readonly DevDescr Device = new DevDescr(DevTypes.GC1, DevMediaType.UDP, null, "07000031", true);
 
-        /// <summary>A socat pty pair in the current directory, ends A and B.</summary>
-        private sealed class PtyPair : IDisposable
-        {
-            public readonly string A = Path.GetFullPath("ptyA"), B = Path.GetFullPath("ptyB");
-            private readonly Process socat;
-            public PtyPair()
-            {
-                socat = Process.Start("socat", "pty,raw,echo=0,link=" + A + " pty,raw,echo=0,link=" + B);
-                for (int i = 0; i < 50 && !(File.Exists(A) && File.Exists(B)); i++) Thread.Sleep(100);
-            }
-            public void Dispose() { socat.Kill(); socat.WaitForExit(); }
-        }
-
         /// <summary>Runs Program and gives the progress reports and the completion.</summary>
         private static Tuple<bool, string, List<int>> Flash(IFlasher flasher)
         {
