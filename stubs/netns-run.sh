@@ -17,7 +17,7 @@ for ns in $host $dev; do ip -n $ns link set lo up; done
 ip -n $host link set cnc0 up; ip -n $dev link set cnc1 up
 ip -n $host route add default dev cnc0
 ip -n $dev route add default dev cnc1
-export CNC_DEV_NS=$dev
+export CNC_DEV_NS=$dev MONO_IOMAP=all
 [ -f "$here/ptyshim/libptyshim.so" ] && export LD_PRELOAD="$here/ptyshim/libptyshim.so${LD_PRELOAD:+:$LD_PRELOAD}"
 [ -d "$here/FTD2XX" ] && export LD_LIBRARY_PATH="$here/FTD2XX${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 ip netns exec $host "$@"
