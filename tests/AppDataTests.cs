@@ -69,6 +69,8 @@ namespace Tests
                 Assert.NotNull(dev.WaitFor(l => l == "#2 cmdCoords 100,-50,0,0,0,0"));
                 Assert.NotNull(dev.WaitFor(l => l == "#3 cmdSetOutputs 1,0,0 spindle=0 pwm=0"));
                 Assert.Equal(0, host.Face->Debug_Pins[3].Debug);
+                host.Controller.Update();   // the periodic call drops what the controller confirmed
+                Assert.Equal(0, host.Device.PacketCount());
             }
         }
 
