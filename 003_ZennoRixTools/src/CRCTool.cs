@@ -73,14 +73,16 @@ namespace ZennoRix.Tools
         /// </summary>
         public ulong CalcCRCITT(byte[] data, int offset, int len)
         {
-            ushort crc = 0xFFFF;
-            for (int n = offset; n < offset + len; n++)
-            {
-                crc ^= (ushort)(data[n] << 8);
-                for (int b = 0; b < 8; b++)
-                    crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
-            }
-            return crc;
+            return Ccitt.crctablefast(data, offset, len);
+        }
+
+        private static readonly CRCTool Ccitt = Create(CRCCode.CRC16_CCITT_1);
+
+        private static CRCTool Create(CRCCode code)
+        {
+            CRCTool tool = new CRCTool();
+            tool.Init(code);
+            return tool;
         }
     }
 }
