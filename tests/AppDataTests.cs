@@ -17,27 +17,13 @@ namespace Tests
     {
         private static readonly ResourceManager Messages = new ResourceManager("PLMachPlugin.Messages", typeof(MachineController).Assembly);
 
-        /// <summary>Reads the device state until it matches, as the host's loop does; false after ms.</summary>
-        private static bool Until(PluginHost host, Func<DevState, bool> match, int ms = 3000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            do
-            {
-                host.Device.UpdateState();
-                if (host.Device.State != null && host.Device.State.Valid && match(host.Device.State))
-                    return true;
-                Thread.Sleep(10);
-            } while (DateTime.Now < end);
-            return false;
-        }
-
         /// <summary>A host connected through the plug-in to the controller stand-in, idle.</summary>
         private static PluginHost Connected(string serial)
         {
             PluginHost host = new PluginHost();
             Assert.NotNull(host.Select(serial));
             host.Controller.Connect();
-            Assert.True(Until(host, s => s.Job == DevJobs.jobIdle));
+            Assert.True(DalroRaTests.Until(host.Device, s => s.Job == DevJobs.jobIdle));
             return host;
         }
 
@@ -48,7 +34,7 @@ namespace Tests
             for (int k = 0; k < n; k++)
                 traj.AddMovement(k, 1, 0, 0, 0, 0, 0);
             Assert.True(host.Device.SendTrajectory(traj));
-            Assert.True(Until(host, s => s.Job == DevJobs.jobMoving));
+            Assert.True(DalroRaTests.Until(host.Device, s => s.Job == DevJobs.jobMoving));
         }
 
         [Fact]
@@ -64,7 +50,7 @@ namespace Tests
                 Assert.NotNull(host.Select("06000071"));
                 host.Controller.Connect();
                 Assert.Empty(host.NewMessages());
-                Assert.True(Until(host, s => s.Job == DevJobs.jobIdle && s.Outputs[0] == 1));
+                Assert.True(DalroRaTests.Until(host.Device, s => s.Job == DevJobs.jobIdle && s.Outputs[0] == 1));
                 Assert.NotNull(dev.WaitFor(l => l == "#0 cmdPinconfig estop-pin=9 x-home=10 step1=1 dir1=2"));
                 Assert.NotNull(dev.WaitFor(l => l == "#2 cmdCoords 100,-50,0,0,0,0"));
                 Assert.NotNull(dev.WaitFor(l => l == "#3 cmdSetOutputs 1,0,0 spindle=0 pwm=0"));

@@ -19,7 +19,7 @@ namespace Tests
     public class DalroRaTests
     {
         /// <summary>Updates the state until it matches, as a host's loop does; false after ms.</summary>
-        private static bool Until(DevCtl dc, Func<DevState, bool> match, int ms = 3000)
+        internal static bool Until(DevCtl dc, Func<DevState, bool> match, int ms = 3000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);
             do
