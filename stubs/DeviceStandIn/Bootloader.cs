@@ -142,9 +142,9 @@ namespace DeviceStandIn
         /// </summary>
         private void Serial(string tty)
         {
-            byte[] search = { 0x55, 0xAA, 0x33, 0xCC };
+            byte[] search = SerialDevice.SEARCH_SEQUENCE;
             int matched = 0;
-            using (FileStream line = Open(tty, FileAccess.Read), output = Open(tty, FileAccess.Write))
+            using (FileStream line = Program.OpenTty(tty, FileAccess.Read), output = Program.OpenTty(tty, FileAccess.Write))
             {
                 Program.Say("ready");
                 byte[] head = new byte[8];
@@ -185,7 +185,7 @@ namespace DeviceStandIn
         private void Ftdi(string tty)
         {
             string command = HiddenStrings.Table.Get(812), answer = HiddenStrings.Table.Get(1812) + "\n";
-            using (FileStream line = Open(tty, FileAccess.Read), output = Open(tty, FileAccess.Write))
+            using (FileStream line = Program.OpenTty(tty, FileAccess.Read), output = Program.OpenTty(tty, FileAccess.Write))
             {
                 Program.Say("ready");
                 string seen = "";
@@ -202,12 +202,6 @@ namespace DeviceStandIn
                     Program.Say("handshake");
                 }
             }
-        }
-
-        /// <summary>One stream for each direction: Mono's FileStream writes back read bytes on a tty opened for both.</summary>
-        private static FileStream Open(string tty, FileAccess access)
-        {
-            return new FileStream(tty, FileMode.Open, access, FileShare.ReadWrite, 1);
         }
 
         private static void ReadFull(Stream s, byte[] b, int at, int n)

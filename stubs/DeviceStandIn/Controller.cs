@@ -98,8 +98,8 @@ namespace DeviceStandIn
 
         private void OpenTty(string path)
         {
-            FileStream input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
-            FileStream output = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
+            FileStream input = Program.OpenTty(path, FileAccess.Read);
+            FileStream output = Program.OpenTty(path, FileAccess.Write);
             Action<byte[]> send = data => { output.Write(data, 0, data.Length); output.Flush(); };
             new Thread(() =>
             {

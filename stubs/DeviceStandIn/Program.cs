@@ -3,6 +3,7 @@
 // class implementing IStandIn. Each prints "ready" once it listens, then one line for each thing
 // it receives or does, which tests read; it runs until killed or its input closes.
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 
@@ -25,6 +26,12 @@ namespace DeviceStandIn
                 Console.WriteLine(args.Length == 0 ? format : string.Format(format, args));
                 Console.Out.Flush();
             }
+        }
+
+        /// <summary>One stream for each direction: Mono's FileStream writes back read bytes on a tty opened for both.</summary>
+        public static FileStream OpenTty(string tty, FileAccess access)
+        {
+            return new FileStream(tty, FileMode.Open, access, FileShare.ReadWrite, 1);
         }
 
         public static int Main(string[] args)

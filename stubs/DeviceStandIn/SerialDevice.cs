@@ -25,7 +25,7 @@ namespace DeviceStandIn
     /// </summary>
     public class SerialDevice : IStandIn
     {
-        private static readonly byte[] SEARCH_SEQUENCE = { 0x55, 0xAA, 0x33, 0xCC };
+        internal static readonly byte[] SEARCH_SEQUENCE = { 0x55, 0xAA, 0x33, 0xCC };
         private const byte SOF = 0xA5;
         private const string BOOT_REQ = "SWITCH_TO_BOOT_REQ()";
 
@@ -64,9 +64,9 @@ namespace DeviceStandIn
                 Thread.Sleep(20);
             // socat ends when the last opener of LINK closes it, and the host opens and closes the
             // port for every probe: the device holds LINK open (it never reads it).
-            hold = new FileStream(link, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
-            rx = new FileStream(own, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
-            tx = new FileStream(own, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
+            hold = Program.OpenTty(link, FileAccess.Read);
+            rx = Program.OpenTty(own, FileAccess.Read);
+            tx = Program.OpenTty(own, FileAccess.Write);
             new Thread(Serve) { IsBackground = true }.Start();
             Program.Say("ready");
             Thread.Sleep(Timeout.Infinite);
