@@ -190,16 +190,22 @@ namespace LibUsbDotNet
         }
     }
 
-    public class UsbEndpointReader
+    /// <summary>One bulk endpoint of an open device.</summary>
+    public abstract class UsbEndpointBase
     {
-        private readonly UsbDevice device;
-        private readonly byte endpoint;
+        protected readonly UsbDevice device;
+        protected readonly byte endpoint;
 
-        internal UsbEndpointReader(UsbDevice a_device, byte a_endpoint)
+        internal UsbEndpointBase(UsbDevice a_device, byte a_endpoint)
         {
             device = a_device;
             endpoint = a_endpoint;
         }
+    }
+
+    public class UsbEndpointReader : UsbEndpointBase
+    {
+        internal UsbEndpointReader(UsbDevice a_device, byte a_endpoint) : base(a_device, a_endpoint) { }
 
         public ErrorCode Read(byte[] buffer, int timeout, out int transferLength)
         {
@@ -215,16 +221,9 @@ namespace LibUsbDotNet
         }
     }
 
-    public class UsbEndpointWriter
+    public class UsbEndpointWriter : UsbEndpointBase
     {
-        private readonly UsbDevice device;
-        private readonly byte endpoint;
-
-        internal UsbEndpointWriter(UsbDevice a_device, byte a_endpoint)
-        {
-            device = a_device;
-            endpoint = a_endpoint;
-        }
+        internal UsbEndpointWriter(UsbDevice a_device, byte a_endpoint) : base(a_device, a_endpoint) { }
 
         public ErrorCode Write(byte[] buffer, int timeout, out int transferLength)
         {
