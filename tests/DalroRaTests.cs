@@ -97,6 +97,22 @@ namespace Tests
         }
 
         [Fact]
+        public void FlushKeepsTheIndicesOfConfirmedPacketsSoTheNextCommandIsTaken()
+        {
+            using (new StandIn(true, "Controller", "10.77.0.4", "09000012", "02010005"))
+            {
+                DevCtl dc = ConnectUdp("09000012");
+                dc.Init(50, new uint[0], new uint[0], new uint[0], 0, 0);
+                dc.JogStart(0, 1000);
+                Assert.True(Until(dc, s => s.LastValidPacket == 1 && s.AxisState[0] == AxisStates.axisJogging));
+                dc.FlushHoldingPackets();
+                dc.StopAxes(1);
+                Assert.True(Until(dc, s => s.AxisState[0] == AxisStates.axisIdle));
+                dc.Disconnect();
+            }
+        }
+
+        [Fact]
         public void FtdiControllerIsListedWithTheVersionOfItsStateAndTakesCommands()
         {
             using (var pty = new PtyPair())

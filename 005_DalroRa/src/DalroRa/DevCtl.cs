@@ -498,6 +498,7 @@ namespace DalroRa
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void FlushHoldingPackets ()
 			{
+				this.ConfirmPackets();
 				lock ( DevCtl.sSyncRoot )
 				{
 					if ( this.mHoldingPackets.Count > 0 )
