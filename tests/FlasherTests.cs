@@ -71,6 +71,17 @@ namespace Tests
         }
 
         [Fact]
+        public void RepliesThatStopMidwayEndInAReportedFailure()
+        {
+            using (var dev = new StandIn(true, "Bootloader", "udp", "10.77.0.4", "07000034", "03000001"))
+            {
+                IFlasher flasher = new FlasherFactory().CreateFlasher(DiscoveryUDP.Search().Single(d => d.SerialStr == "07000034"));
+                flasher.OnProgress += (total, left) => dev.Dispose();
+                Assert.False(Flash(flasher).Item1);
+            }
+        }
+
+        [Fact]
         public void DeviceThatNeverEntersBootloaderIsNotFound()
         {
             using (new StandIn(true, "UdpController", "10.77.0.5", "07000032", "03000001"))

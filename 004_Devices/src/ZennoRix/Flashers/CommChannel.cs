@@ -13,7 +13,7 @@ namespace ZennoRix.Flashers
 	}
 
 	/// <summary>No reply on the channel in time (or none that passed its checks).</summary>
-	public class ChannelException : Exception
+	public class ChannelException : FlasherException
 	{
 	}
 }
