@@ -108,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CalibrationGetBringsTheStoredPoints()
+        public void CalibrationGetBringsTheStoredPointsAndTables()
         {
             using (StandIn unit = StartUnit())
             {
@@ -133,6 +133,17 @@ namespace Tests
                 cal = null;
                 c.SendCalibrationGetPacket(2);
                 Assert.Equal(0u, Until(() => cal).count);
+
+                // A whole table, as THCCalTable builds it, replaces table 5 & 3.
+                var table = new THCCalTable();
+                table.AddData(300, 12.25);
+                table.AddData(3000, 140.5);
+                c.SendCalibrationPacket(table, 5);
+                Assert.NotNull(unit.WaitFor(l => l == "calibration table=1 count=2"));
+                cal = null;
+                c.SendCalibrationGetPacket(1);
+                Assert.Equal(new uint[] { 300, 3000 }, Until(() => cal).rawpoints);
+                Assert.Equal(new[] { 12.25, 140.5 }, cal.results);
                 c.Disconnect();
             }
         }
@@ -175,6 +186,19 @@ namespace Tests
             Assert.Contains("\tfirst", old);
             Assert.Contains("\tmore", old);
             Assert.EndsWith("\tsecond" + Environment.NewLine, File.ReadAllText(Path.Combine("LOG", "thctest.log")));
+        }
+
+        [Fact]
+        public void LoggingControlWritesItsFirstLine()
+        {
+            new THCControl(true, "thc first line");
+            string log = Path.Combine("LOG", "Logs", "thc++.log");
+            Assert.NotNull(Until(() =>
+            {
+                if (!File.Exists(log)) return null;
+                using (var r = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return r.ReadToEnd().Contains("\tthc first line") ? log : null;
+            }));
         }
 
         static object Call(string method, params object[] args)

@@ -2,9 +2,10 @@
 // over UDP port 32453. Start: DeviceStandIn.exe Thc [ADDRESS [SERIAL-HEX [VERSION]]], in the
 // devices' network namespace (defaults 10.77.0.3, 00001234, 1.0.5). It answers discovery with its
 // 24-byte descriptor, streams a data packet every 30 ms to its subscriber, keeps four calibration
-// tables and takes voltage, control, change-IP and bootloader packets. Every packet is a 4-byte
-// magic, a command byte, a length byte, a checksum byte that makes all bytes sum to 0 and a
-// flags/table byte; the unit's own packets carry their checksum in byte 11.
+// tables (filled point by point or whole) and takes voltage, control, change-IP and bootloader
+// packets. Every packet is a 4-byte magic, a command byte, a length byte, a checksum byte that
+// makes all bytes sum to 0 and a flags/table byte; the unit's own packets carry their checksum in
+// byte 11.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -121,6 +122,12 @@ namespace DeviceStandIn
                     table.RemoveAll(e => e.Key == Raw());
                     table.Add(new KeyValuePair<uint, uint>(Raw(), Convertor.ToUInt32(p, 8)));
                     Program.Say(Inv("calibration store table={0} raw={1} volt={2}", (t >> 1) & 3, Raw(), Volt(p, 8)));
+                    break;
+                case 7: // a whole table: count at 8, flags at 10, 8-byte entries (raw, voltage) from 12, as THCCalTable builds it
+                    tables[t & 3].Clear();
+                    for (int i = 0; i < Convertor.ToUInt16(p, 8) && 20 + 8 * i <= p.Length; i++)
+                        tables[t & 3].Add(new KeyValuePair<uint, uint>(Convertor.ToUInt32(p, 12 + 8 * i), Convertor.ToUInt32(p, 16 + 8 * i)));
+                    Program.Say("calibration table={0} count={1}", t & 3, tables[t & 3].Count);
                     break;
                 case 4:
                     Program.Say("calibration get table={0} count={1}", t & 3, tables[t & 3].Count);

@@ -467,6 +467,11 @@ namespace ZennoRix.THC {
             SendRawPacket(CreateCalibrationPacketStore(CurrVoltage, TableNumber));
         }
 
+        public void SendCalibrationPacket(THCCalTable a_table, UInt32 TableNumber) {
+            Log("THCControl::SendCalibrationPacket()");
+            SendRawPacket(CreateCalibrationPacket(a_table.GetPacketData(), TableNumber));
+        }
+
         public static void SendBootloaderPacket(IPDevDescr a_device) {
             SendDatagram(CreateBootloaderPacket(a_device));
         }

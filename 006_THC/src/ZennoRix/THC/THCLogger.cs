@@ -32,8 +32,7 @@ namespace ZennoRix.THC
                 // Clears logs left in the working directory itself, outside the LOG folder.
                 DeleteOldFiles(Path.Combine(LogDirectory, FileName));
 
-                if (!Directory.Exists(LogFolder))
-                   Directory.CreateDirectory(LogFolder);
+                Directory.CreateDirectory(Path.GetDirectoryName(logFile));
 
                 // Rotation runs oldest first so every Move has a free target: .4 is dropped, .3
                 // becomes .4, and so on until the current log becomes .1.
