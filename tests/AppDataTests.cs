@@ -56,7 +56,7 @@ namespace Tests
                 Assert.NotNull(dev.WaitFor(l => l == "#3 cmdSetOutputs 1,0,0 spindle=0 pwm=0"));
                 Assert.Equal(0, host.Face->Debug_Pins[3].Debug);
                 host.Controller.Update();   // the periodic call drops what the controller confirmed
-                Assert.Equal(0, host.Device.PacketCount());
+                Assert.Equal(1, host.Device.PacketCount());   // and holds the outputs it sent
             }
         }
 
@@ -123,28 +123,28 @@ namespace Tests
             using (StandIn dev = new StandIn(true, "Controller", "10.77.0.7", "09000075", "02010005"))
             using (PluginHost host = Connected("09000075"))
             {
-                // Code 7 sends the outputs again with the spindle values that codes 3, 4 and 5 set.
+                // The periodic call sends the outputs with the spindle values that codes 3, 4 and 5 set.
                 host.Common->Spindle = 1;
                 host.Common->Step_Dir_Chng = 1;
                 host.Common->SpindleSpeed = 0.375;
                 host.Controller.HandleControlCode(3);
-                host.Controller.HandleControlCode(7);
-                Assert.NotNull(dev.WaitFor(l => l == "#7 cmdSetOutputs 0,0,0 spindle=0 pwm=37"));
+                host.Controller.Update();
+                Assert.NotNull(dev.WaitFor(l => l == "#4 cmdSetOutputs 0,0,0 spindle=0 pwm=37"));
                 host.Common->Step_Dir_Chng = 0;
                 host.Common->SpindleSpeed = 1000;
                 host.Common->SpindleDirection = 1;
                 host.Controller.HandleControlCode(5);
-                host.Controller.HandleControlCode(7);
-                Assert.NotNull(dev.WaitFor(l => l == "#11 cmdSetOutputs 0,0,0 spindle=-2000 pwm=0"));
+                host.Controller.Update();
+                Assert.NotNull(dev.WaitFor(l => l == "#5 cmdSetOutputs 0,0,0 spindle=-2000 pwm=0"));
                 host.Controller.HandleControlCode(4);
-                host.Controller.HandleControlCode(7);
-                Assert.NotNull(dev.WaitFor(l => l == "#15 cmdSetOutputs 0,0,0 spindle=0 pwm=0"));
+                host.Controller.Update();
+                Assert.NotNull(dev.WaitFor(l => l == "#6 cmdSetOutputs 0,0,0 spindle=0 pwm=0"));
 
                 // Stopping a running program is reported to the security manager and the host.
                 host.Common->GcodeLoaded = 1;
                 RunProgram(host);
                 host.Controller.HandleControlCode(65535);
-                Assert.NotNull(dev.WaitFor(l => l == "#17 cmdStopMoving mask=FF"));
+                Assert.NotNull(dev.WaitFor(l => l == "#8 cmdStopMoving mask=FF"));
                 Assert.Equal(new[] { Messages.GetString("statExStop") }, host.NewMessages());
             }
         }
@@ -159,10 +159,10 @@ namespace Tests
                 host.Controller.Update();
                 // The security manager refuses: the machine is stopped, and a later stop of the
                 // running program is reported as prohibited work.
-                Assert.NotNull(dev.WaitFor(l => l == "#4 cmdStopMoving mask=FF"));
+                Assert.NotNull(dev.WaitFor(l => l == "#5 cmdStopMoving mask=FF"));
                 RunProgram(host);
                 host.Controller.HandleControlCode(65535);
-                Assert.NotNull(dev.WaitFor(l => l == "#6 cmdStopMoving mask=FF"));
+                Assert.NotNull(dev.WaitFor(l => l == "#7 cmdStopMoving mask=FF"));
                 Assert.Equal(new[] { Messages.GetString("statRecIncorrectCode") }, host.NewMessages());
             }
         }

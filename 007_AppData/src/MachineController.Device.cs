@@ -56,13 +56,15 @@ namespace App.Data
 
         /// <summary>
         /// The host's periodic call: reads the device state, drops the packets the device has
-        /// confirmed and sends the others again, asks the security manager about a newly loaded
-        /// program and acknowledges a shown debug message.
+        /// confirmed and sends the others again, sends the outputs to a connected device, asks the
+        /// security manager about a newly loaded program and acknowledges a shown debug message.
         /// </summary>
         public void Update()
         {
             fDevC.UpdateState();
             fDevC.SendHoldingPackets();
+            if (fDevC.Connected)
+                SyncOutput();
             if (GCodeFileLoaded() && fSecManagerActive)
                 FillSMPacket(SecManager.ActionType.GCode, fCurGCodeFile, fDevC.DeviceOpen);
             ClearDebugStatus();

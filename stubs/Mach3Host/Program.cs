@@ -1,7 +1,8 @@
 // Host stand-in's command line: mono Mach3Host.exe COMMAND... runs the plug-in's entry points in
 // order and prints what the host would see after each (the plug-in's log messages, the device
 // state). Commands: connect | home AXIS | stopjog AXIS | code N | update N (N periodic calls,
-// 50 ms apart) | load FILE | disconnect.
+// 50 ms apart) | spindle SPEED (the S word: the spindle runs when SPEED is not 0) | load FILE |
+// disconnect.
 using System;
 using System.Threading;
 using ZennoRix.Devices;
@@ -25,6 +26,11 @@ namespace Mach3Host
                         case "home": cmd += " " + args[++n]; host.Controller.HomeAxis(short.Parse(args[n])); break;
                         case "stopjog": cmd += " " + args[++n]; host.Controller.StopJog(short.Parse(args[n])); break;
                         case "code": cmd += " " + args[++n]; host.Controller.HandleControlCode(int.Parse(args[n])); break;
+                        case "spindle":
+                            cmd += " " + args[++n];
+                            host.Common->SpindleSpeed = double.Parse(args[n], System.Globalization.CultureInfo.InvariantCulture);
+                            host.Common->Spindle = host.Common->SpindleSpeed != 0 ? 1 : 0;
+                            break;
                         case "load": cmd += " " + args[++n]; host.Load(args[n]); break;
                         case "disconnect": host.Controller.Disconnect(); break;
                         case "update":
