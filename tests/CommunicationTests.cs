@@ -97,6 +97,15 @@ namespace Tests
                     for (int n = 0; n < 3; ) n += farIn.Read(got, n, 3 - n);
                     Assert.Equal(new byte[] { 1, 2, 3 }, got);
 
+                    // Two threads sending at once: every packet arrives as its own sender wrote it.
+                    var far = Task.Run(() => { var all = new byte[6400]; for (int n = 0; n < all.Length; ) n += farIn.Read(all, n, all.Length - n); return all; });
+                    var senders = new[] { 1, 2 }.Select(v => new Thread(() => { for (int i = 0; i < 100; i++) ftdi.send(Enumerable.Repeat((byte)v, 32).ToArray()); })).ToList();
+                    senders.ForEach(t => t.Start());
+                    senders.ForEach(t => t.Join());
+                    var packets = Enumerable.Range(0, 200).Select(i => far.Result.Skip(i * 32).Take(32).Distinct().ToArray()).ToList();
+                    Assert.All(packets, p => Assert.Single(p));
+                    Assert.Equal(100, packets.Count(p => p[0] == 1));
+
                     farOut.Write(new byte[] { 4, 5 }, 0, 2);
                     farOut.Flush();
                     Thread.Sleep(200);

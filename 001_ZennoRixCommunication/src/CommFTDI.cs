@@ -58,6 +58,8 @@ namespace ZennoRix.Communication
                             return "FT_IO_ERROR";
                         case FT_STATUS.FT_OK:
                             return "FT_OK";
+                        case FT_STATUS.FT_NOT_SUPPORTED:
+                            return "FT_NOT_SUPPORTED";
                         case FT_STATUS.FT_OTHER_ERROR:
                             return "FT_OTHER_ERROR";
                     }
@@ -125,9 +127,9 @@ namespace ZennoRix.Communication
                     }
                 }
 
-                // This test reads mHandle, not result, so a failed FT_OpenEx still reports
+                // This test reads result, not mHandle, so a failed FT_OpenEx does not report
                 // connected when an earlier handle is still held.
-                if (mHandle != INVALID_HANDLE)
+                if (result == FT_STATUS.FT_OK)
                 {
                     mIsConnected = true;
                     return true;
@@ -189,15 +191,18 @@ namespace ZennoRix.Communication
                 if (mHandle == INVALID_HANDLE)
                     throw new CommClosedException();
 
-                // The packet is copied into the fixed 3000-byte unmanaged buffer, so packets
-                // longer than 3000 bytes must not be sent. A null packet throws here, outside the
-                // CommException handler, so the port stays open.
-                Marshal.Copy(a_packet, 0, mSendBufferPtr, a_packet.Length);
                 uint txed_length = 0;
                 FT_STATUS status;
                 lock (mLock)
+                {
+                    // The packet is copied into the fixed 3000-byte unmanaged buffer under the
+                    // lock, so a concurrent send cannot overwrite it before it is written; packets
+                    // longer than 3000 bytes must not be sent. A null packet throws here, outside
+                    // the CommException handler, so the port stays open.
+                    Marshal.Copy(a_packet, 0, mSendBufferPtr, a_packet.Length);
                     if ((status = FT_Write(mHandle, mSendBufferPtr, (uint)a_packet.Length, ref txed_length)) != FT_STATUS.FT_OK)
                         throw new CommException(String.Format("Communication response exception ({0}).", status));
+                }
 
                 // A partial write counts as a failure even when the status is FT_OK, and any
                 // CommException closes the port before it is rethrown.
@@ -381,6 +386,7 @@ namespace ZennoRix.Communication
             FT_EEPROM_NOT_PRESENT,
             FT_EEPROM_NOT_PROGRAMMED,
             FT_INVALID_ARGS,
+            FT_NOT_SUPPORTED,
             FT_OTHER_ERROR
         };
 

@@ -88,8 +88,8 @@ namespace ZennoRix.Communication
                     /* ignore */
                 }
             }
-            // The closed client reference is kept, so later calls do not raise CommClosedException
-            // but fail inside the socket call.
+            // The closed client is dropped, so later calls raise CommClosedException.
+            udp_comm = null;
             conn = false;
         }
 
@@ -231,6 +231,7 @@ namespace ZennoRix.Communication
         public byte[] read()
         {
             byte[] wpa = null;
+            if (udp_comm == null) throw new CommClosedException();
             try
             {
                 IPEndPoint ep = null;
@@ -275,6 +276,7 @@ namespace ZennoRix.Communication
         {
             // Available counts queued bytes, so the loop drains datagrams until nothing is
             // waiting; it never blocks on an empty queue.
+            if (udp_comm == null) throw new CommClosedException();
             while (udp_comm.Available > 0)
             {
                 try
