@@ -25,6 +25,7 @@ namespace Tests
             using (Device(out string legacy, "legacy", "09000011", "02010005"))
             using (Device(out string ascii, "ascii", "0C000022", "03000001"))
             using (Device(out string silent, "none", "0", "0"))
+            using (Device(out string echo, "ascii", "0C000022", "03000001", "echo"))
             {
                 UARTDevDescr d = DiscoveryUART.Search(DevFamily.Undefined, legacy);
                 Assert.Equal(new object[] { DevTypes.CYDEZO4_ETH, 0x09000011u, "2.1.5", true, legacy },
@@ -33,6 +34,8 @@ namespace Tests
                 Assert.Equal(new object[] { DevTypes.DEV_ARM_DUE_USB, 0x0C000022u, "3.0.1", false },
                     new object[] { d.Type, d.Serial, d.Version.VerStr, d.IsBinary });
                 Assert.Null(DiscoveryUART.Search(DevFamily.Undefined, silent));
+                // The version's line ends after its marker, not at the echoed request before it.
+                Assert.Equal("3.0.1", DiscoveryUART.Search(DevFamily.Undefined, echo).Version.VerStr);
             }
         }
 

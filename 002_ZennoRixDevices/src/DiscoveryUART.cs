@@ -155,7 +155,8 @@ namespace ZennoRix.Devices
 				if(start != -1)
 				{
 					pos = answer.IndexOf(GetResourceString(948), start + 8);
-					line_length = GetLineLengthAt(answer, 0);
+					// The end of the marker's line, as an index into the reply (-1 when it has none).
+					line_length = start + GetLineLengthAt(answer, start);
 					if((pos != -1) && (line_length != -1))
 					{
 						ret = answer.Substring(pos + 1, line_length - (pos + 1));

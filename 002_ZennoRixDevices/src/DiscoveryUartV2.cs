@@ -50,7 +50,9 @@ namespace ZennoRix.Devices
 			// Backslashes are escaped before quotes so the backslashes added for quotes are not
 			// doubled again.
 			string escapedPort = port.Replace("\\", "\\\\").Replace("\"", "\\\"");
-			return new ManagementObjectSearcher("Select * from Win32_PnPEntity", "SELECT * FROM Win32_SerialPort WHERE DeviceID = \"" + escapedPort + "\"").Get().Count > 0;
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort WHERE DeviceID = \"" + escapedPort + "\""))
+			using (ManagementObjectCollection found = searcher.Get())
+				return found.Count > 0;
 		}
 
 		private static void ScanPorts(EventType eventType)

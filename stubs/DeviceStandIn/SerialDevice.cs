@@ -17,10 +17,11 @@ using ZennoRix.Tools;
 namespace DeviceStandIn
 {
     /// <summary>
-    /// Kind SerialDevice LINK PROTOCOL ID VERSION [badcrc]: starts
+    /// Kind SerialDevice LINK PROTOCOL ID VERSION [badcrc|echo]: starts
     /// <c>socat pty,raw,echo=0,link=LINK pty,raw,echo=0,link=/tmp/serialdevice-PID</c> and serves
     /// the second end. PROTOCOL is legacy (57600 byte sequence), framed (921600 packets; badcrc
-    /// spoils the CRC of its replies), ascii (19200 text) or plc (the PLC text request); ID and
+    /// spoils the CRC of its replies), ascii (19200 text; echo repeats the version request on a line
+    /// before its reply) or plc (the PLC text request); ID and
     /// VERSION in hex, the device type in the top byte of ID. Any other PROTOCOL (none) answers nothing.
     /// </summary>
     public class SerialDevice : IStandIn
@@ -31,7 +32,7 @@ namespace DeviceStandIn
 
         private string protocol;
         private uint id, version;
-        private bool badCrc;
+        private bool badCrc, echo;
         private Stream rx, tx, hold;
         private readonly List<byte> buf = new List<byte>();
         private readonly List<byte> sequence = new List<byte>();
@@ -49,6 +50,7 @@ namespace DeviceStandIn
             id = Convert.ToUInt32(args[2], 16);
             version = Convert.ToUInt32(args[3], 16);
             badCrc = args.Length > 4 && args[4] == "badcrc";
+            echo = args.Length > 4 && args[4] == "echo";
             crc.Init(CRCTool.CRCCode.CRC16_CCITT_1);
 
             string own = Path.Combine(Path.GetTempPath(), "serialdevice-" + Process.GetCurrentProcess().Id);
@@ -214,7 +216,7 @@ namespace DeviceStandIn
             else if (protocol == "ascii" && request == Text(914))
             {
                 Program.Say("ascii version");
-                Send(Text(928) + " " + id.ToString("X8") + " " + Text(948) + " " + Ver() + nl);
+                Send((echo ? request + nl : "") + Text(928) + " " + id.ToString("X8") + " " + Text(948) + " " + Ver() + nl);
             }
             else if (protocol == "plc" && request == Text(850))
             {

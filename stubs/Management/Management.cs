@@ -65,18 +65,26 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         public int Count { get; internal set; }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string query;
 
-        public ManagementObjectSearcher(string scope, string query)
+        public ManagementObjectSearcher(string query)
         {
             this.query = query;
+        }
+
+        public void Dispose()
+        {
         }
 
         public ManagementObjectCollection Get()
