@@ -101,7 +101,8 @@ namespace ZennoRix.Tools
 		{
 			try
 			{
-				string tempDir = Path.GetTempPath();
+				// A new folder of its own, so only the archive's files are found and started there.
+				string tempDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 				using (ZipFile zip = ZipFile.Read(tempFileName))
 					zip.ExtractAll(tempDir, ExtractExistingFileAction.OverwriteSilently);
 				string[] fn = Directory.GetFiles(tempDir, GetStringResource(956));
@@ -140,6 +141,14 @@ namespace ZennoRix.Tools
 			this.Name = GetStringResource(1092);
 			this.ResumeLayout(false);
 			this.PerformLayout();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				webClient.Dispose();
+			base.Dispose(disposing);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
