@@ -87,6 +87,25 @@ namespace Tests
         }
 
         [Fact]
+        public void DisconnectEndsWhileTheUnitKeepsStreaming()
+        {
+            using (var unit = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 32453)))
+            {
+                var c = new THCControl(false, "");
+                c.Connect(IPAddress.Loopback);
+                IPEndPoint host = null;
+                unit.Receive(ref host);
+                var streaming = new Thread(() => { try { while (true) { unit.Send(Packet(20, 5u, true), 20, host); Thread.Sleep(5); } } catch { } });
+                streaming.Start();
+                Assert.NotNull(Until(() => c.online ? "" : null));
+                Assert.True(Task.Run(() => c.Disconnect()).Wait(1000));
+                Assert.False(c.online);
+                unit.Close();
+                streaming.Join();
+            }
+        }
+
+        [Fact]
         public void VoltageAndControlReachTheUnitAndShowInItsData()
         {
             using (StandIn unit = StartUnit())

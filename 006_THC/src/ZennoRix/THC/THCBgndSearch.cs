@@ -51,6 +51,10 @@ namespace ZennoRix.THC
 
         public static void start()
         {
+            lock (syncRoot)
+            {
+                stopRequested = false;
+            }
             // Calls SearchLoop asynchronously through the delegate; nothing waits for it or
             // collects its result.
             new SearchCallback(SearchLoop).BeginInvoke(null, null);

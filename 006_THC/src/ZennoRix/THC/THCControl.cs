@@ -90,9 +90,12 @@ namespace ZennoRix.THC {
                         rxdata = instance._udpClient.EndReceive(r, ref remoteIPE);
 
                         // Only datagrams from the address passed to Connect are handled. The first
-                        // such packet is what turns Connecting into Connected.
+                        // such packet is what turns Connecting into Connected; a Disconnecting
+                        // state is kept, so the loop ends.
                         if (rxdata != null && remoteIPE.Address.Equals(instance._destIP)) {
-                            instance._connectionState = ConnectionState.Connected;
+                            if (instance._connectionState == ConnectionState.Connecting) {
+                                instance._connectionState = ConnectionState.Connected;
+                            }
                             instance.ProcessPacket(rxdata, remoteIPE);
                         }
                     } else {
@@ -210,11 +213,13 @@ namespace ZennoRix.THC {
                 foreach (IPAddress ipaddr in ipaddrs) {
                     ss[num_adapters] = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     try {
-                        // If Bind fails, the slot is reused for the next address because
-                        // num_adapters is not advanced. Unused slots stay null and are skipped
-                        // when reading.
+                        // If Bind fails, the socket is closed and the slot is reused for the next
+                        // address because num_adapters is not advanced. Unused slots stay null and
+                        // are skipped when reading.
                         ss[num_adapters].Bind(new IPEndPoint(ipaddr, 0));
                     } catch {
+                        ss[num_adapters].Close();
+                        ss[num_adapters] = null;
                         continue;
                     }
                     ss[num_adapters].EnableBroadcast = true;
@@ -258,6 +263,8 @@ namespace ZennoRix.THC {
                     // Timed out
                 } catch (Exception e) {
                     throw new Exception("Search read failed: " + e.Message);
+                } finally {
+                    s.Close();
                 }
             }
 
@@ -325,6 +332,7 @@ namespace ZennoRix.THC {
                 _logger.AddString("THCControl::Connect(" + destIP.ToString());
             }
 
+            _udpClient.Close();
             _udpClient = new UdpClient();
 
             _destIP = destIP;
