@@ -1,6 +1,6 @@
 // update [SAVED]: the update reminder and the update download. Shows the reminder
 // as the host asks for it (DevCtl.CheckForUpdatePlugIn, through UpdReleaseManager); answered Yes, the update form downloads the archive from
-// the URL the run sets as hidden string 692, extracts it into the temp directory, starts the
+// the URL the run sets as hidden string 692, extracts it into a new folder in the temp directory, starts the
 // installer it holds and raises UpdateForm.OnMachCloseRequest, printed here. SAVED is the reminder
 // time an earlier call returned for saving (seconds since 1970), 0 when none.
 using System;
