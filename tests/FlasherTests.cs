@@ -120,6 +120,29 @@ namespace Tests
             }
         }
 
+        /// <summary>A version 2 device that takes each frame but answers the start request with the reply to an erase.</summary>
+        private class StartRefusingChannel : CommChannel
+        {
+            private byte[] frame;
+            public bool Open() { return true; }
+            public void Close() { }
+            public void Write(byte[] data) { frame = data; }
+            public byte[] Read(int timeout)
+            {
+                var cmd = (BlockMode)frame[0];
+                uint next = cmd == BlockMode.CMD_PROG ? Convertor.ToUInt32(frame, 4) + (uint)frame.Length - 12 : 0;
+                return ReplyV2(cmd == BlockMode.CMD_EXIT ? BlockMode.CMD_ERASE : cmd, 0, next);
+            }
+        }
+
+        [Fact]
+        public void StartAnsweredWithAWrongAnswerIsReportedAsAFailure()
+        {
+            var result = Flash(new Firmware.Flashing.DeviceFlasher(Device, new StartRefusingChannel(), new FlashDeviceProtocol()));
+            Assert.False(result.Item1);
+            Assert.Equal(new List<int> { 3000, 1976, 952, 0 }, result.Item3);
+        }
+
         private static byte[] ReplyV2(BlockMode cmd, uint status, uint next)
         {
             byte[] r = new byte[16];

@@ -128,6 +128,12 @@ namespace Firmware.Flashing
                 if (Boost == FlashResult.REBOOT)
                     Boost = 0;
 
+                if (Boost != 0)
+                {
+                    ThrowException(Boost, "Could not start firmware");
+                    return false;
+                }
+
                 ThrowException();
                 return true;
             }
