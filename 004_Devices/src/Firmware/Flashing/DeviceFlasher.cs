@@ -299,9 +299,10 @@ namespace Firmware.Flashing
                     int Length = (Response != null) ? Response.Length : 0;
 
                     // An empty or null read ends this write's read loop, and the write is sent
-                    // again unless the retries are used up.
+                    // again unless the retries are used up (then it gives TIMEOUT).
                     if (Length <= 0)
                     {
+                        ResultCode = FlashResult.TIMEOUT;
                         break;
                     }
 
