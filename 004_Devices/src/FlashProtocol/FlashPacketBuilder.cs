@@ -112,6 +112,10 @@ namespace FlashProtocol
                 }));
             }
 
+            // Write and version replies carry four more bytes at index 8.
+            if (response.Length < 12 && (answeredCommand == FlashCommand.Write || answeredCommand == FlashCommand.Version))
+                throw new FlasherException(Converter.GetResource(2194));
+
             switch (answeredCommand)
             {
                 case FlashCommand.Reset:
