@@ -115,9 +115,11 @@ namespace FtdiDriver {
 			// throwing.
 			if (FT_OpenEx(name, 0x40000001u, &opened) == 0u) {
 				handle.Pointer = opened;
-				// Read timeout 500 ms, write timeout 50 ms; a failure here throws with the handle
-				// already stored, so the device stays open.
+				// Read timeout 500 ms, write timeout 50 ms; a failure here frees the name and closes
+				// the device before it throws.
 				if (FT_SetTimeouts(handle.Pointer, 500u, 50u) != 0u) {
+					Marshal.FreeHGlobal(buffer);
+					CloseDevice();
 					throw new EFTDIException(GetString(1238));
 				}
 			}
