@@ -82,21 +82,27 @@ namespace UdpBroadcast
     class UdpBroadcastChannel : CommChannel
     {
         private UdpClient m_UDP;
+        private IPEndPoint m_Local;
         private IPacketChecker m_Checker;
 
         public UdpBroadcastChannel(DevDescr dd)
         {
             // Binds to the interface address from the IPDevDescr with port 0, letting the system
             // pick the local port. The cast throws if dd is not an IPDevDescr.
-            m_UDP = new UdpClient(new IPEndPoint(((IPDevDescr)dd).Interface, 0));
+            m_Local = new IPEndPoint(((IPDevDescr)dd).Interface, 0);
+            m_UDP = new UdpClient(m_Local);
             m_Checker = new DevicePacketChecker(dd);
         }
+        /// <summary>Binds again after a Close, which releases the socket.</summary>
         public bool Open()
         {
+            if (m_UDP.Client == null)
+                m_UDP = new UdpClient(m_Local);
             return true;
         }
         public void Close()
         {
+            m_UDP.Close();
         }
 
         public void Write(Byte[] request)
