@@ -128,6 +128,12 @@ namespace Firmware.Flashing
                 if (Boost == FlashResult.REBOOT)
                     Boost = 0;
 
+                if (Boost != 0)
+                {
+                    ThrowException(Boost, "Could not start firmware");
+                    return false;
+                }
+
                 ThrowException();
                 return true;
             }
@@ -293,9 +299,10 @@ namespace Firmware.Flashing
                     int Length = (Response != null) ? Response.Length : 0;
 
                     // An empty or null read ends this write's read loop, and the write is sent
-                    // again unless the retries are used up.
+                    // again unless the retries are used up (then it gives TIMEOUT).
                     if (Length <= 0)
                     {
+                        ResultCode = FlashResult.TIMEOUT;
                         break;
                     }
 
