@@ -312,6 +312,15 @@ namespace Tests
             Assert.Equal(payload, BitConverter.ToString(p, 4, p.Length - 6).Replace("-", ""));
         }
 
+        [Fact]
+        public void LoggerThatCannotRotateItsFileThrowsTheCause()
+        {
+            // a folder holds the name the last log moves to
+            Directory.CreateDirectory(Path.Combine("Logs", "held.1.log"));
+            File.WriteAllText(Path.Combine("Logs", "held.log"), "");
+            Assert.ThrowsAny<IOException>(() => new Logger("held", new Parser_CYDEZO4x(), "header", false));
+        }
+
         /// <summary>A link whose reads hand out the queued pieces, then nothing.</summary>
         private class PiecesMedia : IDevMedia
         {

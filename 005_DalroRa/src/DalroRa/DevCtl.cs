@@ -291,10 +291,17 @@ namespace DalroRa
 					this.mMach3Version, this.mVersion, this.SelectedDev.ToString());
 				// The logger is built on its own thread, so mLogger may still be null when
 				// Media.Connect is called below, and for some time afterwards. Code that reads
-				// mLogger checks it for null or goes through Logging.
+				// mLogger checks it for null or goes through Logging. A log that cannot be opened
+				// leaves mLogger null, and the device is driven without one.
 				this.mLogThread=new Thread(() =>
 				{
-					this.mLogger=new Logger("devctl.log", this.mParser, fileHeader, this.mLogTraj);
+					try
+					{
+						this.mLogger=new Logger("devctl.log", this.mParser, fileHeader, this.mLogTraj);
+					}
+					catch ( System.Exception )
+					{
+					}
 				});
 				this.mLogThread.Start();
 

@@ -73,8 +73,7 @@ namespace DalroRa
 				if (File.Exists(log4))
 					File.Delete(log4);
 				// Rotation runs oldest first so each Move targets a name already freed. File.Move
-				// throws if the destination exists, and the catch below would then skip opening
-				// the writer.
+				// throws if the destination exists, and the constructor then throws that error.
 				if (File.Exists(log3))
 					File.Move(log3, log4);
 				if (File.Exists(log2))
@@ -89,8 +88,10 @@ namespace DalroRa
 			}
 			catch
 			{
+				// A log that cannot be rotated or opened is reported to the caller.
+				throw;
 			}
-			// Opening the trajectory file is outside the try, so failures here reach the caller.
+			// Failures opening the trajectory file reach the caller as well.
 			m_logTraj = LogTrajectory;
 			if (m_logTraj)
 			{
