@@ -349,11 +349,19 @@ namespace Tests
                 packet = ctl.PeekPacket();
             Assert.Equal(new byte[] { 6, 0, 1, 2, 3, 4 }, packet);
 
-            // the rest of this one never comes: after three more tries the link is flushed
-            lock (media.Reads) media.Reads.Enqueue(new byte[] { 8, 0 });
-            for (int i = 0; i < 100 && media.Flushes == 0; i++)
+            // a frame longer than its length is dropped and the link flushed, with no log given
+            lock (media.Reads) media.Reads.Enqueue(new byte[] { 4, 0, 1, 2, 3 });
+            for (int i = 0; i < 100 && media.Flushes < 1; i++)
                 Thread.Sleep(10);
             Assert.Equal(1, media.Flushes);
+            Assert.Null(ctl.PeekPacket());
+
+            // the rest of this one never comes: after three more tries the link is flushed, and
+            // again as the short packet is dropped
+            lock (media.Reads) media.Reads.Enqueue(new byte[] { 8, 0 });
+            for (int i = 0; i < 100 && media.Flushes < 3; i++)
+                Thread.Sleep(10);
+            Assert.Equal(3, media.Flushes);
             Assert.Null(ctl.PeekPacket());
             ctl.Disconnect();
         }

@@ -143,15 +143,17 @@ namespace DalroRa
                   if (PLen == lData.Length)
                      lock(mLock) mPacket = lData;//передаем в буфер
                   else
+                  {
                      if (mLogger != null)// вдруг пакет некорректый?!
                      {
-                        // Logged only when a logger was given; without one the mismatched packet
-                        // is dropped and the link is not flushed.
+                        // Logged only when a logger was given; the mismatched packet is dropped
+                        // and the link flushed either way.
                         mLogger.AddReadFail(
                            string.Format(LocDB.Message(1290),
                              lData.Length, PLen));
-                        mMedia.Flush();    //чистка буфера
                      }//if
+                     mMedia.Flush();    //чистка буфера
+                  }
                }
                else System.Threading.Thread.Sleep(10);   //пауза, если ничего не делаем
 
