@@ -134,6 +134,12 @@ namespace Tests
                     Assert.True(Until(dc, s => s.AxisState[2] == AxisStates.axisJogging && s.Position[2] < 0));
                     Assert.True(dc.Connected);
                     dc.Disconnect();
+
+                    // a send error that is no comm error (here: no packet) is reported, not dropped
+                    DevMediaFTDI media = new DevMediaFTDI();
+                    Assert.NotNull(media.Connect(ftdi));
+                    Assert.Throws<EFTDIException>(() => media.SendPacket(null));
+                    media.Disconnect();
                 }
             }
         }

@@ -263,12 +263,12 @@ namespace ZennoRix.Devices
             }
             catch (CommException)
             {
-                // Other exceptions from send fall through to the empty handler and are silently
-                // ignored.
+                // Other exceptions from send are reported below as a write failure too.
                 throw new EFTDIException(EMediaException.ExCases.Write, FT_STATUS.FT_FAILED_TO_WRITE_DEVICE);
             }
             catch (Exception)
             {
+                throw new EFTDIException(EMediaException.ExCases.Write, FT_STATUS.FT_OTHER_ERROR);
             }
         }
 
