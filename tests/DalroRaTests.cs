@@ -113,6 +113,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ConnectHasItsLogReadyWhenItReturns()
+        {
+            DevCtl dc = new DevCtl("1.0", null);
+            dc.SelectDevice(new DevDescr(DevTypes.DEV_ARM_DUE_USB, DevMediaType.MEDIA_USB, null, "NONE", false));
+            // the log is made on a thread of its own; the tries show one that comes late
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.False(dc.Connect());     // no such device is plugged in
+                Assert.NotNull(dc.GetLogger);
+            }
+            dc.Disconnect();
+        }
+
+        [Fact]
         public void FtdiControllerIsListedWithTheVersionOfItsStateAndTakesCommands()
         {
             using (var pty = new PtyPair())

@@ -289,10 +289,10 @@ namespace DalroRa
 				this.mMach3Version=(string)Mach3Ver.getMach3Version();
 				string fileHeader=string.Format("{0} {1} {2} {3}", DateTime.Now,
 					this.mMach3Version, this.mVersion, this.SelectedDev.ToString());
-				// The logger is built on its own thread, so mLogger may still be null when
-				// Media.Connect is called below, and for some time afterwards. Code that reads
-				// mLogger checks it for null or goes through Logging. A log that cannot be opened
-				// leaves mLogger null, and the device is driven without one.
+				// The logger is built on its own thread, and Connect waits for it, so Media.Connect
+				// below gets it. A log that cannot be opened leaves mLogger null, and the device is
+				// driven without one; code that reads mLogger checks it for null or goes through
+				// Logging.
 				this.mLogThread=new Thread(() =>
 				{
 					try
@@ -304,10 +304,11 @@ namespace DalroRa
 					}
 				});
 				this.mLogThread.Start();
+				this.mLogThread.Join();
 
 				if ( !this.mMedia.Connect(this.SelectedDev, this.mLogger) )
 				{
-					// When the connect fails, the logger thread started above keeps running, and
+					// When the connect fails, the logger stays open until the next Disconnect, and
 					// mMedia is cleared so that DeviceOpen reports null.
 					this.mMedia=null;
 					return ( false );
@@ -329,9 +330,8 @@ namespace DalroRa
 				if ( this.mLogger!=null )
 				{
 					this.mLogger.Close();
-					// The join is bounded to 500 ms so Disconnect cannot hang. If the thread is
-					// still alive after that, it may assign mLogger after this method has set it
-					// to null.
+					// Connect has waited for the logger thread, so it has ended here; the join is
+					// bounded to 500 ms so Disconnect cannot hang.
 					if ( this.mLogThread.IsAlive )
 					{
 						this.mLogThread.Join ( 500 );
