@@ -333,6 +333,13 @@ namespace Tests
         }
 
         [Fact]
+        public void GetLengthReadsBothBytesOfALongPacket()
+        {
+            Parser_CYDEZO4x parser = new Parser_CYDEZO4x();
+            Assert.Equal(274, parser.GetLength(parser.CreateTrajectory(11, 0)));
+        }
+
+        [Fact]
         public void LoggerThatCannotRotateItsFileThrowsTheCause()
         {
             // a folder holds the name the last log moves to

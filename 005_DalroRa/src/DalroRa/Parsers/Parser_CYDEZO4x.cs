@@ -147,9 +147,8 @@ namespace DalroRa.Parsers
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetLength(byte[] aData)
         {
-            // This returns only the low byte of the 16-bit length, so it is accurate only for
-            // packets shorter than 256 bytes.
-            return aData[0];
+            // The length is 16 bits, low byte first.
+            return aData[0] + (aData[1] << 8);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
