@@ -392,10 +392,10 @@ namespace DalroRa
 						// Reached when the payload is not a state packet: bytes 2 and 3 are read
 						// as the start and end offsets of a features list. The list must start at
 						// byte 4 or later, must not run backwards, and must end at least 12 bytes
-						// before the packet ends. Otherwise the link counts as out of sync and the
-						// input is flushed.
-						first=packet[2];
-						last=packet[3];
+						// before the packet ends. Otherwise, as for a packet shorter than 4 bytes, the
+						// link counts as out of sync and the input is flushed.
+						first=(packet.Length < 4) ? (byte)0 : packet[2];
+						last=(packet.Length < 4) ? (byte)0 : packet[3];
 						if ( (first < 4) || (first > last) || (last > packet.Length - 12) )
 						{
 							this.mConnected=false;
