@@ -37,7 +37,10 @@ namespace DalroRa
                                        //自动启动
          if(mMedia!=null && mMedia.Connect(aDevice)!=null)
          {
-            // A new reader thread is started on every successful Connect.
+            // A new reader thread is started on every successful Connect; the reader of an
+            // earlier Connect is stopped first.
+            if(mThread!=null && mThread.IsAlive)
+               mThread.Abort();
             mThread = new Thread(Run);
             mThread.Start();
             return true;
