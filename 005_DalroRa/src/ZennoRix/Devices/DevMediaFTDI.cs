@@ -236,9 +236,9 @@ namespace ZennoRix.Devices
             }
             catch (Exception)
             {
-                // Non-Comm failures are swallowed and surface as a null buffer, so callers must
-                // handle null as well as exceptions.
-                return null;
+                // Non-Comm failures are reported as a read failure too; a null buffer from read
+                // only means that no whole packet has arrived yet.
+                throw new EFTDIException(EMediaException.ExCases.Read, FT_STATUS.FT_OTHER_ERROR);
             }
             return toreturn;
         }
