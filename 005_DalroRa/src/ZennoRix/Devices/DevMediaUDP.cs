@@ -173,8 +173,9 @@ namespace ZennoRix.Devices
            catch (CommException ex) {
                 throw new EMediaException(ex.Message, EMediaException.ExCases.Read);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new EMediaException(ex.Message, EMediaException.ExCases.Read);
             }
            return null;
         }
