@@ -91,18 +91,17 @@ namespace ZennoRix.Devices
             }
             catch (CommTimeoutException)
             {
-                // A timeout yields null, the same as no data, so callers cannot tell silence from
-                // an unexpected error.
+                // A timeout yields null, the same as no data.
                 return null;
             }
             catch (CommException ex)
             {
                 throw new EUSBException(EMediaException.ExCases.Read, ex.Message);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any non-comm exception, including a failed cast, is also swallowed as null.
-                return null;
+                // Any non-comm exception, including a failed cast, is a read failure too.
+                throw new EUSBException(EMediaException.ExCases.Read, ex.Message);
             }
         }
 
