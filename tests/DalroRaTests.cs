@@ -113,6 +113,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ConnectHasItsLogReadyWhenItReturns()
+        {
+            DevCtl dc = new DevCtl("1.0", null);
+            dc.SelectDevice(new DevDescr(DevTypes.DEV_ARM_DUE_USB, DevMediaType.MEDIA_USB, null, "NONE", false));
+            // the log is made on a thread of its own; the tries show one that comes late
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.False(dc.Connect());     // no such device is plugged in
+                Assert.NotNull(dc.GetLogger);
+            }
+            dc.Disconnect();
+        }
+
+        [Fact]
         public void FtdiControllerIsListedWithTheVersionOfItsStateAndTakesCommands()
         {
             using (var pty = new PtyPair())
@@ -134,6 +148,12 @@ namespace Tests
                     Assert.True(Until(dc, s => s.AxisState[2] == AxisStates.axisJogging && s.Position[2] < 0));
                     Assert.True(dc.Connected);
                     dc.Disconnect();
+
+                    // a send error that is no comm error (here: no packet) is reported, not dropped
+                    DevMediaFTDI media = new DevMediaFTDI();
+                    Assert.NotNull(media.Connect(ftdi));
+                    Assert.Throws<EFTDIException>(() => media.SendPacket(null));
+                    media.Disconnect();
                 }
             }
         }
@@ -312,6 +332,22 @@ namespace Tests
             Assert.Equal(payload, BitConverter.ToString(p, 4, p.Length - 6).Replace("-", ""));
         }
 
+        [Fact]
+        public void GetLengthReadsBothBytesOfALongPacket()
+        {
+            Parser_CYDEZO4x parser = new Parser_CYDEZO4x();
+            Assert.Equal(274, parser.GetLength(parser.CreateTrajectory(11, 0)));
+        }
+
+        [Fact]
+        public void LoggerThatCannotRotateItsFileThrowsTheCause()
+        {
+            // a folder holds the name the last log moves to
+            Directory.CreateDirectory(Path.Combine("Logs", "held.1.log"));
+            File.WriteAllText(Path.Combine("Logs", "held.log"), "");
+            Assert.ThrowsAny<IOException>(() => new Logger("held", new Parser_CYDEZO4x(), "header", false));
+        }
+
         /// <summary>A link whose reads hand out the queued pieces, then nothing.</summary>
         private class PiecesMedia : IDevMedia
         {
@@ -340,11 +376,19 @@ namespace Tests
                 packet = ctl.PeekPacket();
             Assert.Equal(new byte[] { 6, 0, 1, 2, 3, 4 }, packet);
 
-            // the rest of this one never comes: after three more tries the link is flushed
-            lock (media.Reads) media.Reads.Enqueue(new byte[] { 8, 0 });
-            for (int i = 0; i < 100 && media.Flushes == 0; i++)
+            // a frame longer than its length is dropped and the link flushed, with no log given
+            lock (media.Reads) media.Reads.Enqueue(new byte[] { 4, 0, 1, 2, 3 });
+            for (int i = 0; i < 100 && media.Flushes < 1; i++)
                 Thread.Sleep(10);
             Assert.Equal(1, media.Flushes);
+            Assert.Null(ctl.PeekPacket());
+
+            // the rest of this one never comes: after three more tries the link is flushed, and
+            // again as the short packet is dropped
+            lock (media.Reads) media.Reads.Enqueue(new byte[] { 8, 0 });
+            for (int i = 0; i < 100 && media.Flushes < 3; i++)
+                Thread.Sleep(10);
+            Assert.Equal(3, media.Flushes);
             Assert.Null(ctl.PeekPacket());
             ctl.Disconnect();
         }

@@ -37,7 +37,10 @@ namespace DalroRa
                                        //自动启动
          if(mMedia!=null && mMedia.Connect(aDevice)!=null)
          {
-            // A new reader thread is started on every successful Connect.
+            // A new reader thread is started on every successful Connect; the reader of an
+            // earlier Connect is stopped first.
+            if(mThread!=null && mThread.IsAlive)
+               mThread.Abort();
             mThread = new Thread(Run);
             mThread.Start();
             return true;
@@ -143,15 +146,17 @@ namespace DalroRa
                   if (PLen == lData.Length)
                      lock(mLock) mPacket = lData;//передаем в буфер
                   else
+                  {
                      if (mLogger != null)// вдруг пакет некорректый?!
                      {
-                        // Logged only when a logger was given; without one the mismatched packet
-                        // is dropped and the link is not flushed.
+                        // Logged only when a logger was given; the mismatched packet is dropped
+                        // and the link flushed either way.
                         mLogger.AddReadFail(
                            string.Format(LocDB.Message(1290),
                              lData.Length, PLen));
-                        mMedia.Flush();    //чистка буфера
                      }//if
+                     mMedia.Flush();    //чистка буфера
+                  }
                }
                else System.Threading.Thread.Sleep(10);   //пауза, если ничего не делаем
 
