@@ -98,6 +98,8 @@ namespace Tests
                 host.Controller.HomeAxis(1);
                 Assert.Equal(new[] { Messages.GetString("statHomeDiabled") }, host.NewMessages());
                 host.Face->Execution_Mode_Ack = 1;
+                host.Controller.SetJogRate(2);
+                host.Controller.SetJogRate(0);   // a jog that has ended
                 host.Controller.HomeAxis(1);
                 Assert.NotNull(dev.WaitFor(l => l == "#4 cmdHome mask=2 freq=-1000 ref=1000"));
                 Assert.Empty(host.NewMessages());

@@ -778,6 +778,7 @@ namespace App.Data
             }
             else
             {
+                fJogRate = 0;
                 this.fFaceData->Option_Mask = 0;
             }
         }
