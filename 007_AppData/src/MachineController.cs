@@ -185,6 +185,7 @@ namespace App.Data
             {
                 IntPtr lStr = Marshal.StringToHGlobalAnsi(aStr);
                 Module1.pm((ATL.LogBuffer*)lData, (sbyte*)lStr.ToPointer());
+                Marshal.FreeHGlobal(lStr);
             }
             // Bit 0 of Debug_Flags[0] is only ever set here, never cleared, so one message with
             // scope true keeps AllStopped false until other code clears the flag.
