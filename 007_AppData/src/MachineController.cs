@@ -736,14 +736,17 @@ namespace App.Data
                 fDevC.Disconnect();
                 DebugMessage(fResMan.GetString("statInitFail") + ": " + MDeviceException(e), true);
             }
-            // The E-stop debug pin follows the debug flag unless it is locked, even after a failed
-            // connect.
-            if ((this.fFaceData->Debug_Pins[Dbg_EStop].Active != 0) && (this.fFaceData->Debug_Pins[Dbg_EStop].Locked == 0))
+            finally
             {
-                this.fFaceData->Debug_Pins[Dbg_EStop].Debug = this.fFaceData->Debug_Flags[0];
+                // The E-stop debug pin follows the debug flag unless it is locked, even after a
+                // failed connect.
+                if ((this.fFaceData->Debug_Pins[Dbg_EStop].Active != 0) && (this.fFaceData->Debug_Pins[Dbg_EStop].Locked == 0))
+                {
+                    this.fFaceData->Debug_Pins[Dbg_EStop].Debug = this.fFaceData->Debug_Flags[0];
+                }
+                // Any security action pending from before the reconnect is dropped.
+                fSMAction = SecManager.ActionType.Unknown;
             }
-            // Any security action pending from before the reconnect is dropped.
-            fSMAction = SecManager.ActionType.Unknown;
         }
 
         public void Disconnect()
