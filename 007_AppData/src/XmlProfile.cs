@@ -98,8 +98,8 @@ namespace App.Data
 			{
 				try
 				{
-					// The stream is read from its current position and never rewound, so a second
-					// load starts at its end.
+					// The stream is rewound, so a second load reads the whole profile again.
+					this.ContentStream.Position = 0;
 					this.Reader = XmlReader.Create(this.ContentStream, this.ReaderSettings);
 					this.Document.Load(this.Reader);
 				}
@@ -152,9 +152,10 @@ namespace App.Data
 				}
 				if ((this.ContentStream != null))
 				{
-					// The content stream is closed here, so LoadDocument cannot be used again
-					// after a save.
+					// The content stream is closed here and replaced by the saved document, which
+					// a later LoadDocument reads.
 					this.ContentStream.Close();
+					this.ContentStream = new MemoryStream(Encoding.UTF8.GetBytes(this.Document.OuterXml));
 				}
 			}
 			bool f_Tag = tep_Tag;
