@@ -5,6 +5,7 @@ namespace App.Data
 	using System.Collections.Generic;
 	using System.Collections.Specialized;
 	using System.Data;
+	using System.Globalization;
 	using System.Text;
 	using System.Windows.Forms;
 	using System.Xml;
@@ -223,9 +224,9 @@ namespace App.Data
 			double tep_Tag = DefValue;
 			if ((node != null))
 			{
-				// This parses with the current culture, matching SetDouble. A file written as
-				// "1,5" under one culture can fail or misread under another.
-				tep_Tag = System.Convert.ToDouble(node.InnerText);
+				// This parses with the invariant culture, matching SetDouble; a comma is read as the
+				// decimal point, as files written under a comma-decimal culture hold "1,5".
+				tep_Tag = System.Convert.ToDouble(node.InnerText.Replace(',', '.'), CultureInfo.InvariantCulture);
 			}
 			double f_Tag = tep_Tag;
 			return f_Tag;
@@ -275,9 +276,8 @@ namespace App.Data
 		public void SetDouble(string Key, double Value)
 		{
 			double tep_Tag = Value;
-			// The value is formatted with the current culture, e.g. 1.5 becomes "1,5" under a
-			// comma-decimal culture.
-			this.SetString(Key, tep_Tag.ToString());
+			// The value is formatted with the invariant culture, so 1.5 is "1.5" under any culture.
+			this.SetString(Key, tep_Tag.ToString(CultureInfo.InvariantCulture));
 		}
 
 		public void SetString(string Key, string Value)
