@@ -29,7 +29,7 @@ namespace Tests
             return THCControl.DiscoverDevices().SingleOrDefault(d => d.Name == Name);
         }
 
-        static T Until<T>(Func<T> get, int ms = 5000) where T : class
+        internal static T Until<T>(Func<T> get, int ms = 5000) where T : class
         {
             for (DateTime end = DateTime.Now.AddMilliseconds(ms); ; Thread.Sleep(50))
             {

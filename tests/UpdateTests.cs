@@ -84,10 +84,8 @@ namespace Tests
                 ui.Start();
                 Assert.True(ui.Join(30000));
                 Assert.True(closeRequest);
-                string mark = null;
-                for (int i = 0; i < 100 && mark == null; i++, Thread.Sleep(100))
-                    mark = Directory.GetDirectories(tmp).Select(d => Path.Combine(d, "update-installed.txt"))
-                        .FirstOrDefault(f => File.Exists(f) && File.ReadAllText(f).Contains(name + ".exe"));
+                string mark = ThcTests.Until(() => Directory.GetDirectories(tmp).Select(d => Path.Combine(d, "update-installed.txt"))
+                    .FirstOrDefault(f => File.Exists(f) && File.ReadAllText(f).Contains(name + ".exe")), 10000);
                 Assert.NotNull(mark);
                 Directory.Delete(Path.GetDirectoryName(mark), true);
             }
