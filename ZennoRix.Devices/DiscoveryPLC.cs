@@ -248,7 +248,7 @@ namespace ZennoRix.Devices
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string GetResourceString2(int id)
         {
-            return (string)ResourceManagerHost.DeviceNameTable.a8cGJhYGXE(id);
+            return (string)ResourceManagerHost.DeviceNameTable.GetString(id);
         }
     }
 }

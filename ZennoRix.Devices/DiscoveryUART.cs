@@ -687,7 +687,7 @@ namespace ZennoRix.Devices
 		#region private static string GetResourceString(int index)
 		private static string GetResourceString(int index)
 		{
-			return (string)ResourceManagerHost.DeviceNameTable.a8cGJhYGXE(index);
+			return (string)ResourceManagerHost.DeviceNameTable.GetString(index);
 		}
 		#endregion private static string GetResourceString(int index)
 	}

@@ -154,7 +154,7 @@ namespace ZennoRix.Tools
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static string GetStringResource(int id)
 		{
-			return (string)StringLookup.Boxer.Ei8tYecgx(id);
+			return (string)StringLookup.Boxer.GetString(id);
 		}
 
 		#endregion

@@ -2,7 +2,7 @@ using ZennoRix.Devices;
 using ZennoRix.Flashers;
 using ZennoRix.Tools;
 using System;
-using S0d7c3wqG8aFiQbguU;
+using ResourceStrings;
 
 namespace FlashProtocol
 {

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using ZennoRix.Flashers;
-using S0d7c3wqG8aFiQbguU;
+using ResourceStrings;
 
 namespace FtdiDriver {
 
@@ -292,7 +292,7 @@ namespace FtdiDriver {
 		}
 
 		private static string GetString(int id) {
-			return (string)S0d7c3wqG8aFiQbguU.Converter.GetResource(id);
+			return Converter.GetResource(id);
 		}
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for the product's hidden-string tables (the id lookups StringLookup.Boxer.Ei8tYecgx,
-// ResourceManagerHost.DeviceNameTable.a8cGJhYGXE, S0d7c3wqG8aFiQbguU.Converter.GetResource,
+// Stand-in for the product's hidden-string tables (the id lookups StringLookup.Boxer.GetString,
+// ResourceManagerHost.DeviceNameTable.GetString, ResourceStrings.Converter.GetResource,
 // LocDB.Message and the loader Host.Bootstrapper.LoadLibrary). It decodes nothing: an id gives the
 // value of the environment variable HIDDEN_STRING_<id> when a run sets one, else the placeholder
 // "#<id>".
@@ -20,7 +20,7 @@ namespace StringLookup
 {
     public static class Boxer
     {
-        public static object Ei8tYecgx(int id) { return HiddenStrings.Table.Get(id); }
+        public static object GetString(int id) { return HiddenStrings.Table.Get(id); }
     }
 }
 
@@ -28,11 +28,11 @@ namespace ResourceManagerHost
 {
     public static class DeviceNameTable
     {
-        public static object a8cGJhYGXE(int id) { return HiddenStrings.Table.Get(id); }
+        public static object GetString(int id) { return HiddenStrings.Table.Get(id); }
     }
 }
 
-namespace S0d7c3wqG8aFiQbguU
+namespace ResourceStrings
 {
     public static class Converter
     {

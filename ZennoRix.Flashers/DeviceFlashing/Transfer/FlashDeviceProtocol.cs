@@ -3,7 +3,7 @@ using ZennoRix.Devices;
 using ZennoRix.Tools;
 using ZennoRix.Flashers;
 using System.Text;
-using S0d7c3wqG8aFiQbguU;
+using ResourceStrings;
 
 namespace DeviceFlashing.Transfer
 {

@@ -3,7 +3,7 @@ using ZennoRix.Devices;
 using ZennoRix.Flashers;
 using ZennoRix.Tools;
 using PacketCheckers;
-using S0d7c3wqG8aFiQbguU;
+using ResourceStrings;
 using System;
 using System.IO;
 using System.IO.Ports;

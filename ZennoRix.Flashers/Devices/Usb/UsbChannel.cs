@@ -3,7 +3,7 @@ using ZennoRix.Devices;
 using ZennoRix.Flashers;
 using ZennoRix.Tools;
 using System;
-using S0d7c3wqG8aFiQbguU;
+using ResourceStrings;
 using System.Windows.Forms;
 namespace Devices.Usb {
     class UsbChannel : CommChannel {
