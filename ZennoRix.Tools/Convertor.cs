@@ -12,16 +12,14 @@ namespace ZennoRix.Tools
         {
             // Little-endian: bytes 78 56 34 12 give 0x12345678. The caller must supply index+3
             // within the array, otherwise an IndexOutOfRangeException is thrown.
-            uint result = ((uint)bytes[index] + ((uint)bytes[index + 1] << 8) +
+            return ((uint)bytes[index] + ((uint)bytes[index + 1] << 8) +
                 ((uint)bytes[index + 2] << 16) + ((uint)bytes[index + 3] << 24));
-            return result;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static UInt16 ToUInt16(byte[] bytes, int index)
         {
-            UInt16 result = (ushort)((uint)bytes[index] + ((uint)bytes[index + 1] << 8));
-            return result;
+            return (ushort)((uint)bytes[index] + ((uint)bytes[index + 1] << 8));
         }
 
 
