@@ -82,7 +82,7 @@ namespace ZennoRix.Devices
             // the same way as an unreachable port.
             string result = SyncASCIIRequest(port_name, 19200, 500, GetResourceString2(850), out err);
 
-            if ((int)err != 0)
+            if (err != RequestError.Ok)
             {
                 discovery_result |= DiscoveryFlags.PortError;
                 return discovery_result;
@@ -121,13 +121,13 @@ namespace ZennoRix.Devices
                 }
 
                 WriteToPort(port, GetResourceString2(786), out err);
-                if ((int)err != 0)
+                if (err != RequestError.Ok)
                     discovery_result |= DiscoveryFlags.PortInUse;
                 // Gives the device time to answer before the 500 ms read starts.
                 Thread.Sleep(150);
                 char[] answ = ReadCharsFromPort(port, 500, out err);
 
-                if ((int)err == 0)
+                if (err == RequestError.Ok)
                 {
                     if ((answ != null) && (answ.Length > 0))
                     {
