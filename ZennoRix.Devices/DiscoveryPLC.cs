@@ -80,7 +80,7 @@ namespace ZennoRix.Devices
             RequestError err = RequestError.Ok;
             // An empty reply is treated as a port error as well, so a silent device is reported
             // the same way as an unreachable port.
-            string result = SyncASCIIRequest(port_name, 19200, 500, GetResourceString2(850), out err);
+            string result = SyncASCIIRequest(port_name, 19200, 500, GetResourceString(850), out err);
 
             if (err != RequestError.Ok)
             {
@@ -120,7 +120,7 @@ namespace ZennoRix.Devices
                     return false;
                 }
 
-                WriteToPort(port, GetResourceString2(786), out err);
+                WriteToPort(port, GetResourceString(786), out err);
                 if (err != RequestError.Ok)
                     discovery_result |= DiscoveryFlags.PortInUse;
                 // Gives the device time to answer before the 500 ms read starts.
@@ -131,7 +131,7 @@ namespace ZennoRix.Devices
                 {
                     if ((answ != null) && (answ.Length > 0))
                     {
-                        if (new string(answ).Equals(GetResourceString2(814)))
+                        if (new string(answ).Equals(GetResourceString(814)))
                         {
                             isconnected = true;
                             // Assignment rather than OR, so a PortInUse flag from a failed write
@@ -173,10 +173,10 @@ namespace ZennoRix.Devices
 
                 if ((info != null) && (info.Length > 0))
                 {
-                    if (info.Any(line => line.StartsWith(GetResourceString2(860))))
+                    if (info.Any(line => line.StartsWith(GetResourceString(860))))
                         discovery_result |= DiscoveryFlags.DevIdPresent;
 
-                    if (info.Any(line => line.StartsWith(GetResourceString2(878))))
+                    if (info.Any(line => line.StartsWith(GetResourceString(878))))
                         discovery_result |= DiscoveryFlags.FlashVerPresent;
                 }
             }
@@ -195,10 +195,10 @@ namespace ZennoRix.Devices
 
             if ((info != null) && (info.Length > 0))
             {
-                string node_id_key = GetResourceString2(860);
+                string node_id_key = GetResourceString(860);
                 // First throws if no line contains the key, so this is only reached after
                 // IsPLCAlive saw a line starting with it.
-                string pn_code = info.First(line => line.Contains(GetResourceString2(860))).Substring(node_id_key.Length).Replace(GetResourceString2(872), string.Empty);
+                string pn_code = info.First(line => line.Contains(GetResourceString(860))).Substring(node_id_key.Length).Replace(GetResourceString(872), string.Empty);
 
                 if ((pn_code != null) && (pn_code.Length > 0))
                 {
@@ -229,8 +229,8 @@ namespace ZennoRix.Devices
 
             if ((info != null) && (info.Length > 0))
             {
-                string flash_ver_key = GetResourceString2(878);
-                string flash_ver_string = info.First(line => line.Contains(GetResourceString2(878))).Substring(flash_ver_key.Length).Replace(GetResourceString2(872), string.Empty);
+                string flash_ver_key = GetResourceString(878);
+                string flash_ver_string = info.First(line => line.Contains(GetResourceString(878))).Substring(flash_ver_key.Length).Replace(GetResourceString(872), string.Empty);
 
                 if ((flash_ver_string != null) && (flash_ver_string.Length > 0))
                 {
@@ -246,7 +246,7 @@ namespace ZennoRix.Devices
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static string GetResourceString2(int id)
+        internal static string GetResourceString(int id)
         {
             return (string)ResourceManagerHost.DeviceNameTable.GetString(id);
         }
