@@ -143,7 +143,7 @@ namespace ZennoRix.Devices
 			string answer;
 			int start;
 			int pos;
-			int line_length;
+			int line_end;
 
 			ret = "";
 			found = false;
@@ -156,10 +156,10 @@ namespace ZennoRix.Devices
 				{
 					pos = answer.IndexOf(GetResourceString(948), start + 8);
 					// The end of the marker's line, as an index into the reply (-1 when it has none).
-					line_length = start + GetLineLengthAt(answer, start);
-					if((pos != -1) && (line_length != -1))
+					line_end = start + GetLineLengthAt(answer, start);
+					if((pos != -1) && (line_end != -1))
 					{
-						ret = answer.Substring(pos + 1, line_length - (pos + 1));
+						ret = answer.Substring(pos + 1, line_end - (pos + 1));
 						found = true;
 					}
 				}
