@@ -13,7 +13,7 @@ namespace ZennoRix.Devices
 
 		public static List<DevDescr> Search(string[] devices, uint ver)
 		{
-			List<DevDescr> s = new List<DevDescr>();
+			List<DevDescr> found = new List<DevDescr>();
 			DevTypes devtype;
 
 			foreach (string dev in devices)
@@ -35,14 +35,14 @@ namespace ZennoRix.Devices
 
 					// Every descriptor gets the same firmware version.
 					FTDIDevDescr desc = new FTDIDevDescr(devtype, new FlashVer(ver), dev, false);
-					s.Add(desc);
+					found.Add(desc);
 				}
 				catch
 				{
 				}
 			}
 
-			return s;
+			return found;
 		}
 	}
 }
