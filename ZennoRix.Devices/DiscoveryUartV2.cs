@@ -70,27 +70,27 @@ namespace ZennoRix.Devices
 				// kept.
 				if (serialPorts.SequenceEqual(currentPorts))
 				{
-					List<string> list = new List<string>();
+					List<string> existingPorts = new List<string>();
 					foreach (string port in currentPorts)
 					{
 						if (CheckDeviceExists(port))
 						{
-							list.Add(port);
+							existingPorts.Add(port);
 						}
 					}
 					// Only a change in count is reported. {COM1,COM3} becoming {COM1,COM4} gives
 					// ConfigurationChanged with an empty array.
-					if (serialPorts.Count() < list.Count())
+					if (serialPorts.Count() < existingPorts.Count())
 					{
 						changeType = EventType.Insertion;
-						changedPorts = list.Except(serialPorts).ToArray();
+						changedPorts = existingPorts.Except(serialPorts).ToArray();
 					}
-					else if (serialPorts.Count() > list.Count())
+					else if (serialPorts.Count() > existingPorts.Count())
 					{
 						changeType = EventType.Removal;
-						changedPorts = serialPorts.Except(list).ToArray();
+						changedPorts = serialPorts.Except(existingPorts).ToArray();
 					}
-					serialPorts = list.ToArray();
+					serialPorts = existingPorts.ToArray();
 				}
 				else
 				{
