@@ -35,7 +35,7 @@ namespace ZennoRix.THC
             Convertor.UInt16ToArray((ushort)calibrationPoints.Count, result, 0);
             // Flag value 1 marks the extended format, with 32-bit raw and 32-bit value per entry.
             // This matches cFlagCalExtended and the 8-byte branch in THCCalibrationData.
-            Convertor.UInt16ToArray(1, result, 2);
+            Convertor.UInt16ToArray(THCConstants.cFlagCalExtended, result, 2);
             int num = 4;
             foreach (uint current in calibrationPoints.Keys)
             {

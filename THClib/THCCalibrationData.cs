@@ -19,7 +19,7 @@ namespace ZennoRix.THC
             int num2 = ReadUInt16(packet, headerOffset + 2);
             // With flag bit 1 set, an entry is two 32-bit values (8 bytes). Otherwise it is two
             // 16-bit values (4 bytes) and the voltage is converted with the old scale.
-            int entrySize = ((num2 & 1) != 0) ? 8 : 4;
+            int entrySize = ((num2 & THCConstants.cFlagCalExtended) != 0) ? 8 : 4;
             // Rejects counts the packet can't hold. For example, an extended 100-byte packet fits
             // at most (100-12)/8 = 11 entries.
             if (count <= (packet.Length - num) / entrySize)
@@ -28,7 +28,7 @@ namespace ZennoRix.THC
                 rawpoints = new uint[(int)count];
                 for (int i = 0; i < count; i++)
                 {
-                    if ((num2 & 1) != 0)
+                    if ((num2 & THCConstants.cFlagCalExtended) != 0)
                     {
                         rawpoints[i] = ReadUInt32(packet, num + i * 8);
                         results[i] = THCData.ConvertInternalToDouble(ReadUInt32(packet, num + i * 8 + 4));

@@ -227,7 +227,7 @@ namespace ZennoRix.THC {
                     // below. ReceiveFrom throws SocketException once the queue is empty, and that
                     // ends the read loop for the socket.
                     ss[num_adapters].Blocking = false;
-                    ss[num_adapters].SendTo(disrecv, new IPEndPoint(IPAddress.Broadcast, 32453));
+                    ss[num_adapters].SendTo(disrecv, new IPEndPoint(IPAddress.Broadcast, THCConstants.cADCPort));
 
                     num_adapters++;
                 }
@@ -246,7 +246,7 @@ namespace ZennoRix.THC {
                     continue;
                 }
                 try {
-                    EndPoint ep = new IPEndPoint(IPAddress.Any, 32453);
+                    EndPoint ep = new IPEndPoint(IPAddress.Any, THCConstants.cADCPort);
                     int n;
 
                     while ((n = s.ReceiveFrom(recv, ref ep)) != 0) {
@@ -340,7 +340,7 @@ namespace ZennoRix.THC {
             // Start connecting
             try {
                 _connectionState = ConnectionState.Connecting;
-                _udpClient.Connect(_destIP, 32453);
+                _udpClient.Connect(_destIP, THCConstants.cADCPort);
 
                 {
                     // The reader is started before the discovery and subscribe packets go out, so
@@ -500,23 +500,23 @@ namespace ZennoRix.THC {
 
             switch (cmd) {
                 case Commands.CMD_SET_VOLTAGE:
-                    len = 20;
+                    len = THCConstants.cVoltagePackSize;
                     break;
 
                 case Commands.CMD_CONTROL:
-                    len = 16;
+                    len = THCConstants.cControlPackSize;
                     break;
 
                 case Commands.CMD_CALIBRATION:
-                    len = 12;
+                    len = THCConstants.cCalibrationPackSize;
                     break;
 
                 case Commands.CMD_CALIBRATION_GET:
-                    len = 8;
+                    len = THCConstants.cCalibrationGetPackSize;
                     break;
 
                 case Commands.CMD_BOOTLOADER:
-                    len = 12;
+                    len = THCConstants.cBootloaderPackSize;
                     break;
 
                 case Commands.CMD_CALIBRATION_TAB_SET:
@@ -524,15 +524,15 @@ namespace ZennoRix.THC {
 
                 case Commands.CMD_SUBSCRIBE:
                 case Commands.CMD_UNSUBSCRIBE:
-                    len = 16;
+                    len = THCConstants.cSubscribePackSize;
                     break;
 
                 case Commands.CMD_DISCOVER:
-                    len = 8;
+                    len = THCConstants.cDiscoverPackSize;
                     break;
 
                 case Commands.CMD_CHANGE_IP:
-                    len = 24;
+                    len = THCConstants.cChangeIPPackSize;
                     break;
 
                 default:
@@ -541,7 +541,7 @@ namespace ZennoRix.THC {
 
             byte[] cbuff = new byte[len];
 
-            Convertor.UInt32ToArray(0x57433246, cbuff, 0);
+            Convertor.UInt32ToArray(THCConstants.cTHCSignature, cbuff, 0);
 
             cbuff[4] = (byte)cmd;
             cbuff[5] = (byte)len;
@@ -655,10 +655,10 @@ namespace ZennoRix.THC {
             // length byte.
             int len = 8 + CalibrationData.Length;
             byte[] c = new byte[len];
-            Convertor.UInt32ToArray(0x57433246, c, 0);
+            Convertor.UInt32ToArray(THCConstants.cTHCSignature, c, 0);
             Array.Copy(CalibrationData, 0, c, 8, CalibrationData.Length);
             c[5] = (byte)len;
-            c[4] = 7;
+            c[4] = (byte)Commands.CMD_CALIBRATION_TAB_SET;
             c[7] = (byte)(TableNumber & 0x03);
             return c;
         }
@@ -694,7 +694,7 @@ namespace ZennoRix.THC {
 
         static void SendDatagram(byte[] data) {
             CommUDP u = new CommUDP();
-            u.send_bcast(FillChecksum(data), 32453);
+            u.send_bcast(FillChecksum(data), THCConstants.cADCPort);
         }
 
         /// <summary>
@@ -709,7 +709,7 @@ namespace ZennoRix.THC {
         }
 
         static void SendDatagram(byte[] data, IPDevDescr device) {
-            System.Net.IPEndPoint ipipd = new System.Net.IPEndPoint(device.Address, 32453);
+            System.Net.IPEndPoint ipipd = new System.Net.IPEndPoint(device.Address, THCConstants.cADCPort);
 
             UdpClient udpClient = new UdpClient();
             udpClient.Send(FillChecksum(data), data.Length, ipipd);
@@ -731,10 +731,10 @@ namespace ZennoRix.THC {
             if (data.Length < DataCount) {
                 return null;
             }
-            if (DataCount != 24) {
+            if (DataCount != THCConstants.cIdentPackSize) {
                 return null;
             }
-            if (Convertor.ToUInt32(data, 0) != 0x57433246) {
+            if (Convertor.ToUInt32(data, 0) != THCConstants.cTHCSignature) {
                 return null;
             }
 
@@ -759,13 +759,13 @@ namespace ZennoRix.THC {
 
         THCData ParseReceivedData(byte[] data) {
             // Needs at least 20 bytes and a zero checksum over the whole datagram.
-            if (data.Length < 20) {
+            if (data.Length < THCConstants.cMeasurementPackSize) {
                 return null;
             }
-            if (Convertor.ToUInt32(data, 0) != 0x57433246) {
+            if (Convertor.ToUInt32(data, 0) != THCConstants.cTHCSignature) {
                 return null;
             }
-            if (Convertor.ToUInt32(data, 4) == 0xffffffff) {
+            if (Convertor.ToUInt32(data, 4) == THCConstants.cCalibrationDataMarker) {
                 return null;
             }
             if (CalculateChecksum(data) != 0) {
@@ -778,10 +778,10 @@ namespace ZennoRix.THC {
         THCCalibrationData ParseReceivedCalibrationData(byte[] data) {
             // Calibration replies are marked by all ones at offset 4. No minimum length is checked
             // here beyond what the reads need.
-            if (Convertor.ToUInt32(data, 0) != 0x57433246) {
+            if (Convertor.ToUInt32(data, 0) != THCConstants.cTHCSignature) {
                 return null;
             }
-            if (Convertor.ToUInt32(data, 4) != 0xffffffff) {
+            if (Convertor.ToUInt32(data, 4) != THCConstants.cCalibrationDataMarker) {
                 return null;
             }
             if (CalculateChecksum(data) != 0) {

@@ -25,7 +25,7 @@ namespace ZennoRix.THC
             Time = GetLongValue(packet, 4);
             // Packets of 20 bytes or fewer carry no current word, so all current fields read as
             // zero.
-            if (packet.Length <= 20) {
+            if (packet.Length <= THCConstants.cMeasurementPackSize) {
                 Current = CurrentMaxRAW = CurrentMinRAW = 0;
                 return;
                 }
@@ -45,7 +45,7 @@ namespace ZennoRix.THC
         }
         public static double ConvertInternalToDouble(uint value)
         {
-            const int one = 1 << 16;
+            const int one = 1 << THCConstants.cTHCADCVoltSift;
             return ((double)value / one);
         }
         /// <summary>
@@ -53,7 +53,7 @@ namespace ZennoRix.THC
         /// </summary>
         public static double ConvertInternalOldToDouble(ushort value)
         {
-            const int one = 1 << 4;
+            const int one = 1 << THCConstants.cTHCADCVoltSift_old;
             return ((double)value / one);
         }
         /// <summary>
@@ -61,7 +61,7 @@ namespace ZennoRix.THC
         /// </summary>
         public static uint ConvertDoubleToInternal(double value)
         {
-            const int one = (1<<16);
+            const int one = (1<<THCConstants.cTHCADCVoltSift);
             return ((uint)(value * one));
         }
         public uint raw;
