@@ -30,7 +30,7 @@ namespace ZennoRix.THC
                 }
                 // The search runs outside the lock, so set_dev_to_search() and found() don't wait
                 // for a slow search.
-                IPDevDescr iPDevDescr = (IPDevDescr)((DevDescr)THCControl.SearchDevice(device, logger));
+                IPDevDescr iPDevDescr = THCControl.SearchDevice(device, logger);
                 lock (syncRoot)
                 {
                     foundDevice = iPDevDescr;

@@ -753,8 +753,7 @@ namespace ZennoRix.THC {
             }
 
             // The name joins the version string and the serial as 8 lowercase hex digits.
-            IPDevDescr dsc = new IPDevDescr("OpenTHC_" + ffvv.VerStr + "_" + serial.ToString("x08"), new System.Net.IPAddress(tmp), null, null, serial.ToString("x08"), !bsm);
-            return dsc;
+            return new IPDevDescr("OpenTHC_" + ffvv.VerStr + "_" + serial.ToString("x08"), new System.Net.IPAddress(tmp), null, null, serial.ToString("x08"), !bsm);
         }
 
         THCData ParseReceivedData(byte[] data) {
