@@ -30,10 +30,10 @@ namespace ZennoRix.THC
                 }
                 // The search runs outside the lock, so set_dev_to_search() and found() don't wait
                 // for a slow search.
-                IPDevDescr iPDevDescr = THCControl.SearchDevice(device, logger);
+                IPDevDescr searchResult = THCControl.SearchDevice(device, logger);
                 lock (syncRoot)
                 {
-                    foundDevice = iPDevDescr;
+                    foundDevice = searchResult;
                 }
                 // Waits five seconds between searches. After stop(), the loop ends only once the
                 // current search and this pause are done.

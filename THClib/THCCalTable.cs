@@ -36,13 +36,13 @@ namespace ZennoRix.THC
             // Flag value 1 marks the extended format, with 32-bit raw and 32-bit value per entry.
             // This matches cFlagCalExtended and the 8-byte branch in THCCalibrationData.
             Convertor.UInt16ToArray(THCConstants.cFlagCalExtended, result, 2);
-            int num = 4;
-            foreach (uint current in calibrationPoints.Keys)
+            int offset = 4;
+            foreach (uint rawPoint in calibrationPoints.Keys)
             {
-                uint value = calibrationPoints[current];
-                Convertor.UInt32ToArray(current, result, num);
-                Convertor.UInt32ToArray(value, result, num + 4);
-                num += 8;
+                uint value = calibrationPoints[rawPoint];
+                Convertor.UInt32ToArray(rawPoint, result, offset);
+                Convertor.UInt32ToArray(value, result, offset + 4);
+                offset += 8;
             }
             return result;
         }

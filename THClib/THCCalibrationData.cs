@@ -13,30 +13,30 @@ namespace ZennoRix.THC
         public THCCalibrationData(byte[] packet)
         {
             // Entries start at byte 12. The 16-bit count and flags sit at bytes 8 and 10.
-            int num = 12;
+            int entriesOffset = 12;
             int headerOffset = 8;
             count = ReadUInt16(packet, headerOffset);
-            int num2 = ReadUInt16(packet, headerOffset + 2);
+            int flags = ReadUInt16(packet, headerOffset + 2);
             // With flag bit 1 set, an entry is two 32-bit values (8 bytes). Otherwise it is two
             // 16-bit values (4 bytes) and the voltage is converted with the old scale.
-            int entrySize = ((num2 & THCConstants.cFlagCalExtended) != 0) ? 8 : 4;
+            int entrySize = ((flags & THCConstants.cFlagCalExtended) != 0) ? 8 : 4;
             // Rejects counts the packet can't hold. For example, an extended 100-byte packet fits
             // at most (100-12)/8 = 11 entries.
-            if (count <= (packet.Length - num) / entrySize)
+            if (count <= (packet.Length - entriesOffset) / entrySize)
             {
                 results = new double[(int)count];
                 rawpoints = new uint[(int)count];
                 for (int i = 0; i < count; i++)
                 {
-                    if ((num2 & THCConstants.cFlagCalExtended) != 0)
+                    if ((flags & THCConstants.cFlagCalExtended) != 0)
                     {
-                        rawpoints[i] = ReadUInt32(packet, num + i * 8);
-                        results[i] = THCData.ConvertInternalToDouble(ReadUInt32(packet, num + i * 8 + 4));
+                        rawpoints[i] = ReadUInt32(packet, entriesOffset + i * 8);
+                        results[i] = THCData.ConvertInternalToDouble(ReadUInt32(packet, entriesOffset + i * 8 + 4));
                     }
                     else
                     {
-                        rawpoints[i] = ReadUInt16(packet, num + i * 4);
-                        results[i] = THCData.ConvertInternalOldToDouble(ReadUInt16(packet, num + i * 4 + 2));
+                        rawpoints[i] = ReadUInt16(packet, entriesOffset + i * 4);
+                        results[i] = THCData.ConvertInternalOldToDouble(ReadUInt16(packet, entriesOffset + i * 4 + 2));
                     }
                 }
             }
@@ -48,15 +48,15 @@ namespace ZennoRix.THC
             }
         }
 
-        private uint ReadUInt32(byte[] o, int ab)
+        private uint ReadUInt32(byte[] data, int offset)
         {
-            // Reads little-endian: the byte at ab is the lowest.
-            return o[ab] + ((uint)o[ab + 1] << 8) + ((uint)o[ab + 2] << 16) + ((uint)o[ab + 3] << 24);
+            // Reads little-endian: the byte at offset is the lowest.
+            return data[offset] + ((uint)data[offset + 1] << 8) + ((uint)data[offset + 2] << 16) + ((uint)data[offset + 3] << 24);
         }
 
-        private ushort ReadUInt16(byte[] o, int ab)
+        private ushort ReadUInt16(byte[] data, int offset)
         {
-            return (ushort)(o[ab] + (o[ab + 1] << 8));
+            return (ushort)(data[offset] + (data[offset + 1] << 8));
         }
     }
 }

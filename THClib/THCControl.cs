@@ -205,7 +205,7 @@ namespace ZennoRix.THC {
             int num_adapters = 0;
 
             // Discovery packet
-            byte[] disrecv = FillChecksum(CreateDiscoveryPacket());
+            byte[] discoveryPacket = FillChecksum(CreateDiscoveryPacket());
 
             // Send broadcast request on all interfaces
             try {
@@ -227,7 +227,7 @@ namespace ZennoRix.THC {
                     // below. ReceiveFrom throws SocketException once the queue is empty, and that
                     // ends the read loop for the socket.
                     ss[num_adapters].Blocking = false;
-                    ss[num_adapters].SendTo(disrecv, new IPEndPoint(IPAddress.Broadcast, THCConstants.cADCPort));
+                    ss[num_adapters].SendTo(discoveryPacket, new IPEndPoint(IPAddress.Broadcast, THCConstants.cADCPort));
 
                     num_adapters++;
                 }
@@ -673,14 +673,14 @@ namespace ZennoRix.THC {
         /// Sum of all bytes modulo 256. A packet whose checksum byte is correctly filled sums to 0.
         /// </summary>
         static byte CalculateChecksum(byte[] Data) {
-            byte len = 0;
+            byte sum = 0;
             int x;
 
             for (x = 0; x < Data.Length; x++) {
-                len += Data[x];
+                sum += Data[x];
             }
 
-            return len;
+            return sum;
         }
 
         static byte[] FillChecksum(byte[] Data) {
@@ -709,10 +709,10 @@ namespace ZennoRix.THC {
         }
 
         static void SendDatagram(byte[] data, IPDevDescr device) {
-            System.Net.IPEndPoint ipipd = new System.Net.IPEndPoint(device.Address, THCConstants.cADCPort);
+            System.Net.IPEndPoint endPoint = new System.Net.IPEndPoint(device.Address, THCConstants.cADCPort);
 
             UdpClient udpClient = new UdpClient();
-            udpClient.Send(FillChecksum(data), data.Length, ipipd);
+            udpClient.Send(FillChecksum(data), data.Length, endPoint);
         }
 
         /// <summary>
@@ -738,22 +738,22 @@ namespace ZennoRix.THC {
                 return null;
             }
 
-            FlashVer ffvv = new FlashVer(Convertor.ToUInt32(data, 4));
+            FlashVer flashVer = new FlashVer(Convertor.ToUInt32(data, 4));
 
             uint serial = Convertor.ToUInt32(data, 8);
-            uint tmp = Convertor.ToUInt32(data, 12);
+            uint address = Convertor.ToUInt32(data, 12);
 
             // A nonzero word at offset 12 is taken as the device's address and marks the device as
             // not in bootloader mode. A zero word marks bootloader mode, and the address is taken
             // from the sender.
-            bool bsm = tmp != 0;
+            bool bsm = address != 0;
 
             if (!bsm) {
-                tmp = Convertor.StringToUIntIp(((System.Net.IPEndPoint)remoteEp).Address.ToString());
+                address = Convertor.StringToUIntIp(((System.Net.IPEndPoint)remoteEp).Address.ToString());
             }
 
             // The name joins the version string and the serial as 8 lowercase hex digits.
-            return new IPDevDescr("OpenTHC_" + ffvv.VerStr + "_" + serial.ToString("x08"), new System.Net.IPAddress(tmp), null, null, serial.ToString("x08"), !bsm);
+            return new IPDevDescr("OpenTHC_" + flashVer.VerStr + "_" + serial.ToString("x08"), new System.Net.IPAddress(address), null, null, serial.ToString("x08"), !bsm);
         }
 
         THCData ParseReceivedData(byte[] data) {

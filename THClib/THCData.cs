@@ -30,18 +30,18 @@ namespace ZennoRix.THC
                 return;
                 }
             // Offset 16 packs min in bits 0-11, max in bits 12-23 and current in bits 24-31.
-            uint d = GetLongValue(packet, 16);
-            CurrentMinRAW = d & 0x0FFFu;
-            CurrentMaxRAW = (d>>12) & 0x0FFFu;
-            Current = (d>>24) & 0xFF;
+            uint currentWord = GetLongValue(packet, 16);
+            CurrentMinRAW = currentWord & 0x0FFFu;
+            CurrentMaxRAW = (currentWord>>12) & 0x0FFFu;
+            Current = (currentWord>>24) & 0xFF;
         }
 
         /// <summary>
         /// Reads four bytes little-endian starting at i.
         /// </summary>
-        private uint GetLongValue(byte[] o, int i)
+        private uint GetLongValue(byte[] data, int i)
         {
-            return o[i] + ((uint)o[i + 1] << 8) + ((uint)o[i + 2] << 16) + ((uint)o[i + 3] << 24);
+            return data[i] + ((uint)data[i + 1] << 8) + ((uint)data[i + 2] << 16) + ((uint)data[i + 3] << 24);
         }
         public static double ConvertInternalToDouble(uint value)
         {
