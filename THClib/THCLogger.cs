@@ -86,7 +86,7 @@ namespace ZennoRix.THC
             catch { }
         }
         /// <summary>
-        /// fs is never assigned in the shown code, so only sw is closed here.
+        /// fs is never assigned, so only sw is closed here.
         /// </summary>
         public void Close()
         {
@@ -143,9 +143,8 @@ namespace ZennoRix.THC
             sw.WriteLine(string.Format("UT={0} (set {1}, hyst {2})", Voltage, VoltageMax, VoltageHyst));
         }
         /// <summary>
-        /// The header word KALIBRIERUNG stays as it is so existing logs keep one format. Each row
-        /// pairs a raw point with its voltage to six decimals; rawpoints and results must hold at
-        /// least count entries.
+        /// Each row pairs a raw point with its voltage to six decimals; rawpoints and results must
+        /// hold at least count entries.
         /// </summary>
         public void AddTHCCalibration(THCCalibrationData aData)
         {
