@@ -25,27 +25,27 @@ namespace ZennoRix.THC
             Time = GetLongValue(packet, 4);
             // Packets of 20 bytes or fewer carry no current word, so all current fields read as
             // zero.
-            if (packet.Length <= 20) {
+            if (packet.Length <= THCConstants.cMeasurementPackSize) {
                 Current = CurrentMaxRAW = CurrentMinRAW = 0;
                 return;
                 }
             // Offset 16 packs min in bits 0-11, max in bits 12-23 and current in bits 24-31.
-            uint d = GetLongValue(packet, 16);
-            CurrentMinRAW = d & 0x0FFFu;
-            CurrentMaxRAW = (d>>12) & 0x0FFFu;
-            Current = (d>>24) & 0xFF;
+            uint currentWord = GetLongValue(packet, 16);
+            CurrentMinRAW = currentWord & 0x0FFFu;
+            CurrentMaxRAW = (currentWord>>12) & 0x0FFFu;
+            Current = (currentWord>>24) & 0xFF;
         }
 
         /// <summary>
         /// Reads four bytes little-endian starting at i.
         /// </summary>
-        private uint GetLongValue(byte[] o, int i)
+        private uint GetLongValue(byte[] data, int i)
         {
-            return o[i] + ((uint)o[i + 1] << 8) + ((uint)o[i + 2] << 16) + ((uint)o[i + 3] << 24);
+            return data[i] + ((uint)data[i + 1] << 8) + ((uint)data[i + 2] << 16) + ((uint)data[i + 3] << 24);
         }
         public static double ConvertInternalToDouble(uint value)
         {
-            const int one = 1 << 16;
+            const int one = 1 << THCConstants.cTHCADCVoltSift;
             return ((double)value / one);
         }
         /// <summary>
@@ -53,7 +53,7 @@ namespace ZennoRix.THC
         /// </summary>
         public static double ConvertInternalOldToDouble(ushort value)
         {
-            const int one = 1 << 4;
+            const int one = 1 << THCConstants.cTHCADCVoltSift_old;
             return ((double)value / one);
         }
         /// <summary>
@@ -61,7 +61,7 @@ namespace ZennoRix.THC
         /// </summary>
         public static uint ConvertDoubleToInternal(double value)
         {
-            const int one = (1<<16);
+            const int one = (1<<THCConstants.cTHCADCVoltSift);
             return ((uint)(value * one));
         }
         public uint raw;
