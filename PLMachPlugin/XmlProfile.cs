@@ -76,8 +76,7 @@ namespace App.Data
 					// This shows a modal box listing every removed match before the cleaned text
 					// is returned.
 					MessageBox.Show(null, "Invalid XML characters detected in profile " + this.ProfilePath + "\n" + "\n" + report.ToString()+"\nThese characters will be automatically deleted!", "XMLNetProfile", MessageBoxButtons.OK,MessageBoxIcon.Exclamation);
-						string tep_InvXml = System.Text.RegularExpressions.Regex.Replace(strFileText, InvalidXmlChars, string.Empty);
-					return tep_InvXml;
+					return System.Text.RegularExpressions.Regex.Replace(strFileText, InvalidXmlChars, string.Empty);
 				}
 				return strFileText;
 			}
@@ -120,8 +119,7 @@ namespace App.Data
 					this.Reader.Close();
 				}
 			}
-			bool f_Tag = tep_Tag;
-			return f_Tag;
+			return tep_Tag;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -159,8 +157,7 @@ namespace App.Data
 					this.ContentStream = new MemoryStream(Encoding.UTF8.GetBytes(this.Document.OuterXml));
 				}
 			}
-			bool f_Tag = tep_Tag;
-			return f_Tag;
+			return tep_Tag;
 		}
 
 
@@ -184,16 +181,14 @@ namespace App.Data
 					tep_Tag = false;
 				}
 			}
-			bool f_Tag = tep_Tag;
-			return f_Tag;
+			return tep_Tag;
 		}
 
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool GetBool(string Key)
 		{
-			bool value = this.GetBoolOrDefault(Key, false);
-			return value;
+			return this.GetBoolOrDefault(Key, false);
 		}
 
 		public int GetIntOrDefault(string Key, int DefValue)
@@ -207,14 +202,12 @@ namespace App.Data
 				// and values outside Int32 throw OverflowException, instead of returning DefValue.
 				tep_Tag = System.Convert.ToInt32(node.InnerText);
 			}
-			int f_Tag = tep_Tag;
-			return f_Tag;
+			return tep_Tag;
 		}
 
 		public int GetInt(string Key)
 		{
-			int value = this.GetIntOrDefault(Key, 0);
-			return value;
+			return this.GetIntOrDefault(Key, 0);
 		}
 
 		public double GetDoubleOrDefault(string Key, double DefValue)
@@ -228,14 +221,12 @@ namespace App.Data
 				// decimal point, as files written under a comma-decimal culture hold "1,5".
 				tep_Tag = System.Convert.ToDouble(node.InnerText.Replace(',', '.'), CultureInfo.InvariantCulture);
 			}
-			double f_Tag = tep_Tag;
-			return f_Tag;
+			return tep_Tag;
 		}
 
 		public double GetDouble(string Key)
 		{
-			double value = this.GetDoubleOrDefault(Key, 0);
-			return value;
+			return this.GetDoubleOrDefault(Key, 0);
 		}
 
 		public string GetStringOrDefault(string Key, string DefValue)
@@ -251,33 +242,28 @@ namespace App.Data
 				tep_Tag = node.InnerText;
 
 			}
-			string f_Tag = tep_Tag;
-			return f_Tag;
+			return tep_Tag;
 		}
 
 		public string GetString(string Key)
 		{
-			string value = this.GetStringOrDefault(Key, "");
-			return value;
+			return this.GetStringOrDefault(Key, "");
 		}
 
 		public void SetBool(string Key, [MarshalAs(UnmanagedType.U1)] bool Value)
 		{
-			bool tep_Tag = Value;
-			this.SetString(Key, tep_Tag.ToString());
+			this.SetString(Key, Value.ToString());
 		}
 
 		public void SetInt(string Key, int Value)
 		{
-			int tep_Tag = Value;
-			this.SetString(Key, tep_Tag.ToString());
+			this.SetString(Key, Value.ToString());
 		}
 
 		public void SetDouble(string Key, double Value)
 		{
-			double tep_Tag = Value;
 			// The value is formatted with the invariant culture, so 1.5 is "1.5" under any culture.
-			this.SetString(Key, tep_Tag.ToString(CultureInfo.InvariantCulture));
+			this.SetString(Key, Value.ToString(CultureInfo.InvariantCulture));
 		}
 
 		public void SetString(string Key, string Value)
@@ -343,10 +329,7 @@ namespace App.Data
                     disposable.Dispose();
                 }
             }
-            XmlNode tep_Tag4 = null;
-            tep_Tag4 = tep_Tag2;
-			XmlNode f_Tag = tep_Tag4;
-			return f_Tag;
+			return tep_Tag2;
 		}
 
 		/// <summary>
