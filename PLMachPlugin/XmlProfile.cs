@@ -92,7 +92,7 @@ namespace App.Data
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool LoadDocument()
 		{
-			bool tep_Tag = true;
+			bool result = true;
 			XmlException error = null;
 			try
 			{
@@ -109,7 +109,7 @@ namespace App.Data
 					// Only XmlException is turned into a warning and a false result. Other
 					// exceptions propagate.
 					MessageBox.Show("Warning - " + error.Message, "XMLNetProfile");
-					tep_Tag = false;
+					result = false;
 				}
 			}
 			finally
@@ -119,13 +119,13 @@ namespace App.Data
 					this.Reader.Close();
 				}
 			}
-			return tep_Tag;
+			return result;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool SaveDocument()
 		{
-			bool tep_Tag = true;
+			bool result = true;
 			XmlException error = null;
 			try
 			{
@@ -140,7 +140,7 @@ namespace App.Data
 				{
 					error = Ex;
 					MessageBox.Show("Warning - " + error.Message, "XMLNetProfile");
-					tep_Tag = false;
+					result = false;
 				}
 			}
 			finally
@@ -157,31 +157,31 @@ namespace App.Data
 					this.ContentStream = new MemoryStream(Encoding.UTF8.GetBytes(this.Document.OuterXml));
 				}
 			}
-			return tep_Tag;
+			return result;
 		}
 
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool GetBoolOrDefault(string Key, [MarshalAs(UnmanagedType.U1)] bool DefValue)
 		{
-			bool tep_Tag = false;
+			bool result = false;
 			XmlNode node = null;
 			node = this.FindNode(Key);
-			tep_Tag = DefValue;
+			result = DefValue;
 			if ((node != null))
 			{
 				// The match is exact and case-sensitive against "True", which is what SetBool
 				// writes. "true" or any other text in an existing node gives false, not DefValue.
 				if ((node.InnerText == (true).ToString()))
 				{
-					tep_Tag = true;
+					result = true;
 				}
 				else
 				{
-					tep_Tag = false;
+					result = false;
 				}
 			}
-			return tep_Tag;
+			return result;
 		}
 
 
@@ -195,14 +195,14 @@ namespace App.Data
 		{
 			XmlNode node = null;
 			node = this.FindNode(Key);
-			int tep_Tag = DefValue;
+			int result = DefValue;
 			if ((node != null))
 			{
 				// This uses the current culture. Empty or non-numeric text throws FormatException,
 				// and values outside Int32 throw OverflowException, instead of returning DefValue.
-				tep_Tag = System.Convert.ToInt32(node.InnerText);
+				result = System.Convert.ToInt32(node.InnerText);
 			}
-			return tep_Tag;
+			return result;
 		}
 
 		public int GetInt(string Key)
@@ -214,14 +214,14 @@ namespace App.Data
 		{
 			XmlNode node = null;
 			node = this.FindNode(Key);
-			double tep_Tag = DefValue;
+			double result = DefValue;
 			if ((node != null))
 			{
 				// This parses with the invariant culture, matching SetDouble; a comma is read as the
 				// decimal point, as files written under a comma-decimal culture hold "1,5".
-				tep_Tag = System.Convert.ToDouble(node.InnerText.Replace(',', '.'), CultureInfo.InvariantCulture);
+				result = System.Convert.ToDouble(node.InnerText.Replace(',', '.'), CultureInfo.InvariantCulture);
 			}
-			return tep_Tag;
+			return result;
 		}
 
 		public double GetDouble(string Key)
@@ -231,18 +231,18 @@ namespace App.Data
 
 		public string GetStringOrDefault(string Key, string DefValue)
 		{
-			string tep_Tag = null;
+			string result = null;
 			XmlNode node = null;
-			tep_Tag = null;
+			result = null;
 			node = this.FindNode(Key);
-			tep_Tag = DefValue;
+			result = DefValue;
 			if ((node != null))
 			{
 
-				tep_Tag = node.InnerText;
+				result = node.InnerText;
 
 			}
-			return tep_Tag;
+			return result;
 		}
 
 		public string GetString(string Key)
@@ -278,14 +278,14 @@ namespace App.Data
 		/// <returns>XmlNode describing the Node, or null if it does not exist</returns>
 		public XmlNode FindNode(string key)
 		{
-			XmlNode tep_Tag = null, tep_Tag2 = null;
+			XmlNode child = null, node = null;
             StringCollection strc = new StringCollection();
 
-            tep_Tag2 = null;
+            node = null;
             IEnumerator enumerator = null;
             char[] KeySep = {'/'};
             String strTmp = null;
-            tep_Tag = null;
+            child = null;
 
             // The path always starts with RootElementName, matched among the document element's
             // children. For root "Settings" and key "Net/Port", the search is Settings, then Net,
@@ -295,29 +295,29 @@ namespace App.Data
                 strc.AddRange(key.Split(KeySep));
             else
                 strc.Add(key);
-            tep_Tag2 = this.Document.DocumentElement;
+            node = this.Document.DocumentElement;
             try
             {
                 enumerator = ((IEnumerable)strc).GetEnumerator();
                 while (enumerator.MoveNext())
                 {
                     strTmp = (string)enumerator.Current;
-                    if (tep_Tag2 != null)
+                    if (node != null)
                     {
-                        tep_Tag = tep_Tag2.FirstChild;
-                        while (tep_Tag != null)
+                        child = node.FirstChild;
+                        while (child != null)
                         {
                             // Only the first child with a matching name is used. Later duplicates
                             // are never reached.
-                            if (tep_Tag.Name == strTmp)
+                            if (child.Name == strTmp)
                             {
                                 break;
                             }
-                            tep_Tag = tep_Tag.NextSibling;
+                            child = child.NextSibling;
                         }
                         // After one segment misses, this stays null and the rest are skipped, so
                         // the result is null.
-                        tep_Tag2 = tep_Tag;
+                        node = child;
                     }
                 }
             }
@@ -329,7 +329,7 @@ namespace App.Data
                     disposable.Dispose();
                 }
             }
-			return tep_Tag2;
+			return node;
 		}
 
 		/// <summary>
@@ -339,27 +339,27 @@ namespace App.Data
 		/// <param name="value">value to write at the Node</param>
 		public void WriteValueAtPath(string key, string value)
 		{
-			XmlNode tep_Tag2 = null, tep_Tag3 = null;
+			XmlNode node = null, child = null;
             StringCollection strc = new StringCollection();
             IEnumerator enumerator = null;
             string strItem = null;
             char[] KeySep = {'/'};
-            tep_Tag2 = null;
+            node = null;
             enumerator = null;
             strItem = null;
-            tep_Tag3 = null;
+            child = null;
             strc.Add(this.RootElementName);
             if (UseSlashPaths)
                 strc.AddRange(key.Split(KeySep));
             else
                 strc.Add(key);
-            tep_Tag2 = this.Document.DocumentElement;
-            if (tep_Tag2 == null)
+            node = this.Document.DocumentElement;
+            if (node == null)
             {
                 // A document with no root element gets a "profile" element, and the path is then
                 // built beneath it.
-                tep_Tag2 = this.Document.CreateElement("profile");
-                this.Document.AppendChild(tep_Tag2);
+                node = this.Document.CreateElement("profile");
+                this.Document.AppendChild(node);
             }
         
             enumerator = ((IEnumerable)strc).GetEnumerator();
@@ -368,23 +368,23 @@ namespace App.Data
                 while (enumerator.MoveNext())
                 {
                     strItem = (string)enumerator.Current;
-                    tep_Tag3 = tep_Tag2.FirstChild;
-                    while (tep_Tag3 != null)
+                    child = node.FirstChild;
+                    while (child != null)
                     {
-                        if (tep_Tag3.Name == strItem)
+                        if (child.Name == strItem)
                         {
                             break;
                         }
-                        tep_Tag3 = tep_Tag3.NextSibling;
+                        child = child.NextSibling;
                     }
                     // Missing elements along the path are created, so a write always succeeds in
                     // memory.
-                    if (tep_Tag3 == null)
+                    if (child == null)
                     {
-                        tep_Tag3 = this.Document.CreateElement(strItem);
-                        tep_Tag2.AppendChild(tep_Tag3);
+                        child = this.Document.CreateElement(strItem);
+                        node.AppendChild(child);
                     }
-                    tep_Tag2 = tep_Tag3;
+                    node = child;
                 }
             }
             finally
@@ -396,7 +396,7 @@ namespace App.Data
                 }
             }
             // Setting InnerText replaces any child elements of the target node.
-            tep_Tag2.InnerText = value;
+            node.InnerText = value;
 
 		}
 	}
