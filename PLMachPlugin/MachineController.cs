@@ -242,7 +242,7 @@ namespace App.Data
             uint res;
 
             res = (uint)(1 << anAxis);
-            for (axis = 3; axis < 6; axis++)
+            for (axis = MACHPLUGIN_LINEAR_AXIS_CNT; axis < MACHPLUGIN_MAX_AXIS_CNT; axis++)
             {
                 if ((this.fFaceData->Control[axis].AxisActive != 0) && (this.fFaceData->Control[axis].Link_with == anAxis))
                     res |= (uint)(1 << axis);
@@ -530,7 +530,7 @@ namespace App.Data
             DescrPin(lTable, 15, DalroRa.InputFuncs.inpCHiLim);
             DescrPin(lTable, 16, DalroRa.InputFuncs.inpCLoLim);
 
-            DescrPin(lTable, 25, DalroRa.InputFuncs.inpEmergency);
+            DescrPin(lTable, Dbg_EStop, DalroRa.InputFuncs.inpEmergency);
             DescrPin(lTable, 22, DalroRa.InputFuncs.inpProbe);
             DescrPin(lTable, 26, DalroRa.InputFuncs.inpTHOn);
             DescrPin(lTable, 27, DalroRa.InputFuncs.inpTHUp);
