@@ -172,7 +172,7 @@ namespace App.Data
             }
         }
 
-        private void DebugMessage(string aStr, bool scope)
+        private void DebugMessage(string aStr, bool aHalt)
         {
             if (fDevC != null)
             {
@@ -188,8 +188,8 @@ namespace App.Data
                 Marshal.FreeHGlobal(lStr);
             }
             // Bit 0 of Debug_Flags[0] is only ever set here, never cleared, so one message with
-            // scope true keeps AllStopped false until other code clears the flag.
-            this.fFaceData->Debug_Flags[0] |= (sbyte)(scope ? 1 : 0);
+            // aHalt true keeps AllStopped false until other code clears the flag.
+            this.fFaceData->Debug_Flags[0] |= (sbyte)(aHalt ? 1 : 0);
             // DebugDone drops to 0 with each message and goes back to 1 only once, through
             // ClearDebugStatus.
             this.fCommonData->DebugDone = 0;
@@ -267,23 +267,23 @@ namespace App.Data
         }
 
         /// <summary>
-        /// anAxis is a bit mask here, not an index, and only its lowest 6 bits are read. For
+        /// anAxisMask is a bit mask here, not an index, and only its lowest 6 bits are read. For
         /// example 0x11 updates axes 0 and 4 in both the local array and the shared Control block.
         /// </summary>
-        private void CorrectHomingSetup(int anAxis, bool aValue)
+        private void CorrectHomingSetup(int anAxisMask, bool aValue)
         {
             int i;
 
             i = 0;
             while (i < MACHPLUGIN_MAX_AXIS_CNT)
             {
-                if ((anAxis & 1) != 0)
+                if ((anAxisMask & 1) != 0)
                 {
                     fHomingSingalSensed[i] = aValue;
                     this.fFaceData->Control[i].Home_Sense = aValue;
                 }
 
-                anAxis = anAxis >> 1;
+                anAxisMask = anAxisMask >> 1;
                 i++;
             }
         }
@@ -448,7 +448,7 @@ namespace App.Data
         {
             uint[] ports = null;
             int i, pin;
-            bool flag, hi;
+            bool driven, flip;
             DevTypes lType;
             uint m;
 
@@ -467,13 +467,13 @@ namespace App.Data
                     m = (uint)1 << (pin - 1);
                     // In debug mode the enable outputs (slots 1..6, outEn1..outEn6 in PostCreate)
                     // are driven at the opposite level.
-                    hi = ((this.fFaceData->Debug_Mode != 0) && (i >= 1) && (i <= 6));
+                    flip = ((this.fFaceData->Debug_Mode != 0) && (i >= 1) && (i <= 6));
                     // The pin is driven when State and Inverted differ: state on and not inverted,
                     // or state off and inverted.
-                    flag = (this.fFaceData->Output_Pins[i].State != 0) != (this.fFaceData->Output_Pins[i].Inverted != 0);
-                    if (hi)
-                        flag = !flag;
-                    if (flag)
+                    driven = (this.fFaceData->Output_Pins[i].State != 0) != (this.fFaceData->Output_Pins[i].Inverted != 0);
+                    if (flip)
+                        driven = !driven;
+                    if (driven)
                     {
                         ports[this.fFaceData->Output_Pins[i].Port - 1] |= m;
                     }
