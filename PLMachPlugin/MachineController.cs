@@ -122,8 +122,7 @@ namespace App.Data
 
         private string StrFromPtr(sbyte* aStr)
         {
-            string res = Marshal.PtrToStringAnsi((IntPtr)aStr);
-            return res;
+            return Marshal.PtrToStringAnsi((IntPtr)aStr);
         }
 
         private void EventRouter(string mess) { }
@@ -903,7 +902,7 @@ namespace App.Data
                     try
                     {
                         // Mask 0x00FF stops every axis bit 0..7, spindle included.
-                        fDevC.StopAxes((uint)0x00FF);
+                        fDevC.StopAxes(0x00FF);
                         if (IsGCodeRunning() && fSecManagerActive)
                         {
                             fNeedEveryCommand = true;
@@ -949,8 +948,7 @@ namespace App.Data
                             speed = 1;
                         if (speed < 0)
                             speed = 0;
-                        int i = (int)(speed * 100);
-                        fPWMOut = i;
+                        fPWMOut = (int)(speed * 100);
                         fSpinStep = 0;
                     }
                 else
