@@ -584,7 +584,7 @@ namespace App.Data
 
 
         /// <summary>
-        /// Only the managed path releases the device; the shown class has no finalizer.
+        /// Only the managed path releases the device; this class has no finalizer.
         /// </summary>
         protected virtual void Dispose(bool aDisposing)
         {
