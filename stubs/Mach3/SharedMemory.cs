@@ -1,4 +1,4 @@
-// Stand-in for the CNC host's shared memory, as the plug-in (007 MachineController) reads it
+// Stand-in for the CNC host's shared memory, as the plug-in's MachineController reads it
 // through the pointers the host hands over: the interface block `i`, the common block `u` (with
 // the host's message log at byte offset 1161996 of it), the configuration block `ConfigBlock` and the
 // extension block `t`, plus the host's log append function Module1.pm. Only the fields the
