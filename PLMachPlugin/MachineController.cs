@@ -122,8 +122,7 @@ namespace App.Data
 
         private string StrFromPtr(sbyte* aStr)
         {
-            string res = Marshal.PtrToStringAnsi((IntPtr)aStr);
-            return res;
+            return Marshal.PtrToStringAnsi((IntPtr)aStr);
         }
 
         private void EventRouter(string mess) { }
@@ -172,7 +171,7 @@ namespace App.Data
             }
         }
 
-        private void DebugMessage(string aStr, bool scope)
+        private void DebugMessage(string aStr, bool aHalt)
         {
             if (fDevC != null)
             {
@@ -188,8 +187,8 @@ namespace App.Data
                 Marshal.FreeHGlobal(lStr);
             }
             // Bit 0 of Debug_Flags[0] is only ever set here, never cleared, so one message with
-            // scope true keeps AllStopped false until other code clears the flag.
-            this.fFaceData->Debug_Flags[0] |= (sbyte)(scope ? 1 : 0);
+            // aHalt true keeps AllStopped false until other code clears the flag.
+            this.fFaceData->Debug_Flags[0] |= (sbyte)(aHalt ? 1 : 0);
             // DebugDone drops to 0 with each message and goes back to 1 only once, through
             // ClearDebugStatus.
             this.fCommonData->DebugDone = 0;
@@ -242,7 +241,7 @@ namespace App.Data
             uint res;
 
             res = (uint)(1 << anAxis);
-            for (axis = 3; axis < 6; axis++)
+            for (axis = MACHPLUGIN_LINEAR_AXIS_CNT; axis < MACHPLUGIN_MAX_AXIS_CNT; axis++)
             {
                 if ((this.fFaceData->Control[axis].AxisActive != 0) && (this.fFaceData->Control[axis].Link_with == anAxis))
                     res |= (uint)(1 << axis);
@@ -267,23 +266,23 @@ namespace App.Data
         }
 
         /// <summary>
-        /// anAxis is a bit mask here, not an index, and only its lowest 6 bits are read. For
+        /// anAxisMask is a bit mask here, not an index, and only its lowest 6 bits are read. For
         /// example 0x11 updates axes 0 and 4 in both the local array and the shared Control block.
         /// </summary>
-        private void CorrectHomingSetup(int anAxis, bool aValue)
+        private void CorrectHomingSetup(int anAxisMask, bool aValue)
         {
             int i;
 
             i = 0;
             while (i < MACHPLUGIN_MAX_AXIS_CNT)
             {
-                if ((anAxis & 1) != 0)
+                if ((anAxisMask & 1) != 0)
                 {
                     fHomingSingalSensed[i] = aValue;
                     this.fFaceData->Control[i].Home_Sense = aValue;
                 }
 
-                anAxis = anAxis >> 1;
+                anAxisMask = anAxisMask >> 1;
                 i++;
             }
         }
@@ -448,7 +447,7 @@ namespace App.Data
         {
             uint[] ports = null;
             int i, pin;
-            bool flag, hi;
+            bool driven, flip;
             DevTypes lType;
             uint m;
 
@@ -467,13 +466,13 @@ namespace App.Data
                     m = (uint)1 << (pin - 1);
                     // In debug mode the enable outputs (slots 1..6, outEn1..outEn6 in PostCreate)
                     // are driven at the opposite level.
-                    hi = ((this.fFaceData->Debug_Mode != 0) && (i >= 1) && (i <= 6));
+                    flip = ((this.fFaceData->Debug_Mode != 0) && (i >= 1) && (i <= 6));
                     // The pin is driven when State and Inverted differ: state on and not inverted,
                     // or state off and inverted.
-                    flag = (this.fFaceData->Output_Pins[i].State != 0) != (this.fFaceData->Output_Pins[i].Inverted != 0);
-                    if (hi)
-                        flag = !flag;
-                    if (flag)
+                    driven = (this.fFaceData->Output_Pins[i].State != 0) != (this.fFaceData->Output_Pins[i].Inverted != 0);
+                    if (flip)
+                        driven = !driven;
+                    if (driven)
                     {
                         ports[this.fFaceData->Output_Pins[i].Port - 1] |= m;
                     }
@@ -530,7 +529,7 @@ namespace App.Data
             DescrPin(lTable, 15, DalroRa.InputFuncs.inpCHiLim);
             DescrPin(lTable, 16, DalroRa.InputFuncs.inpCLoLim);
 
-            DescrPin(lTable, 25, DalroRa.InputFuncs.inpEmergency);
+            DescrPin(lTable, Dbg_EStop, DalroRa.InputFuncs.inpEmergency);
             DescrPin(lTable, 22, DalroRa.InputFuncs.inpProbe);
             DescrPin(lTable, 26, DalroRa.InputFuncs.inpTHOn);
             DescrPin(lTable, 27, DalroRa.InputFuncs.inpTHUp);
@@ -585,7 +584,7 @@ namespace App.Data
 
 
         /// <summary>
-        /// Only the managed path releases the device; the shown class has no finalizer.
+        /// Only the managed path releases the device; this class has no finalizer.
         /// </summary>
         protected virtual void Dispose(bool aDisposing)
         {
@@ -903,7 +902,7 @@ namespace App.Data
                     try
                     {
                         // Mask 0x00FF stops every axis bit 0..7, spindle included.
-                        fDevC.StopAxes((uint)0x00FF);
+                        fDevC.StopAxes(0x00FF);
                         if (IsGCodeRunning() && fSecManagerActive)
                         {
                             fNeedEveryCommand = true;
@@ -949,8 +948,7 @@ namespace App.Data
                             speed = 1;
                         if (speed < 0)
                             speed = 0;
-                        int i = (int)(speed * 100);
-                        fPWMOut = i;
+                        fPWMOut = (int)(speed * 100);
                         fSpinStep = 0;
                     }
                 else
