@@ -42,7 +42,7 @@ namespace ZennoRix.Communication
 
             try
             {
-                dev = UsbDevice.OpenUsbDevice(new UsbDeviceFinder((int)a_vid, (int)a_pid, a_serial)) as UsbDevice;
+                dev = UsbDevice.OpenUsbDevice(new UsbDeviceFinder((int)a_vid, (int)a_pid, a_serial));
                 if (dev != null)
                 {
                     IUsbDevice wholeUsbDevice = dev as IUsbDevice;
