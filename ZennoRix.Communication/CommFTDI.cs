@@ -96,7 +96,7 @@ namespace ZennoRix.Communication
                 uint rc_handle = 0;
                 // The serial string already ends in an explicit NUL, so the driver sees a
                 // terminated ASCII name; the extra allocated byte is never written.
-                var result = FT_OpenEx(serial_ptr, (uint)(FT_OPEN_BY_SERIAL_NUMBER | FT_OPEN_MASK), ref rc_handle);
+                var result = FT_OpenEx(serial_ptr, FT_OPEN_BY_SERIAL_NUMBER | FT_OPEN_MASK, ref rc_handle);
                 Marshal.FreeHGlobal(serial_ptr);
 
                 if (result == FT_STATUS.FT_OK)
@@ -323,7 +323,7 @@ namespace ZennoRix.Communication
                         {
                             // Only the low 16 bits of the id are compared, so devices are matched
                             // by product id whatever their vendor bits are.
-                            if ((lpdw_id & (uint)0xFFFF) == 0x8960)
+                            if ((lpdw_id & 0xFFFF) == 0x8960)
                             {
                                 ports[portCount++] = Marshal.PtrToStringAnsi(sn_ptr);
                             }
