@@ -445,7 +445,7 @@ namespace ZennoRix.Communication
         public static extern FT_STATUS FT_Read(uint ftHandle, IntPtr lpBuffer, uint dwBytesToRead, ref uint lpdwBytesReturned);
 
         [DllImport("FTD2XX.dll")]
-        public static extern FT_STATUS FT_Write(uint ftHandle, IntPtr lpBuffer, uint dwBytesToRead, ref uint lpdwBytesWritten);
+        public static extern FT_STATUS FT_Write(uint ftHandle, IntPtr lpBuffer, uint dwBytesToWrite, ref uint lpdwBytesWritten);
 
         [DllImport("FTD2XX.dll")]
         public static extern FT_STATUS FT_SetDataCharacteristics(uint ftHandle, byte uWordLength, byte uStopBits, byte uParity);
