@@ -257,7 +257,7 @@ namespace ZennoRix.Communication
                 // 10060 is the Winsock WSAETIMEDOUT code, raised when Receive blocks longer than
                 // the ReceiveTimeout set by set_read_timeout; only this code is mapped to a
                 // timeout, every other socket error becomes a generic CommException.
-                if (e.NativeErrorCode == 10060)
+                if (e.NativeErrorCode == (int)SocketError.TimedOut)
                 {
                     throw new CommTimeoutException();
                 }
