@@ -290,33 +290,33 @@ namespace App.Data
         private string MDeviceException(ZennoRix.Devices.EMediaException e)
         {
             string res = null;
-            switch (e.Case - 1)
+            switch (e.Case)
             {
-                case EMediaException.ExCases.Unknown:
+                case EMediaException.ExCases.NoData:
                     res = fResMan.GetString("FTDINoData");
                     break;
-                case EMediaException.ExCases.NoData:
+                case EMediaException.ExCases.Enumerate:
                     res = fResMan.GetString("FTDIEnumerate");
                     break;
-                case EMediaException.ExCases.Enumerate:
+                case EMediaException.ExCases.NoDevSelected:
                     res = fResMan.GetString("FTDINoDevSel");
                     break;
-                case EMediaException.ExCases.NoDevSelected:
+                case EMediaException.ExCases.Configure:
                     res = fResMan.GetString("FTDIConfigure");
                     break;
-                case EMediaException.ExCases.Configure:
+                case EMediaException.ExCases.Closing:
                     res = fResMan.GetString("FTDIClosing");
                     break;
-                case EMediaException.ExCases.Closing:
+                case EMediaException.ExCases.Read:
                     res = fResMan.GetString("FTDIRead");
                     break;
-                case EMediaException.ExCases.Read:
+                case EMediaException.ExCases.Write:
                     res = fResMan.GetString("FTDIWrite");
                     break;
-                case EMediaException.ExCases.Write:
+                case EMediaException.ExCases.Common:
                     res = fResMan.GetString("FTDICommon");
                     break;
-                case EMediaException.ExCases.Common:
+                case EMediaException.ExCases.Closed:
                     res = fResMan.GetString("FTDIClosed");
                     break;
                 default:
@@ -361,10 +361,10 @@ namespace App.Data
         private bool DebugOK(ZennoRix.Devices.DevTypes aType, int aPort, int aLine)
         {
             bool res;
-            switch (aType - 1)
+            switch (aType)
             {
-                case DevTypes.Unknown:
                 case DevTypes.PLCMLPT2:
+                case DevTypes.PLCMLPT:
                     if (aPort == 0)
                         res = (((aLine >= 9) && (aLine <= 12)) || (aLine == 14));
                     else if ((aPort >= 1) && (aPort <= 2))
@@ -372,18 +372,18 @@ namespace App.Data
                     else
                         res = false;
                     break;
-                case DevTypes.PLCMLPT:
                 case DevTypes.PLCME1:
                 case DevTypes.CYDEZO4x:
+                case DevTypes.PLCME1b:
                     res = ((aPort == 0) && (((aLine >= 9) && (aLine <= 12)) || (aLine == 14)));
                     break;
-                case DevTypes.PLCME1b:
+                case DevTypes.PLCME3:
                     res = (((aPort >= 0) && (aPort <= 2)) && (((aLine >= 9) && (aLine <= 12)) || (aLine == 14)));
                     break;
-                case DevTypes.PLCME3:
+                case DevTypes.GC1:
                     res = ((aPort == 1) && ((aLine >= 0) && (aLine <= 9)));
                     break;
-                case DevTypes.GC1:
+                case DevTypes.PLC230:
                     res = ((aPort == 0) && (((aLine >= 9) && (aLine <= 12)) || (aLine == 14))) ||
                         (aPort == 1);
                     break;
@@ -403,10 +403,10 @@ namespace App.Data
         {
             bool res;
             
-            switch(aType - 1)
+            switch(aType)
             {
-                case DevTypes.Unknown:
                 case DevTypes.PLCMLPT2:
+                case DevTypes.PLCMLPT:
                     if (aPort == 0)
                         res = (((aLine >= 0) && (aLine <= 8)) || (aLine == 13) || (aLine == 15) || (aLine == 16));
                     else if (aPort == 2)
@@ -414,20 +414,20 @@ namespace App.Data
                     else
                         res = false;
                     break;
-                case DevTypes.PLCMLPT:
                 case DevTypes.PLCME1:
                 case DevTypes.CYDEZO4x:
+                case DevTypes.PLCME1b:
                     res = ((aPort == 0) && 
                             ((((aLine >= 0) && (aLine <= 8)) || (aLine == 13)) || (aLine == 15) || (aLine == 16)));
                     break;
-                case DevTypes.PLCME1b:
+                case DevTypes.PLCME3:
                     res = (((aPort >= 0) && (aPort <= 2)) &&
                              ((((aLine >= 0) && (aLine <= 8)) || (aLine == 13)) || (aLine == 15) || (aLine == 16)));
                     break;
-                case DevTypes.PLCME3:
+                case DevTypes.GC1:
                     res = (((aPort == 0) && (aLine >= 0) && (aLine <= 4)));
                     break;
-                case DevTypes.GC1:
+                case DevTypes.PLC230:
                     res = ((aPort == 0) && (((aLine >= 0) && (aLine <= 8)) || (aLine == 13) || (aLine == 15) || (aLine == 16))) ||
                         (aPort == 2);
                     break;
