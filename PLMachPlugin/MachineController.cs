@@ -697,7 +697,6 @@ namespace App.Data
 
         public unsafe void Connect()
         {
-            ZennoRix.Devices.EMediaException e = null;
 
             try
             {
@@ -729,9 +728,8 @@ namespace App.Data
                 }
                 catch (System.Exception) { }
             }
-            catch (ZennoRix.Devices.EMediaException exc)
+            catch (ZennoRix.Devices.EMediaException e)
             {
-                e = exc;
                 fDevC.Disconnect();
                 DebugMessage(fResMan.GetString("statInitFail") + ": " + MDeviceException(e), true);
             }
@@ -789,7 +787,6 @@ namespace App.Data
         public unsafe void HomeAxis(short aMachAxis)
         {
             int axis, value;
-            ZennoRix.Devices.EMediaException e = null;
 
             if (fDevC.State == null)
                 return;
@@ -825,9 +822,8 @@ namespace App.Data
                     fCanProbe = false;
                     fWasHoming = true;
                 }
-                catch (ZennoRix.Devices.EMediaException exc)
+                catch (ZennoRix.Devices.EMediaException e)
                 {
-                    e = exc;
                     fDevC.Disconnect();
                     DebugMessage(fResMan.GetString("statCommFail") + ": " + MDeviceException(e), true);
                 }
@@ -841,7 +837,6 @@ namespace App.Data
         public void StopJog(short aMechAxis)
         {
             int axis, value;
-            ZennoRix.Devices.EMediaException e = null;
 
             if (fDevC.State == null)
                 return;
@@ -868,9 +863,8 @@ namespace App.Data
                         CorrectHomingSetup(value, false);
                         fDevC.StopAxes((uint)value);
                     }
-                    catch (ZennoRix.Devices.EMediaException exc)
+                    catch (ZennoRix.Devices.EMediaException e)
                     {
-                        e = exc;
                         fDevC.Disconnect();
                         DebugMessage(fResMan.GetString("statCommFail") + ": " + MDeviceException(e), true);
                     }
@@ -881,7 +875,6 @@ namespace App.Data
         public unsafe void HandleControlCode(int aWhich)
         {
             double speed;
-            ZennoRix.Devices.EMediaException e = null;
 
             // Code 4 zeroes the spindle outputs, code 7 reconfigures the device, 65535 or -1 stops
             // all axes, and codes 3 and 5 recompute the spindle from shared data.
@@ -922,9 +915,8 @@ namespace App.Data
                             }
                         }
                     }
-                    catch (ZennoRix.Devices.EMediaException exc)
+                    catch (ZennoRix.Devices.EMediaException e)
                     {
-                        e = exc;
                         fDevC.Disconnect();
                         DebugMessage(fResMan.GetString("statCommFail") + ": " + MDeviceException(e), true);
                     }
