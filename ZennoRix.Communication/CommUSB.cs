@@ -1,7 +1,6 @@
 using System;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
-using System.Runtime.CompilerServices;
 
 namespace ZennoRix.Communication
 {
@@ -21,17 +20,14 @@ namespace ZennoRix.Communication
 
         public bool connected
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return connected_flag; }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static UsbRegDeviceList search(UInt16 a_vid, UInt16 a_pid)
         {
             return UsbDevice.AllDevices.FindAll(new UsbDeviceFinder((int)a_vid, (int)a_pid));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool open(UInt16 a_vid, UInt16 a_pid, string a_serial)
         {
             bool ret;
@@ -75,7 +71,6 @@ namespace ZennoRix.Communication
             return ret;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void close()
         {
             if (dev != null)
@@ -98,25 +93,21 @@ namespace ZennoRix.Communication
             connected_flag = false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void set_read_timeout(Int32 a_to_ms)
         {
             read_timeout = a_to_ms;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void set_write_timeout(Int32 a_to_ms)
         {
             write_timeout = a_to_ms;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void set_pack_checker(IPacketChecker a_checker)
         {
             packet_checker = a_checker;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void send(byte[] a_packet)
         {
             try
@@ -173,7 +164,6 @@ namespace ZennoRix.Communication
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] read()
         {
             byte[] read_packet;
@@ -232,7 +222,6 @@ namespace ZennoRix.Communication
             return read_packet;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void flush()
         {
             // Does nothing when no device has been opened.
@@ -244,7 +233,6 @@ namespace ZennoRix.Communication
             return;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] send_and_read(byte[] a_packet)
         {
             send(a_packet);
@@ -252,7 +240,6 @@ namespace ZennoRix.Communication
             return read();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public CommUSB()
         {
             // These values are passed as the read and write timeouts until the setters are called.

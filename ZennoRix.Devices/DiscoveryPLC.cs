@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.IO.Ports;
 using System.Threading;
-using System.Runtime.CompilerServices;
 using ZennoRix.Tools;
 
 namespace ZennoRix.Devices
@@ -31,7 +30,6 @@ namespace ZennoRix.Devices
         /// </summary>
         private static string[] _hwinfo;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static UARTDevDescr Search(DevFamily family, string a_port_name)
         {
             FlashVer flashver = new FlashVer(0);
@@ -73,7 +71,6 @@ namespace ZennoRix.Devices
                                     DevMediaType.UART, flashver, dev_id, false, a_port_name, false);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static DiscoveryFlags ProbeDevice(string port_name)
         {
             DiscoveryFlags discovery_result = DiscoveryFlags.NoError;
@@ -101,7 +98,6 @@ namespace ZennoRix.Devices
             return discovery_result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool IsDeviceIsConnected(string port_name, out DiscoveryFlags discovery_result)
         {
             bool isconnected = false;
@@ -160,7 +156,6 @@ namespace ZennoRix.Devices
             return isconnected;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static DiscoveryFlags IsPLCAlive(string[] info)
         {
             DiscoveryFlags discovery_result = DiscoveryFlags.NoError;
@@ -188,7 +183,6 @@ namespace ZennoRix.Devices
             return discovery_result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static UInt32 GetNodeId(string[] info, ref DiscoveryFlags discovery_result)
         {
             UInt32 dev_id = 0;
@@ -222,7 +216,6 @@ namespace ZennoRix.Devices
             return dev_id;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static FlashVer GetFlashVer(string[] info, ref DiscoveryFlags discovery_result)
         {
             FlashVer flashver = new FlashVer(0);
@@ -245,7 +238,6 @@ namespace ZennoRix.Devices
             return flashver;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string GetResourceString(int id)
         {
             return (string)ResourceManagerHost.DeviceNameTable.GetString(id);

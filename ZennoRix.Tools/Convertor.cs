@@ -1,13 +1,11 @@
 using System;
 using System.Net;
-using System.Runtime.CompilerServices;
 
 namespace ZennoRix.Tools
 {
     public class Convertor
     {
         // getting values
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static uint ToUInt32(byte[] bytes, int index)
         {
             // Little-endian: bytes 78 56 34 12 give 0x12345678. The caller must supply index+3
@@ -16,7 +14,6 @@ namespace ZennoRix.Tools
                 ((uint)bytes[index + 2] << 16) + ((uint)bytes[index + 3] << 24));
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static UInt16 ToUInt16(byte[] bytes, int index)
         {
             return (ushort)((uint)bytes[index] + ((uint)bytes[index + 1] << 8));
@@ -24,7 +21,6 @@ namespace ZennoRix.Tools
 
 
         //setting values
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void UInt32ToArray(uint aVal, byte[] bytes, int index)
         {
             bytes[index] = (byte)aVal;
@@ -33,7 +29,6 @@ namespace ZennoRix.Tools
             bytes[index + 3] = (byte)(aVal >> 24);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Int32ToArray(int aVal, byte[] bytes, int index)
         {
             bytes[index] = (byte)aVal;
@@ -42,14 +37,12 @@ namespace ZennoRix.Tools
             bytes[index + 3] = (byte)(aVal >> 24);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void UInt16ToArray(UInt16 aVal, byte[] bytes, int index)
         {
             bytes[index] = (byte)aVal;
             bytes[index + 1] = (byte)(aVal >> 8);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void FloatToArray(float aVal, byte[] bytes, int index)
         {
             // BitConverter follows machine byte order, which is little-endian on x86 Windows,
@@ -58,14 +51,12 @@ namespace ZennoRix.Tools
         }
 
         // convert methods   
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string UIntIPToString(uint ip)
         {
             return ((ip >> 0) & 0xff).ToString() + "." + ((ip >> 8) & 0xff).ToString() + "." +
                 ((ip >> 16) & 0xff).ToString() + "." + ((ip >> 24) & 0xff).ToString();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static uint StringToUIntIp(string ip)
         {
             try
@@ -80,7 +71,6 @@ namespace ZennoRix.Tools
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static uint IPAddressToUIntIp(IPAddress ip)
         {
             try
@@ -101,7 +91,6 @@ namespace ZennoRix.Tools
          * Returns 
          * IpAddress or 0.0.0.0 if not able to convert
          */
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static IPAddress LongToIPAddr(long addr, bool needReverse)
         {
             try

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using System.Runtime.CompilerServices;
 
 
 namespace ZennoRix.Tools
@@ -31,7 +30,6 @@ namespace ZennoRix.Tools
         /// <summary>
         /// Reads the form name resource and falls back to the language assembly if that fails.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void GetStr()
         {
             try
@@ -71,7 +69,6 @@ namespace ZennoRix.Tools
         /// Class constructor with passing of the calling assembly.
         /// </summary>
         /// 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public UpdReleaseManager(Assembly calling_ass)
         {
             UpdReleaseDt = new DateTime(2017, 1, 12);
@@ -94,7 +91,6 @@ namespace ZennoRix.Tools
         /// The release time to be saved, in seconds since 1970-01-01
         /// </returns>
         /// 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int UpdReleaseNeeded(DateTime a_currDT, int remTime)
         {
             // A saved value equal to this sentinel is passed back unchanged, so no reminder is
@@ -142,13 +138,11 @@ namespace ZennoRix.Tools
         }
       
       
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Show_ReleaseFrm_Helper(UpdateForm f)
         {
             f.Show();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private int ToUnixSeconds(DateTime dt)
         {
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);

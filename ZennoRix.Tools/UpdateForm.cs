@@ -6,7 +6,6 @@ using System.Threading;
 using System.Diagnostics;
 using System.Reflection;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using Ionic.Zip;
 using System.Resources;
 
@@ -27,7 +26,6 @@ namespace ZennoRix.Tools
 										// 2) the calling ResourceManager of the calling-assembly
 		public ResourceManager GetRM //expose it public
 		{
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			get { 
 				return rM; 
 			}
@@ -40,7 +38,6 @@ namespace ZennoRix.Tools
 		#endregion
 
 		#region constructors
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public UpdateForm(System.Reflection.Assembly calling_ass):base()
 		{
 			rM = new CustomComponentRM(calling_ass,typeof(global::ZennoRix.Tools.UpdateForm).Assembly,typeof(global::ZennoRix.Tools.UpdateForm));
@@ -54,7 +51,6 @@ namespace ZennoRix.Tools
 		#endregion
 
 		#region event Handlers
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void UpdateForm_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			if (e.CloseReason == CloseReason.UserClosing && !downloadComplete)
@@ -64,19 +60,16 @@ namespace ZennoRix.Tools
 				MessageBox.Show(rM.GetString(GetStringResource(824)), rM.GetString(GetStringResource(860)), MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 		}
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void UpdateForm_Load(object sender, EventArgs e)
 		{
 			webClient.DownloadFileAsync(new Uri(url), tempFileName);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void webClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
 		{
 			progressBar.Value = e.ProgressPercentage;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
 			if (e.Error != null)
@@ -96,7 +89,6 @@ namespace ZennoRix.Tools
 		#endregion
 
 		#region utilities
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void ExtractAndStartUpdate()
 		{
 			try
@@ -119,7 +111,6 @@ namespace ZennoRix.Tools
 			}
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void InitializeComponent()
 		{
 			this.progressBar = new System.Windows.Forms.ProgressBar();
@@ -143,7 +134,6 @@ namespace ZennoRix.Tools
 			this.PerformLayout();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
@@ -151,7 +141,6 @@ namespace ZennoRix.Tools
 			base.Dispose(disposing);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static string GetStringResource(int id)
 		{
 			return (string)StringLookup.Boxer.GetString(id);
@@ -159,7 +148,6 @@ namespace ZennoRix.Tools
 
 		#endregion
 		#region OnMachCloseRequest event raise function
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void RaiseCloseRequest(object sender, EventArgs e)
 		{
 			if (OnMachCloseRequest != null) OnMachCloseRequest(sender , e);
