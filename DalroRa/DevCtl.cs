@@ -168,7 +168,7 @@ namespace DalroRa
 				{
 					this.mFtdi = new DevMediaFTDI();
 					this.mMedia = new DevMediaCtl(this.mFtdi);
-					ports = (string[])this.mFtdi.GetPorts();
+					ports = this.mFtdi.GetPorts();
 					foreach ( string port in ports )
 					{
 						try
@@ -178,12 +178,12 @@ namespace DalroRa
 							// that throw EMediaException are skipped, and finally always closes
 							// the port again.
 							this.mMedia.Connect( new DevDescr (DevTypes.CYDEZO23FT, DevMediaType.MEDIA_FTDI, new FlashVer (0), port, false), null);
-							this.mMedia.SendPacket ((byte[])parser.CreateReset(0, null, null, null, 0, 0));
+							this.mMedia.SendPacket (parser.CreateReset(0, null, null, null, 0, 0));
 							Thread.Sleep(200);
-							byte[] data=(byte[])this.mMedia.PeekPacket();
+							byte[] data=this.mMedia.PeekPacket();
 							if ( data != null ) 
 							{
-								DevState state=(DevState)parser.ParseState(data);
+								DevState state=parser.ParseState(data);
 								if ( state!=null )
 									version=state.Version;
 							}
@@ -205,7 +205,7 @@ namespace DalroRa
 				// The result is ordered FTDI, then UDP, then USB, which is not the order of the
 				// searches above.
 				ftdiDevs = DiscoveryFTDI.Search(ports, version);
-				usbDevs = DiscoveryUSB.Search((ushort)0x0403, (ushort)0x8961, aFamily);
+				usbDevs = DiscoveryUSB.Search(0x0403, 0x8961, aFamily);
 				udpDevs = DiscoveryUDP.Search(aFamily);
 				result = new DevDescr[ftdiDevs.Count + usbDevs.Count + udpDevs.Count];
 				ftdiDevs.CopyTo(result, 0);
@@ -364,12 +364,12 @@ namespace DalroRa
 
 				if ( this.DeviceOpen != null )
 				{
-					packet=(byte[])this.mMedia.PeekPacket();
+					packet=this.mMedia.PeekPacket();
 					if ( packet != null )
 					{
 						try
 						{
-							DevState state=(DevState)this.mParser.ParseState(packet);
+							DevState state=this.mParser.ParseState(packet);
 							if ( state != null )
 							{
 								if ( this.Logging )
@@ -527,7 +527,7 @@ namespace DalroRa
 				{
 					foreach ( Packet packet in this.mHoldingPackets )
 					{
-						this.TransmitPacket((byte[])packet.Data());
+						this.TransmitPacket(packet.Data());
 					}
 				}
 			}
@@ -552,7 +552,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreateReset(
+					 this.QueuePacket(this.mParser.CreateReset(
 							DiscretizationUS, Accelerations, Velocities, DefPortOutputs,
 							MaxAccel, SpindleAccel ));
 				}
@@ -572,7 +572,7 @@ namespace DalroRa
 					// is ignored. The device is then disconnected, and the same packet is
 					// broadcast on UDP port 5000 so that devices not reached directly still get
 					// it.
-					this.TransmitPacket((byte[])a_parser.CreateBootloaderBCast ( this.mSelectedDev.Serial ));
+					this.TransmitPacket(a_parser.CreateBootloaderBCast ( this.mSelectedDev.Serial ));
 				}
 
 				catch
@@ -586,7 +586,7 @@ namespace DalroRa
 
 				try
 				{
-					BroadcastPacket ((byte[])a_parser.CreateBootloaderBCast ( this.mSelectedDev.Serial ), 5000);
+					BroadcastPacket (a_parser.CreateBootloaderBCast ( this.mSelectedDev.Serial ), 5000);
 				} 
 
 				catch ( EMediaException )
@@ -605,7 +605,7 @@ namespace DalroRa
 				{
 					// The broadcast on port 5000 below is still sent when disconnectAfter is
 					// false. Failures are written to the log only while a logger exists.
-					this.TransmitPacket((byte[])a_parser.CreateDevLockBCast ( this.mSelectedDev.Serial ));
+					this.TransmitPacket(a_parser.CreateDevLockBCast ( this.mSelectedDev.Serial ));
 				}
 				catch ( System.Exception ex )
 				{
@@ -624,7 +624,7 @@ namespace DalroRa
 
 				try
 				{
-					BroadcastPacket((byte[])a_parser.CreateDevLockBCast ( this.mSelectedDev.Serial ), 5000);
+					BroadcastPacket(a_parser.CreateDevLockBCast ( this.mSelectedDev.Serial ), 5000);
 				}
 
 				catch ( EMediaException ex)
@@ -642,7 +642,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 QueuePacket((byte[])this.mParser.CreateCoords ( InitPositions ));
+					 QueuePacket(this.mParser.CreateCoords ( InitPositions ));
 				}
 			}
 			
@@ -652,7 +652,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreateOutputs ( Outs, PWM, aSpinVel ));
+					 this.QueuePacket(this.mParser.CreateOutputs ( Outs, PWM, aSpinVel ));
 				}
 			}
 
@@ -662,7 +662,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 QueuePacket((byte[])this.mParser.CreateJog ( Axis, FreqHz ));
+					 QueuePacket(this.mParser.CreateJog ( Axis, FreqHz ));
 				}
 			}
 
@@ -672,7 +672,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreateHome ( Axis, FreqHz, aRefPos ));
+					 this.QueuePacket(this.mParser.CreateHome ( Axis, FreqHz, aRefPos ));
 				}
 			}
 
@@ -682,7 +682,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 QueuePacket((byte[])this.mParser.CreateProbe ( AxisNum, FreqHZ, Distances, Accelerations ));
+					 QueuePacket(this.mParser.CreateProbe ( AxisNum, FreqHZ, Distances, Accelerations ));
 				}
 			}
 
@@ -692,7 +692,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 QueuePacket((byte[])this.mParser.CreateStop ( AxesMask ));
+					 QueuePacket(this.mParser.CreateStop ( AxesMask ));
 				}
 			}
 
@@ -702,7 +702,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreateEmpty ( Commands.cmdEStop ));
+					 this.QueuePacket(this.mParser.CreateEmpty ( Commands.cmdEStop ));
 				}
 			}
 
@@ -712,7 +712,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					this.QueuePacket((byte[])this.mParser.CreateSoftLimCfg ( aAxis, aLowLimit, aHighLimit ) );
+					this.QueuePacket(this.mParser.CreateSoftLimCfg ( aAxis, aLowLimit, aHighLimit ) );
 				}
 			}
 
@@ -722,7 +722,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-			 		this.QueuePacket((byte[])this.mParser.CreateSoftLimCtl ( Enabled ));
+			 		this.QueuePacket(this.mParser.CreateSoftLimCtl ( Enabled ));
 				}
 			}
 
@@ -734,7 +734,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreatePinConfig ( InputMap, OutputMap ));
+					 this.QueuePacket(this.mParser.CreatePinConfig ( InputMap, OutputMap ));
 				}
 			}
 
@@ -744,7 +744,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreateHLEnable ());
+					 this.QueuePacket(this.mParser.CreateHLEnable ());
 				}
 			}
 
@@ -761,13 +761,13 @@ namespace DalroRa
 				{
 					if ( this.mParser != null )
 					{
-						this.QueuePacket((byte[])this.mParser.CreateEthParams ( IPAddr, IPMask, IPGate ));
+						this.QueuePacket(this.mParser.CreateEthParams ( IPAddr, IPMask, IPGate ));
 					}
 				}
 				else if ( (this.mSelectedDev != null) &&
 					(this.mSelectedDev.MediaType == DevMediaType.MEDIA_UDP) )
 				{
-					BroadcastPacket((byte[])new Parser_CYDEZO4x().CreateEthParamsBCast
+					BroadcastPacket(new Parser_CYDEZO4x().CreateEthParamsBCast
 						( this.mSelectedDev.Serial, IPAddr, IPMask, IPGate ), 5000 );
 				}
 			}
@@ -783,8 +783,8 @@ namespace DalroRa
 				oldparser=new Parser_CYDEZO4x();
 				// The packet is broadcast with index 0 and without queuing, so it needs no
 				// connection and no confirmation.
-				outpkt=( byte[] ) oldparser.CreateEthParams ( 168470720u, 16777215u, 0u );
-				BroadcastPacket ( (byte[])oldparser.SetIndex ( outpkt, 0 ) );
+				outpkt=oldparser.CreateEthParams ( 168470720u, 16777215u, 0u );
+				BroadcastPacket ( oldparser.SetIndex ( outpkt, 0 ) );
 			}
 
 			/// <summary> calls packet factort to add THC setting command </summary>
@@ -793,7 +793,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 QueuePacket((byte[])this.mParser.CreateTHC ( Delta, Max, Min ));
+					 QueuePacket(this.mParser.CreateTHC ( Delta, Max, Min ));
 				}
 			}
 
@@ -803,7 +803,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 QueuePacket((byte[])this.mParser.CreateJumpOnPierce ( ValueSteps, VelStepsSlice ));
+					 QueuePacket(this.mParser.CreateJumpOnPierce ( ValueSteps, VelStepsSlice ));
 				}
 			}
 
@@ -816,7 +816,7 @@ namespace DalroRa
 				{
 					 // Voltage, SafetyDiff, Kd and Ki are converted by
 					 // THCData.ConvertDoubleToInternal. RegCoeff is passed on as a double.
-					 QueuePacket( (byte[]) this.mParser.CreateTHCVoltage
+					 QueuePacket( this.mParser.CreateTHCVoltage
 					(
 							RegCoeff,
 							THCData.ConvertDoubleToInternal ( Voltage ),
@@ -833,7 +833,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 QueuePacket((byte[])this.mParser.CreateBacklash ( Values ));
+					 QueuePacket(this.mParser.CreateBacklash ( Values ));
 				}
 			}
 
@@ -843,7 +843,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreateFRO ( aFRO ));
+					 this.QueuePacket(this.mParser.CreateFRO ( aFRO ));
 				}
 			}
 
@@ -853,7 +853,7 @@ namespace DalroRa
 			{
 				if ( this.mParser != null )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreatePLC230Ctl ( vref, vpfd, divs, half_curr_mask ));
+					 this.QueuePacket(this.mParser.CreatePLC230Ctl ( vref, vpfd, divs, half_curr_mask ));
 				}
 			}
 			
@@ -865,7 +865,7 @@ namespace DalroRa
 				// packet is built.
 				if ( (this.mParser != null) && !string.IsNullOrEmpty ( a_feature_code ) )
 				{
-					 this.QueuePacket((byte[])this.mParser.CreateFeature ( a_feature_code.Trim() ) );
+					 this.QueuePacket(this.mParser.CreateFeature ( a_feature_code.Trim() ) );
 				}
 			}
 			
@@ -888,7 +888,7 @@ namespace DalroRa
 				// This returns false when no parser exists, when no device is open, when the
 				// packet is shorter than 4 bytes, or when the queue already holds 50 packets.
 				return ( (this.mParser != null)
-					&& this.QueuePacket((byte[])aTraj.Packet() ) );
+					&& this.QueuePacket(aTraj.Packet() ) );
 			}
 
 			/// <summary>
@@ -913,7 +913,7 @@ namespace DalroRa
 					// Numbering, sending and enqueuing happen under one lock. This keeps
 					// mPacketIndex and the queue order the same as the transmit order seen by
 					// ConfirmPackets.
-					byte[] indexed=(byte[])this.mParser.SetIndex ( o, this.mPacketIndex );
+					byte[] indexed=this.mParser.SetIndex ( o, this.mPacketIndex );
 					this.TransmitPacket ( indexed );
 					this.mHoldingPackets.Enqueue ( new Packet ( indexed, this.mPacketIndex ) );
 					// The byte counter wraps from 255 to 0. IndexDistance relies on that wrap.

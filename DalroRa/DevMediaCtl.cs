@@ -101,13 +101,13 @@ namespace DalroRa
                if (mMedia != null)
                {
                                        //пытаемся принять первые два байта пакета
-                  byte[] lData = (byte[])mMedia.ReadData(2);
+                  byte[] lData = mMedia.ReadData(2);
                                        // вдруг не успели принять пакет?
                   while (lData == null) {
                      // Polls every 10 ms with no limit until the media returns the prefix; this is
                      // the point where the thread waits for traffic.
                      Thread.Sleep (10);
-                     lData = (byte[])mMedia.ReadData(2);
+                     lData = mMedia.ReadData(2);
                   }
 
                   if (lData.Length < 2)// не прочитано 2 байта
@@ -120,7 +120,7 @@ namespace DalroRa
                   if (lData.Length < PLen) {
                      int l_pos = lData.Length;
                      byte[] l_add_data =
-                        (byte[])mMedia.ReadData((UInt32)(PLen - lData.Length));
+                        mMedia.ReadData((UInt32)(PLen - lData.Length));
                      // Three extra tries 10 ms apart after the first read; if all return null the
                      // link is flushed and the short packet falls through to the length check
                      // below.
@@ -130,7 +130,7 @@ namespace DalroRa
                      {
                         System.Threading.Thread.Sleep(10);
                         l_add_data =
-                           (byte[])mMedia.ReadData((UInt32)(PLen - lData.Length));
+                           mMedia.ReadData((UInt32)(PLen - lData.Length));
                      }
                      if (l_add_data == null)
                      {

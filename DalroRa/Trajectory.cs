@@ -10,9 +10,7 @@ namespace DalroRa
         public Trajectory(IParser aParser, int aCount, uint aIndex)
         {
             m_Parser = aParser;
-            // The parser's untyped result is cast to byte[], so a parser returning any other type
-            // fails here with an invalid cast.
-            m_Data = (byte[])m_Parser.CreateTrajectory(aCount, aIndex);
+            m_Data = m_Parser.CreateTrajectory(aCount, aIndex);
         }
 
         public void AddMovement(int aNumber, int dx, int dy, int dz, int da, int db, int dc)

@@ -875,7 +875,7 @@ namespace DalroRa.Parsers
                 {
                     if(i < Values.Length)
                     {
-                        Convertor.UInt32ToArray((uint)Values[i], res, i*4 + 4);
+                        Convertor.UInt32ToArray(Values[i], res, i*4 + 4);
                     }
                     else
                     {

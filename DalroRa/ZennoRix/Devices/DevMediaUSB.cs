@@ -35,7 +35,7 @@ namespace ZennoRix.Devices
             // recorded.
             dev = null;
 
-            if ((object)aDevice == null)
+            if (aDevice == null)
                 throw new EMediaException (EMediaException.ExCases.NoDevSelected);
 
             if (aDevice.SerialStr == null)
@@ -86,7 +86,7 @@ namespace ZennoRix.Devices
             try
             {
                 // aSize is not used; the packet length is whatever read returns.
-                byte[] data = (byte[])devUSB.read();
+                byte[] data = devUSB.read();
                 return data;
             }
             catch (CommTimeoutException)
@@ -100,7 +100,7 @@ namespace ZennoRix.Devices
             }
             catch (Exception ex)
             {
-                // Any non-comm exception, including a failed cast, is a read failure too.
+                // Any non-comm exception is a read failure too.
                 throw new EUSBException(EMediaException.ExCases.Read, ex.Message);
             }
         }
@@ -110,7 +110,7 @@ namespace ZennoRix.Devices
         {
             try
             {
-                devUSB.send ((byte[]) (aBytes));
+                devUSB.send (aBytes);
             }
             catch (CommException ex)
             {
