@@ -10,19 +10,19 @@ namespace ZennoRix.Devices
         /// <summary> aCode is kept as HResult, aMessage (a message key) as Message </summary>
         public EMediaException(ExCases aCase, int aCode, string aMessage) : base(aMessage)
         {
-            __ec = aCase;
+            mCase = aCase;
             HResult = aCode;
             // The first frame outside the exception classes is where it was thrown; -1 when the
             // build carries no line information.
-            __line = -1;
+            mLine = -1;
             foreach (StackFrame frame in new StackTrace(true).GetFrames())
             {
                 if (!typeof(EMediaException).IsAssignableFrom(frame.GetMethod().DeclaringType))
                 {
                     if (frame.GetFileName() != null)
                     {
-                        __file = frame.GetFileName();
-                        __line = frame.GetFileLineNumber();
+                        mFile = frame.GetFileName();
+                        mLine = frame.GetFileLineNumber();
                     }
                     break;
                 }

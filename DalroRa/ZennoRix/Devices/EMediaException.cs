@@ -29,27 +29,27 @@ namespace ZennoRix.Devices
         /// <summary>
         /// Set elsewhere in the partial class; these properties only expose them.
         /// </summary>
-        private ExCases __ec;
-        private int __line;
-        private string __file;
+        private ExCases mCase;
+        private int mLine;
+        private string mFile;
 
         /// <summary>
         /// Source line and file recorded with the error, for diagnostics.
         /// </summary>
         public int Line
         {
-            get { return __line; }
+            get { return mLine; }
         }
 
         public string File
         {
-            get { return __file; }
+            get { return mFile; }
         }
 
         // извлечь причину
         public ExCases Case
         {
-            get { return __ec; }
+            get { return mCase; }
         }
     }
 
