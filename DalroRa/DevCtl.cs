@@ -534,13 +534,13 @@ namespace DalroRa
 
 			/// <summary> transmits one packet and logs it if logging is enabled </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			private void TransmitPacket ( byte[] o )
+			private void TransmitPacket ( byte[] aPacket )
 			{
 				if ( this.Logging )
 				{
-					this.mLogger.AddCommand ( o );
+					this.mLogger.AddCommand ( aPacket );
 				}
-				this.mMedia.SendPacket ( o );
+				this.mMedia.SendPacket ( aPacket );
 			}
 
 			/// <summary>
@@ -896,13 +896,13 @@ namespace DalroRa
 			/// returns false if no device is open, the packet is invalid or the buffer is full
 			/// </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			private bool QueuePacket ( byte[] o )
+			private bool QueuePacket ( byte[] aPacket )
 			{
 				if ( this.DeviceOpen == null )
 					return ( false );
 				// Packets shorter than 4 bytes are rejected before the parser writes an index into
 				// them.
-				if ( (o == null) || (o.Length < 4) )
+				if ( (aPacket == null) || (aPacket.Length < 4) )
 					return ( false );
 				lock ( DevCtl.sSyncRoot )
 				{
@@ -913,7 +913,7 @@ namespace DalroRa
 					// Numbering, sending and enqueuing happen under one lock. This keeps
 					// mPacketIndex and the queue order the same as the transmit order seen by
 					// ConfirmPackets.
-					byte[] indexed=this.mParser.SetIndex ( o, this.mPacketIndex );
+					byte[] indexed=this.mParser.SetIndex ( aPacket, this.mPacketIndex );
 					this.TransmitPacket ( indexed );
 					this.mHoldingPackets.Enqueue ( new Packet ( indexed, this.mPacketIndex ) );
 					// The byte counter wraps from 255 to 0. IndexDistance relies on that wrap.
