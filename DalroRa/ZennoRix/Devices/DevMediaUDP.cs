@@ -49,16 +49,16 @@ namespace ZennoRix.Devices
         /// <summary>
         /// Поиск соотв. IPDevDescr descriptor
         /// </summary>
-        private IPDevDescr FindIPDevice(DevDescr o)
+        private IPDevDescr FindIPDevice(DevDescr aDevice)
         {
             // Performs a fresh network discovery on every lookup, so Connect costs a full search
             // of the device's family.
-            foreach (DevDescr w in DiscoveryUDP.Search(o.Family))
+            foreach (DevDescr found in DiscoveryUDP.Search(aDevice.Family))
             {
                // Matching relies on DevDescr.Equals, letting a plain descriptor find its
                // IP-capable counterpart from the search.
-               if (w.Equals(o))
-                  return (w as IPDevDescr);
+               if (found.Equals(aDevice))
+                  return (found as IPDevDescr);
             }
             return null;
         }
@@ -74,7 +74,7 @@ namespace ZennoRix.Devices
             // Cleared before the search so that a throw below leaves no stale device.
             mDevice = null;
             ipDev = FindIPDevice(aDevice);
-            // o must be non-null; a null argument fails on o.Family before this check.
+            // aDevice must be non-null; a null argument fails on aDevice.Family before this check.
             if (ipDev == null)
                 throw new EMediaException(EMediaException.ExCases.NoDevSelected, 2, "EMUDP5");
             if (ipDev.Address == null)
