@@ -138,8 +138,7 @@ namespace ZennoRix.Devices
         {
             // Uses a separate throwaway CommUDP, so broadcasting works without a connection and
             // does not touch mComm.
-            CommUDP t = new CommUDP();
-            t.send_bcast(aData, cPort);
+            new CommUDP().send_bcast(aData, cPort);
         }
 
         /// <summary>
@@ -150,8 +149,7 @@ namespace ZennoRix.Devices
         /// <param name="aPort">Порт для отсылки ( 0 (zero) for auto assign)</param>
         public static void SendBroadcast(byte[] aData, ushort aPort)
         {
-            CommUDP t = new CommUDP();
-            t.send_bcast(aData, aPort);
+            new CommUDP().send_bcast(aData, aPort);
         }
 
         /// <summary>
