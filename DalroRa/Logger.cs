@@ -20,7 +20,7 @@ namespace DalroRa
 		/// Holds the working directory. The Logs folder lives under it.
 		/// </summary>
 		private string m_path;
-		private string m_fname;
+		private string m_logdir;
 		private StreamWriter m_sw;
 		private FileStream m_fs;
 		private IParser m_parser;
@@ -56,18 +56,18 @@ namespace DalroRa
 			try
 			{
 				m_path = Environment.CurrentDirectory;
-				m_fname = Path.Combine(m_path, "Logs");
-				strlog = Path.Combine(m_fname, FileName) + ".log";
-				log1 = Path.Combine(m_fname, FileName) + ".1.log";
-				log2 = Path.Combine(m_fname, FileName) + ".2.log";
-				log3 = Path.Combine(m_fname, FileName) + ".3.log";
-				log4 = Path.Combine(m_fname, FileName) + ".4.log";
+				m_logdir = Path.Combine(m_path, "Logs");
+				strlog = Path.Combine(m_logdir, FileName) + ".log";
+				log1 = Path.Combine(m_logdir, FileName) + ".1.log";
+				log2 = Path.Combine(m_logdir, FileName) + ".2.log";
+				log3 = Path.Combine(m_logdir, FileName) + ".3.log";
+				log4 = Path.Combine(m_logdir, FileName) + ".4.log";
 
 				//remove logs left in the working directory
 				DeleteOldLogs(Path.Combine(m_path, FileName));
 
-				if (!Directory.Exists(m_fname))
-					Directory.CreateDirectory(m_fname);
+				if (!Directory.Exists(m_logdir))
+					Directory.CreateDirectory(m_logdir);
 
 				//keep the previous logs
 				if (File.Exists(log4))
@@ -95,9 +95,7 @@ namespace DalroRa
 			m_logTraj = LogTrajectory;
 			if (m_logTraj)
 			{
-				// m_fname holds the Logs folder path here, not a file name, so the binary file
-				// goes to Logs\tmp.
-				bindir = Path.Combine(m_fname, "tmp");
+				bindir = Path.Combine(m_logdir, "tmp");
 				if (!Directory.Exists(bindir))
 					Directory.CreateDirectory(bindir);
 				m_fs = new FileStream(Path.Combine(bindir, FileName) + ".bin", FileMode.Create);
