@@ -586,7 +586,7 @@ namespace DalroRa
 
 				try
 				{
-					BroadcastPacket (a_parser.CreateBootloaderBCast ( this.mSelectedDev.Serial ), 5000);
+					BroadcastPacket (a_parser.CreateBootloaderBCast ( this.mSelectedDev.Serial ), DevMediaUDP.cPort);
 				} 
 
 				catch ( EMediaException )
@@ -624,7 +624,7 @@ namespace DalroRa
 
 				try
 				{
-					BroadcastPacket(a_parser.CreateDevLockBCast ( this.mSelectedDev.Serial ), 5000);
+					BroadcastPacket(a_parser.CreateDevLockBCast ( this.mSelectedDev.Serial ), DevMediaUDP.cPort);
 				}
 
 				catch ( EMediaException ex)
@@ -768,7 +768,7 @@ namespace DalroRa
 					(this.mSelectedDev.MediaType == DevMediaType.MEDIA_UDP) )
 				{
 					BroadcastPacket(new Parser_CYDEZO4x().CreateEthParamsBCast
-						( this.mSelectedDev.Serial, IPAddr, IPMask, IPGate ), 5000 );
+						( this.mSelectedDev.Serial, IPAddr, IPMask, IPGate ), DevMediaUDP.cPort );
 				}
 			}
 

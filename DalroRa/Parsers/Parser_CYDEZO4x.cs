@@ -249,7 +249,7 @@ namespace DalroRa.Parsers
                     throw new EParser("Unknown device job");
             }
 
-            s.AxisState = new AxisStates[6];
+            s.AxisState = new AxisStates[AXES_CNT];
             // Axis states are packed three bits per axis starting at axis 0 in the low bits; six
             // axes use 18 bits. Example: 0x0A (binary 001 010) gives axis 0 homing and axis 1
             // jogging. Codes 4 to 7 map to unknown.
@@ -299,7 +299,7 @@ namespace DalroRa.Parsers
 
             s.Referenced = aData[7];
 
-            s.Position = new Int32[6];
+            s.Position = new Int32[AXES_CNT];
             for(int ai = 0; ai<s.Position.Length; ai++)
                 s.Position[ai] = (Int32)Convertor.ToUInt32(aData, (ai+3)*4);
 
@@ -307,12 +307,12 @@ namespace DalroRa.Parsers
             s.TrajCount = Convertor.ToUInt32(aData, 40);
             s.DevTime = Convertor.ToUInt32(aData, 44);
 
-            s.Inputs = new uint[3];
+            s.Inputs = new uint[PORT_CNT];
             s.Inputs[0] = Convertor.ToUInt32(aData, 52);
             s.Inputs[1] = Convertor.ToUInt32(aData, 56);
             s.Inputs[2] = Convertor.ToUInt32(aData, 60);
 
-            s.Outputs = new uint[3];
+            s.Outputs = new uint[PORT_CNT];
             // Outputs are filled from the same words as the inputs; the status packet carries no
             // separate output field.
             s.Outputs[0] = s.Inputs[0];
@@ -495,7 +495,7 @@ namespace DalroRa.Parsers
             byte[] res = CreateHeader(COORD_LENGTH, Commands.cmdCoords);
 
             // At most six positions are written. Unused axis slots stay zero.
-            int lim = (6 <= Positions.Length) ? 6 : Positions.Length;
+            int lim = (AXES_CNT <= Positions.Length) ? AXES_CNT : Positions.Length;
 
             for(int i=0; i<lim; i++)
             {
@@ -925,7 +925,7 @@ namespace DalroRa.Parsers
 
             // The length field holds only 16 bits, so the payload must stay under 65530 bytes for
             // the header to match the array.
-            byte[] res = CreateHeader((ushort)(6 + cc), Commands.cmdFeatures);
+            byte[] res = CreateHeader((ushort)(EMPTY_LENGTH + cc), Commands.cmdFeatures);
             Array.Copy(dat, 0, res, 4, cc);
             return res;
         }
