@@ -86,8 +86,7 @@ namespace ZennoRix.Devices
             try
             {
                 // aSize is not used; the packet length is whatever read returns.
-                byte[] data = devUSB.read();
-                return data;
+                return devUSB.read();
             }
             catch (CommTimeoutException)
             {
