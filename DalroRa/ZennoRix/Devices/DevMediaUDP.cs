@@ -175,7 +175,6 @@ namespace ZennoRix.Devices
             {
                 throw new EMediaException(ex.Message, EMediaException.ExCases.Read);
             }
-           return null;
         }
 
         /// <summary>
