@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using ZennoRix.Devices;
 using ZennoRix.Tools;
@@ -54,7 +53,6 @@ namespace DalroRa
 			public bool Connected
 			{
 				// Every member carries NoInlining, so each one stays a real method call.
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return ((DeviceOpen != null) && mConnected); }
 			}
 
@@ -64,7 +62,6 @@ namespace DalroRa
 			/// </summary>
 			public bool Connecting
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return ((DeviceOpen != null) && !mConnected && 
 					(mLastStateTime.AddMilliseconds (500.0) > DateTime.Now)); }
 			}
@@ -72,73 +69,60 @@ namespace DalroRa
 			/// <summary> device currently connected </summary>
 			public DevDescr DeviceOpen
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return ((mMedia == null) ? null : mMedia.Connected); }
 			}
 
 			/// <summary> last valid device state parsed off ethe device </summary>
 			public DevState State
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return mState; }
 			}
 
 			/// <summary> set this to true to enable logging, log object must be null of dctl not connected </summary>
 			public bool Logging
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return (mLogging && (mLogger != null)); }
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				set { mLogging = value;  }
 			}
 
 			/// <summary> returns the logger object </summary>
 			public Logger GetLogger
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return mLogger; }
 			}
 
 			/// <summary> set to true to log kinematic trajectory packets (usually useless) </summary>
 			public bool LogTraj
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return (Logging && mLogTraj); }
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				set { mLogTraj = value; }
 			}
 
 			/// <summary> returns active packet parser </summary>
 			public IParser Parser
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return mParser; }
 			}
 
 			/// <summary> returns currently slected device </summary>
 			public DevDescr SelectedDev
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return mSelectedDev; }
 			}
 
 			/// <summary> returns true if the last features packet contained feature code 25 </summary>
 			public bool Get25thFeature
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return m25thFeature; }
 			}
 
 			/// <summary> returns a manager of firmware updates </summary>
 			public UpdReleaseManager MachUpdate
 			{
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				get { return mMachUpdate; }
-				[MethodImpl(MethodImplOptions.NoInlining)]
 				set { mMachUpdate = value; }
 			}
 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public DevCtl ( string aVersion, Assembly entryAssembly )
 			{
 				// mVersion is first set to an empty string and then replaced by aVersion.
@@ -150,7 +134,6 @@ namespace DalroRa
 			}
 
 			/// <summary> updates internal list of controllers and returns it </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public DevDescr[] GetPorts ( DevFamily aFamily )
 			{
 				uint version;
@@ -215,7 +198,6 @@ namespace DalroRa
 			}
 
 			/// <summary> sets currently active device in internal variable SelectedDev </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SelectDevice ( DevDescr aDevice )
 			{
 				this.Disconnect();
@@ -223,7 +205,6 @@ namespace DalroRa
 			}
 
 			/// <summary> connects to a device set in variable SelectedDev </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public bool Connect ()
 			{
 				DevMediaType media;
@@ -324,7 +305,6 @@ namespace DalroRa
 			/// manual disconnect from a device.
 			/// partially ignores timing, so may be fooled with a surviving comm tread
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void Disconnect ()
 			{
 				if ( this.mLogger!=null )
@@ -356,7 +336,6 @@ namespace DalroRa
 			///		false - no valid state read for some reasin, Connected member is set to false.
 			/// if the state is valid, it can be read out from the member State
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public bool UpdateState ()
 			{
 				byte[] packet;
@@ -423,7 +402,6 @@ namespace DalroRa
 			}
 
 			/// <summary> looks for feature code 25 in a features packet </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private bool Has25thFeature ( byte[] aPacket )
 			{
 				byte last=aPacket[3];
@@ -439,7 +417,6 @@ namespace DalroRa
 			}
 
 			/// <summary> drops packets already confirmed by the device </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void ConfirmPackets ()
 			{
 				lock ( DevCtl.sSyncRoot )
@@ -460,7 +437,6 @@ namespace DalroRa
 			}
 
 			/// <summary> signed distance between two 8-bit packet indices </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private int IndexDistance ( int aIndex, int aLastValid )
 			{
 				int distance;
@@ -480,7 +456,6 @@ namespace DalroRa
 			}
 
 			/// <summary> returns number of packets not yet confirmed </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public int PacketCount ()
 			{
 				lock ( DevCtl.sSyncRoot )
@@ -490,7 +465,6 @@ namespace DalroRa
 			}
 
 			/// <summary> returns number of packets free in the reception buffer </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public int PacketBufFreeCount ()
 			{
 				lock ( DevCtl.sSyncRoot )
@@ -502,7 +476,6 @@ namespace DalroRa
 			}
 
 			/// <summary> drops out packets, which didn't get confirmation on the level of a protocol </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void FlushHoldingPackets ()
 			{
 				this.ConfirmPackets();
@@ -515,7 +488,6 @@ namespace DalroRa
 			}
 
 			/// <summary> transmits all remaining packets </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SendHoldingPackets ()
 			{
 				// Packets already confirmed are removed first, so only unconfirmed ones are sent
@@ -533,7 +505,6 @@ namespace DalroRa
 			}
 
 			/// <summary> transmits one packet and logs it if logging is enabled </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private void TransmitPacket ( byte[] aPacket )
 			{
 				if ( this.Logging )
@@ -546,7 +517,6 @@ namespace DalroRa
 			/// <summary>
 			///  calls packet factory to initialize controller with parameters provided
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void Init ( ushort DiscretizationUS, uint[] Accelerations, uint[] Velocities,
 					  uint[] DefPortOutputs, uint MaxAccel, uint SpindleAccel )
 			{
@@ -559,7 +529,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to send bootloader start command </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void Bootloader ()
 			{
 				IParser a_parser = this.mParser;
@@ -594,7 +563,6 @@ namespace DalroRa
 			}
 
 			/// <summary> locks mach3 input port based on entry in device descriptor </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void LockMach3 ( bool disconnectAfter = true )
 			{
 				IParser a_parser = this.mParser;
@@ -637,7 +605,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to set coordinates </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetCoords ( int[] InitPositions )
 			{
 				if ( this.mParser != null )
@@ -647,7 +614,6 @@ namespace DalroRa
 			}
 			
 			/// <summary> calls packet factory to send GPIO bits </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetOutputs ( uint[] Outs, byte PWM, int aSpinVel )
 			{
 				if ( this.mParser != null )
@@ -657,7 +623,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to start jogging </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void JogStart ( uint Axis, int FreqHz )
 			{
 				if ( this.mParser != null )
@@ -667,7 +632,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to set homing with given paramters </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void HomeStart ( uint Axis, int FreqHz, int aRefPos )
 			{
 				if ( this.mParser != null )
@@ -677,7 +641,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to probe </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void ProbeStart ( uint AxisNum, int FreqHZ, int[] Distances, uint[]Accelerations )
 			{
 				if ( this.mParser != null )
@@ -687,7 +650,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to stop specified axes </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void StopAxes ( uint AxesMask )
 			{
 				if ( this.mParser != null )
@@ -697,7 +659,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to stop all axes and clears outputs </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void EStop ()
 			{
 				if ( this.mParser != null )
@@ -707,7 +668,6 @@ namespace DalroRa
 			}
 
 			/// <summary> configures software limit switches </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SoftLimCfg ( uint aAxis, int aLowLimit, int aHighLimit )
 			{
 				if ( this.mParser != null )
@@ -717,7 +677,6 @@ namespace DalroRa
 			}
 
 			/// <summary> enables or disables software limit switches </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SoftLimCtl ( bool Enabled )
 			{
 				if ( this.mParser != null )
@@ -729,7 +688,6 @@ namespace DalroRa
 			/// <summary>
 			///  configures input and output pins, specified by hashtable of indices and logic level
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void PinConfig ( Hashtable InputMap, Hashtable OutputMap )
 			{
 				if ( this.mParser != null )
@@ -739,7 +697,6 @@ namespace DalroRa
 			}
 
 			/// <summary> disables estop created by pin configuration command </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void HLEnable ()
 			{
 				if ( this.mParser != null )
@@ -751,7 +708,6 @@ namespace DalroRa
 			/// <summary>
 			/// sends ethernet configuration command to controller
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void CfgEthernet ( uint IPAddr, uint IPMask, uint IPGate )
 			{
 				// Connected devices get the parameters as a numbered, queued packet. Unconnected
@@ -775,7 +731,6 @@ namespace DalroRa
 			/// <summary>
 			///  Restores ethernet configuration on controllers to default by a broadcast packet.
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public static void RestoreEthernet ()
 			{
 				Parser_CYDEZO4x oldparser;
@@ -788,7 +743,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factort to add THC setting command </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetTHC ( int Delta, int Max, int Min )
 			{
 				if ( this.mParser != null )
@@ -798,7 +752,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to set jump on pierce with given parameters </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetTHCJumpOnPierce ( uint ValueSteps, int VelStepsSlice )
 			{
 				if ( this.mParser != null )
@@ -808,7 +761,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory for voltare based regulation </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetTHCVoltage ( double RegCoeff, double Voltage, double SafetyDiff,
 				  uint MinVelocity, uint SxSy, double Kd, double Ki )
 			{
@@ -828,7 +780,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to set backlash values </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetBacklash ( uint[] Values)
 			{
 				if ( this.mParser != null )
@@ -838,7 +789,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet frctory to set FRO value </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetFRO ( uint aFRO )
 			{
 				if ( this.mParser != null )
@@ -848,7 +798,6 @@ namespace DalroRa
 			}
 
 			/// <summary> calls packet factory to set PWM properties of drivers </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetDrvPWMs ( uint[] vref, uint[] vpfd, uint[] divs, uint half_curr_mask )
 			{
 				if ( this.mParser != null )
@@ -858,7 +807,6 @@ namespace DalroRa
 			}
 			
 			/// <summary> calls packet factory to switch featutes on/off </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void SetFeature ( string a_feature_code )
 			{
 				// A null or empty code sends nothing. Surrounding whitespace is trimmed before the
@@ -870,7 +818,6 @@ namespace DalroRa
 			}
 			
 			/// <summary> calls packet factory and returns ITrajectory object </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public ITrajectory CreateTrajectory (  
 				int aCount, uint aIndex  )
 			{
@@ -882,7 +829,6 @@ namespace DalroRa
 			/// return true on success ( no coherency stuff handled here )
 			/// false if request failed, e.g. not correct aFile or internal error
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public bool SendTrajectory ( ITrajectory aTraj )
 			{
 				// This returns false when no parser exists, when no device is open, when the
@@ -895,7 +841,6 @@ namespace DalroRa
 			/// numbers a packet, transmits it and keeps it until the device confirms it.
 			/// returns false if no device is open, the packet is invalid or the buffer is full
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private bool QueuePacket ( byte[] aPacket )
 			{
 				if ( this.DeviceOpen == null )
@@ -923,7 +868,6 @@ namespace DalroRa
 			}
 
 			/// <summary> broadcasts a packet over UDP </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static bool BroadcastPacket ( byte[] aPacket )
 			{
 				DevMediaUDP.SendBroadcast ( aPacket );
@@ -931,7 +875,6 @@ namespace DalroRa
 			}
 
 			/// <summary> broadcasts a packet over UDP to the given port </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			private static bool BroadcastPacket ( byte[] aPacket, ushort aPort )
 			{
 				DevMediaUDP.SendBroadcast ( aPacket, aPort );
@@ -939,7 +882,6 @@ namespace DalroRa
 			}
 
 		/// <summary> adds a string to the log if logging is enabled </summary>
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void LogString ( string a_string )
 		{
 			if ( this.Logging )
@@ -961,7 +903,6 @@ namespace DalroRa
 			/// a_time - current time
 			/// a_reminderTime - how often reminders should occur when updates available
 			/// </summary>
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			public int CheckForUpdatePlugIn(DateTime a_time,
 				int a_reminderTime )
 		{
@@ -971,7 +912,6 @@ namespace DalroRa
 				this.mMachUpdate.UpdReleaseNeeded(a_time, a_reminderTime);
 		}		   
 
-			[MethodImpl(MethodImplOptions.NoInlining)]
 			static DevCtl()
 			{
 				sSyncRoot = new object();

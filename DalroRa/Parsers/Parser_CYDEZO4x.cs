@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 
 using DalroRa.Packets;
 using ZennoRix.Tools;
@@ -68,7 +67,6 @@ namespace DalroRa.Parsers
         //--------------------------------------------------
         protected CRCTool mCRCTool;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public Parser_CYDEZO4x()
         {
             mCRCTool = new CRCTool();
@@ -77,7 +75,6 @@ namespace DalroRa.Parsers
 
 
         //Convert pin descriptor to interface index
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual int Pin2Index(PinDescriptor Pin)
         {
             int res;
@@ -107,7 +104,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual PinDescriptor Index2Pin(int Index, PinDescriptor.Direction dir)
         {
             PinDescriptor res = new PinDescriptor(dir, 0, 0, (Index & 0x80) != 0);
@@ -137,39 +133,33 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DalroRa.Packets.Commands GetCommand(byte[] aData)
         {
             // The command code is read from byte 2, which comes right after the 16-bit length.
             return (Commands)aData[2];
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetLength(byte[] aData)
         {
             // The length is 16 bits, low byte first.
             return aData[0] + (aData[1] << 8);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetLength(byte[] aData, ushort aLen)
         {
             Convertor.UInt16ToArray(aLen, aData, 0);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetCommand(byte[] aData, Commands aCmd)
         {
             aData[2] = (byte)aCmd;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte GetIndex(byte[] aData)
         {
             return aData[3];
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] SetIndex(byte[] aData, byte aIndex)
         {
             // Changing the index byte changes the checksum, so the CRC is recomputed in place and
@@ -179,7 +169,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected byte[] CreateHeader(ushort aLen, Commands aCmd)
         {
             // The new array is zero-filled. Length and command are set here, but the CRC tail is
@@ -191,14 +180,12 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual DevState ParseState(byte[] aData)
         {
             return ParseState(aData, STAT_LENGTH);
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public DevState ParseState(byte[] aData, uint aExpectedPackLength)
         {
             // The first two bytes hold the packet length, low byte first. It must agree with the
@@ -338,7 +325,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateEmpty(Commands aCmd)
         {
             //Create packet data
@@ -346,7 +332,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateOutputs(UInt32[] Outs, byte PWM, int aSpinVel)
         {
             byte[] res = CreateHeader(SET_OUT_LENGTH, Commands.cmdSetOutputs);
@@ -368,7 +353,6 @@ namespace DalroRa.Parsers
             return res;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateJog(uint AxisNum, int FreqHZ)
         {
             byte[] res = CreateHeader(JOG_LENGTH, Commands.cmdJog);
@@ -378,7 +362,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateHome(uint AxisNum, int FreqHZ, int aRefPos)
         {
             byte[] res = CreateHeader(HOME_LENGTH, Commands.cmdHome);
@@ -389,7 +372,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateProbe(uint AxisNum, int FreqHZ, int[] Distances, uint[] Accelerations)
         {
             byte[] res = CreateHeader(PROBE_LENGTH, Commands.cmdProbe);
@@ -421,7 +403,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateStop(uint AxisMask)
         {
             byte[] res = CreateHeader(STOP_LENGTH, Commands.cmdStopMoving);
@@ -430,7 +411,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateReset(uint DiscrUS, uint[] Accelerations, uint[] Velocities, uint[] DefPortOutputs, uint MaxCorrAccel, uint SpindleAccel)
         {
             byte[] res = CreateHeader(RESET_LENGTH, Commands.cmdReset);
@@ -489,7 +469,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateCoords(int[] Positions)
         {
             byte[] res = CreateHeader(COORD_LENGTH, Commands.cmdCoords);
@@ -506,7 +485,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateSoftLimCfg(uint AxisNum, int Low, int High)
         {
             byte[] res = CreateHeader(SOFTLIMCFG_LENGTH, Commands.cmdSoftLimCfg);
@@ -517,7 +495,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateSoftLimCtl(bool Enabled)
         {
             byte[] res = CreateHeader(SOFTLIMCTL_LENGTH, Commands.cmdSoftLimCtl);
@@ -527,7 +504,6 @@ namespace DalroRa.Parsers
 
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreatePinConfig(Hashtable InputMap, Hashtable OutputMap)
         {
             byte[] res = CreateHeader(CONF_PINS_LENGTH, Commands.cmdPinconfig);
@@ -755,14 +731,12 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateHLEnable()
         {
             return CreateHeader(HLE_LENGTH, Commands.cmdHLEnable);
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateEthParams(uint IPAddr, uint IPMask, uint IPGate)
         {
             byte[] res = CreateHeader(CONF_ETH_LENGTH, Commands.cmdEthParm);
@@ -775,7 +749,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateEthParamsBCast(uint Serial, uint IPAddr, uint IPMask, uint IPGate)
         {
             byte[] res = CreateHeader(CONF_ETH_BCAST_LENGTH, Commands.cmdEthParmBCast);
@@ -794,7 +767,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateBootloaderBCast(uint Serial)
         {
             byte[] res = CreateHeader(CONF_BOOTLOADER_BCAST_LENGTH, Commands.cmdBootloader);
@@ -803,7 +775,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateDevLockBCast(uint Serial)
         {
             byte[] res = CreateHeader(CONF_DEVLOCK_BCAST_LENGTH, Commands.cmdLockDeviceBCast);
@@ -812,7 +783,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateTHC(int Delta, int Max, int Min)
         {
             byte[] res = CreateHeader(CONF_THC_LENGTH, Commands.cmdTHC);
@@ -825,7 +795,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateTHCVoltage(
                                     double aRegCoeff,
                                     uint DesiredVoltage,
@@ -853,7 +822,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateFRO(uint aFRO)
         {
             byte[] res = CreateHeader(CONF_FRO_LENGTH, Commands.cmdFRO);
@@ -862,7 +830,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateBacklash(uint[] Values)
         {
             // This packet is 30 bytes long and holds six 4-byte values at offsets 4..27 ahead of
@@ -889,14 +856,12 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual byte[] CreatePLC230Ctl(uint[] VREF, uint[] VPFD, uint[] dividers, uint half_curr_mask)
         {
             return CreateEmpty(Commands.cmdDrvPWMs);
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateFeature(string a_data)
         {
             if(a_data == null)
@@ -931,7 +896,6 @@ namespace DalroRa.Parsers
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateJumpOnPierce(uint a_jump_steps, int a_jump_vel_steps_slice)
         {
             byte[] res = CreateHeader(JUMP_PIERCE_LENGTH, Commands.cmdJumpOnPierce);
@@ -940,7 +904,6 @@ namespace DalroRa.Parsers
             return res;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] CreateTrajectory(int aCount, uint aIndex)
         {
             // Size is 10 + 24*aCount. The count is stored in one byte and the length in 16 bits,
@@ -964,7 +927,6 @@ namespace DalroRa.Parsers
         /// the count given to CreateTrajectory or the writes fall past the array. No CRC is added
         /// here.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public byte[] AddTrajectory(byte[] aPacket, int aNumber, int dx, int dy, int dz, int da, int db, int dc)
         {
             //Buildup
@@ -982,7 +944,6 @@ namespace DalroRa.Parsers
         //------------------------------------------------------
 
         //Add checksum - base for all data packets (huh, except responses, but they are validated in another place)
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected byte[] AddCRC(byte[] bytes)
         {
             // The length in the packet includes the CRC field, so the checksum covers everything

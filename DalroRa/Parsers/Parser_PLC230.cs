@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using ZennoRix.Tools;
 using DalroRa;
 using DalroRa.Packets;
