@@ -84,13 +84,13 @@ namespace Firmware.Flashing
         }
 
         /// <summary>
-        /// Returns at once. The work runs on a thread-pool delegate, and CompletedThree closes the
+        /// Returns at once. The work runs on a thread-pool delegate, and FlashCompleted closes the
         /// channel once it ends.
         /// </summary>
         public void Program(byte[] FwBody)
         {
-            WriteCallback Async = BoostThree;
-            AsyncCallback Completed = CompletedThree;
+            WriteCallback Async = Flash;
+            AsyncCallback Completed = FlashCompleted;
 
             Async.BeginInvoke(FwBody, Completed, null);
         }
@@ -100,61 +100,61 @@ namespace Firmware.Flashing
         /// when the final code is NULL. Other exception types are not caught and leave the handler
         /// uncalled.
         /// </summary>
-        private bool BoostThree(byte[] FwBody)
+        private bool Flash(byte[] FwBody)
         {
             FlashResult Boost = 0;
             try
             {
                 ((CommChannel)Com).Open();
 
-                Boost = Concatenate();
+                Boost = Reset();
 
                 if (Boost != 0)
                 {
-                    ThrowException(Boost, "Could not open port");
+                    ReportCompleted(Boost, "Could not open port");
                     return false;
                 }
 
-                Boost = Steps(FwBody);
+                Boost = WriteFirmware(FwBody);
 
                 if (Boost != 0)
                 {
-                    ThrowException(Boost, "Could not load firmware");
+                    ReportCompleted(Boost, "Could not load firmware");
                     return false;
                 }
 
-                Boost = Call2();
+                Boost = Start();
 
                 if (Boost == FlashResult.REBOOT)
                     Boost = 0;
 
                 if (Boost != 0)
                 {
-                    ThrowException(Boost, "Could not start firmware");
+                    ReportCompleted(Boost, "Could not start firmware");
                     return false;
                 }
 
-                ThrowException();
+                ReportCompleted();
                 return true;
             }
             catch (FlasherException FlasherEx)
             {
                 // A FlasherException before any step has set a code is reported as UNKNOWN_ERROR.
                 FlashResult BoostThree = (Boost != 0) ? Boost : FlashResult.UNKNOWN_ERROR;
-                ThrowException(BoostThree, FlasherEx.Message);
+                ReportCompleted(BoostThree, FlasherEx.Message);
 
                 return false;
             }
             catch (IOException IOEx)
             {
                 FlashResult Exception = (Boost != 0) ? Boost : FlashResult.UNKNOWN_ERROR;
-                ThrowException(Exception, IOEx.Message);
+                ReportCompleted(Exception, IOEx.Message);
 
                 return false;
             }
         }
 
-        private void CompletedThree(IAsyncResult Result)
+        private void FlashCompleted(IAsyncResult Result)
         {
             ((CommChannel)Com).Close();
         }
@@ -163,7 +163,7 @@ namespace Firmware.Flashing
         /// If the first reset request fails on the channel, it waits 500 ms and tries once more.
         /// Any error on that second try is reported as TIMEOUT.
         /// </summary>
-        private FlashResult Concatenate()
+        private FlashResult Reset()
         {
             UInt32? Offset = null;
 
@@ -172,7 +172,7 @@ namespace Firmware.Flashing
 
             try
             {
-                Result = Assert((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
+                Result = SendPacket((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
             }
             catch (ChannelException)
             {
@@ -184,7 +184,7 @@ namespace Firmware.Flashing
             {
                 try
                 {
-                    Result = Assert((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
+                    Result = SendPacket((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
                 }
                 catch (Exception E2)
                 {
@@ -196,13 +196,13 @@ namespace Firmware.Flashing
             return Result;
         }
 
-        private FlashResult Call2()
+        private FlashResult Start()
         {
             UInt32? Call = default(UInt32?);
 
             try
             {
-                return Assert((byte[])((DeviceTransport)Programmer).BuildStartRequest((DevDescr)DeviceDescr), ref Call);
+                return SendPacket((byte[])((DeviceTransport)Programmer).BuildStartRequest((DevDescr)DeviceDescr), ref Call);
             }
             catch (ChannelException)
             {
@@ -214,10 +214,10 @@ namespace Firmware.Flashing
         /// Writes the image in chunks of at most 1024 bytes. The device's reply gives the next
         /// offset, so a chunk it did not take is sent again from where it stopped.
         /// </summary>
-        private FlashResult Steps(byte[] FwBody)
+        private FlashResult WriteFirmware(byte[] FwBody)
         {
             int TotalBytes = FwBody.Length;
-            // Starts at 0 rather than null so that Assert updates it from each reply.
+            // Starts at 0 rather than null so that SendPacket updates it from each reply.
             UInt32? Fiends = 0;
 
             while (TotalBytes > 0)
@@ -233,7 +233,7 @@ namespace Firmware.Flashing
 
                 byte[] Buffer = (byte[])((DeviceTransport)Programmer).BuildWritePacket((DevDescr)DeviceDescr, FwBody, Fiends.Value, Amount, Amount == TotalBytes);
 
-                FlashResult Step = Assert(Buffer, ref Fiends);
+                FlashResult Step = SendPacket(Buffer, ref Fiends);
 
                 if (Step != 0)
                 {
@@ -260,7 +260,7 @@ namespace Firmware.Flashing
         /// NULL. When Offset has a value and the reply is a ResultWrite, Offset becomes its
         /// next_offset.
         /// </summary>
-        private FlashResult Assert(byte[] Buffer, ref UInt32? Offset)
+        private FlashResult SendPacket(byte[] Buffer, ref UInt32? Offset)
         {
             BlockMode PacketCode;
 
@@ -348,7 +348,7 @@ namespace Firmware.Flashing
         /// <summary>
         /// Reports completion, not an error; success means ResultCode is NULL.
         /// </summary>
-        private void ThrowException(FlashResult ResultCode = FlashResult.NULL, string Exception = null)
+        private void ReportCompleted(FlashResult ResultCode = FlashResult.NULL, string Exception = null)
         {
             if (CompletedHandler != null)
             {
