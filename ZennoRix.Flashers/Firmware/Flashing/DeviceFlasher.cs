@@ -102,35 +102,35 @@ namespace Firmware.Flashing
         /// </summary>
         private bool Flash(byte[] FwBody)
         {
-            FlashResult Boost = 0;
+            FlashResult Result = 0;
             try
             {
                 ((CommChannel)Com).Open();
 
-                Boost = Reset();
+                Result = Reset();
 
-                if (Boost != 0)
+                if (Result != 0)
                 {
-                    ReportCompleted(Boost, "Could not open port");
+                    ReportCompleted(Result, "Could not open port");
                     return false;
                 }
 
-                Boost = WriteFirmware(FwBody);
+                Result = WriteFirmware(FwBody);
 
-                if (Boost != 0)
+                if (Result != 0)
                 {
-                    ReportCompleted(Boost, "Could not load firmware");
+                    ReportCompleted(Result, "Could not load firmware");
                     return false;
                 }
 
-                Boost = Start();
+                Result = Start();
 
-                if (Boost == FlashResult.REBOOT)
-                    Boost = 0;
+                if (Result == FlashResult.REBOOT)
+                    Result = 0;
 
-                if (Boost != 0)
+                if (Result != 0)
                 {
-                    ReportCompleted(Boost, "Could not start firmware");
+                    ReportCompleted(Result, "Could not start firmware");
                     return false;
                 }
 
@@ -140,15 +140,15 @@ namespace Firmware.Flashing
             catch (FlasherException FlasherEx)
             {
                 // A FlasherException before any step has set a code is reported as UNKNOWN_ERROR.
-                FlashResult BoostThree = (Boost != 0) ? Boost : FlashResult.UNKNOWN_ERROR;
-                ReportCompleted(BoostThree, FlasherEx.Message);
+                FlashResult ResultCode = (Result != 0) ? Result : FlashResult.UNKNOWN_ERROR;
+                ReportCompleted(ResultCode, FlasherEx.Message);
 
                 return false;
             }
             catch (IOException IOEx)
             {
-                FlashResult Exception = (Boost != 0) ? Boost : FlashResult.UNKNOWN_ERROR;
-                ReportCompleted(Exception, IOEx.Message);
+                FlashResult ResultCode = (Result != 0) ? Result : FlashResult.UNKNOWN_ERROR;
+                ReportCompleted(ResultCode, IOEx.Message);
 
                 return false;
             }
@@ -186,7 +186,7 @@ namespace Firmware.Flashing
                 {
                     Result = SendPacket((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
                 }
-                catch (Exception E2)
+                catch (Exception)
                 {
                     Result = FlashResult.TIMEOUT;
                     return Result;
@@ -198,11 +198,11 @@ namespace Firmware.Flashing
 
         private FlashResult Start()
         {
-            UInt32? Call = default(UInt32?);
+            UInt32? Offset = default(UInt32?);
 
             try
             {
-                return SendPacket((byte[])((DeviceTransport)Programmer).BuildStartRequest((DevDescr)DeviceDescr), ref Call);
+                return SendPacket((byte[])((DeviceTransport)Programmer).BuildStartRequest((DevDescr)DeviceDescr), ref Offset);
             }
             catch (ChannelException)
             {
@@ -218,7 +218,7 @@ namespace Firmware.Flashing
         {
             int TotalBytes = FwBody.Length;
             // Starts at 0 rather than null so that SendPacket updates it from each reply.
-            UInt32? Fiends = 0;
+            UInt32? Offset = 0;
 
             while (TotalBytes > 0)
             {
@@ -231,9 +231,9 @@ namespace Firmware.Flashing
                 // flagged as final.
                 int Amount = (TotalBytes > 1024) ? 1024 : TotalBytes;
 
-                byte[] Buffer = (byte[])((DeviceTransport)Programmer).BuildWritePacket((DevDescr)DeviceDescr, FwBody, Fiends.Value, Amount, Amount == TotalBytes);
+                byte[] Buffer = (byte[])((DeviceTransport)Programmer).BuildWritePacket((DevDescr)DeviceDescr, FwBody, Offset.Value, Amount, Amount == TotalBytes);
 
-                FlashResult Step = SendPacket(Buffer, ref Fiends);
+                FlashResult Step = SendPacket(Buffer, ref Offset);
 
                 if (Step != 0)
                 {
@@ -241,7 +241,7 @@ namespace Firmware.Flashing
                 }
 
                 // If the reply moves no offset forward, the same chunk is sent again.
-                TotalBytes = (int)(FwBody.Length - Fiends.Value);
+                TotalBytes = (int)(FwBody.Length - Offset.Value);
             }
 
             // Always reports zero remaining, which also covers an empty image that never enters
@@ -264,10 +264,10 @@ namespace Firmware.Flashing
         {
             BlockMode PacketCode;
 
-            object CalcLength = null;
+            object Reply = null;
             FlashResult ResultCode = FlashResult.NULL;
 
-            ResultWrite CalculateHeader = null;
+            ResultWrite WriteReply = null;
 
             int Retries = 3;
 
@@ -292,9 +292,9 @@ namespace Firmware.Flashing
                 {
                     // A USB device with a SPLIT block gets 10000 for the read, every other case
                     // gets 2000.
-                    int Amount = (((DevDescr)DeviceDescr).MediaType == DevMediaType.Usb && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
+                    int ReadTimeout = (((DevDescr)DeviceDescr).MediaType == DevMediaType.Usb && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
 
-                    byte[] Response = (byte[])((CommChannel)Com).Read(Amount);
+                    byte[] Response = (byte[])((CommChannel)Com).Read(ReadTimeout);
 
                     int Length = (Response != null) ? Response.Length : 0;
 
@@ -306,11 +306,11 @@ namespace Firmware.Flashing
                         break;
                     }
 
-                    CalcLength = ((DeviceTransport)Programmer).ParseResponse((DevDescr)DeviceDescr, PacketCode, Response);
+                    Reply = ((DeviceTransport)Programmer).ParseResponse((DevDescr)DeviceDescr, PacketCode, Response);
 
-                    if (CalcLength is FlashResult)
+                    if (Reply is FlashResult)
                     {
-                        ResultCode = (FlashResult)CalcLength;
+                        ResultCode = (FlashResult)Reply;
 
                         // UART_TIMEOUT stops reading and goes straight to resending the packet.
                         if (ResultCode == FlashResult.UART_TIMEOUT)
@@ -324,11 +324,11 @@ namespace Firmware.Flashing
 
                         if (Offset.HasValue)
                         {
-                            CalculateHeader = CalcLength as ResultWrite;
+                            WriteReply = Reply as ResultWrite;
 
-                            if (CalculateHeader != null)
+                            if (WriteReply != null)
                             {
-                                Offset = CalculateHeader.next_offset;
+                                Offset = WriteReply.next_offset;
                             }
                         }
 
@@ -348,11 +348,11 @@ namespace Firmware.Flashing
         /// <summary>
         /// Reports completion, not an error; success means ResultCode is NULL.
         /// </summary>
-        private void ReportCompleted(FlashResult ResultCode = FlashResult.NULL, string Exception = null)
+        private void ReportCompleted(FlashResult ResultCode = FlashResult.NULL, string Message = null)
         {
             if (CompletedHandler != null)
             {
-                CompletedHandler((DevDescr)DeviceDescr, ResultCode == FlashResult.NULL, Exception);
+                CompletedHandler((DevDescr)DeviceDescr, ResultCode == FlashResult.NULL, Message);
             }
         }
     }
