@@ -102,14 +102,14 @@ namespace Firmware.Flashing
         /// </summary>
         private bool Flash(byte[] FwBody)
         {
-            FlashResult Result = 0;
+            FlashResult Result = FlashResult.NULL;
             try
             {
                 ((CommChannel)Com).Open();
 
                 Result = Reset();
 
-                if (Result != 0)
+                if (Result != FlashResult.NULL)
                 {
                     ReportCompleted(Result, "Could not open port");
                     return false;
@@ -117,7 +117,7 @@ namespace Firmware.Flashing
 
                 Result = WriteFirmware(FwBody);
 
-                if (Result != 0)
+                if (Result != FlashResult.NULL)
                 {
                     ReportCompleted(Result, "Could not load firmware");
                     return false;
@@ -126,9 +126,9 @@ namespace Firmware.Flashing
                 Result = Start();
 
                 if (Result == FlashResult.REBOOT)
-                    Result = 0;
+                    Result = FlashResult.NULL;
 
-                if (Result != 0)
+                if (Result != FlashResult.NULL)
                 {
                     ReportCompleted(Result, "Could not start firmware");
                     return false;
@@ -140,14 +140,14 @@ namespace Firmware.Flashing
             catch (FlasherException FlasherEx)
             {
                 // A FlasherException before any step has set a code is reported as UNKNOWN_ERROR.
-                FlashResult ResultCode = (Result != 0) ? Result : FlashResult.UNKNOWN_ERROR;
+                FlashResult ResultCode = (Result != FlashResult.NULL) ? Result : FlashResult.UNKNOWN_ERROR;
                 ReportCompleted(ResultCode, FlasherEx.Message);
 
                 return false;
             }
             catch (IOException IOEx)
             {
-                FlashResult ResultCode = (Result != 0) ? Result : FlashResult.UNKNOWN_ERROR;
+                FlashResult ResultCode = (Result != FlashResult.NULL) ? Result : FlashResult.UNKNOWN_ERROR;
                 ReportCompleted(ResultCode, IOEx.Message);
 
                 return false;
@@ -235,7 +235,7 @@ namespace Firmware.Flashing
 
                 FlashResult Step = SendPacket(Buffer, ref Offset);
 
-                if (Step != 0)
+                if (Step != FlashResult.NULL)
                 {
                     return Step;
                 }
