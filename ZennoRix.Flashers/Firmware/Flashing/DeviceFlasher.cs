@@ -16,9 +16,9 @@ namespace Firmware.Flashing
             this.Programmer = Programmer;
         }
 
-        private object DeviceDescr;
-        private object Com;
-        private object Programmer;
+        private DevDescr DeviceDescr;
+        private CommChannel Com;
+        private DeviceTransport Programmer;
         private FlasherProgress ProgressHandler;
 
         public event FlasherProgress OnProgress
@@ -105,7 +105,7 @@ namespace Firmware.Flashing
             FlashResult Result = FlashResult.NULL;
             try
             {
-                ((CommChannel)Com).Open();
+                Com.Open();
 
                 Result = Reset();
 
@@ -156,7 +156,7 @@ namespace Firmware.Flashing
 
         private void FlashCompleted(IAsyncResult Result)
         {
-            ((CommChannel)Com).Close();
+            Com.Close();
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace Firmware.Flashing
 
             try
             {
-                Result = SendPacket((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
+                Result = SendPacket(Programmer.BuildResetRequest(DeviceDescr), ref Offset);
             }
             catch (ChannelException)
             {
@@ -184,7 +184,7 @@ namespace Firmware.Flashing
             {
                 try
                 {
-                    Result = SendPacket((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
+                    Result = SendPacket(Programmer.BuildResetRequest(DeviceDescr), ref Offset);
                 }
                 catch (Exception)
                 {
@@ -202,7 +202,7 @@ namespace Firmware.Flashing
 
             try
             {
-                return SendPacket((byte[])((DeviceTransport)Programmer).BuildStartRequest((DevDescr)DeviceDescr), ref Offset);
+                return SendPacket(Programmer.BuildStartRequest(DeviceDescr), ref Offset);
             }
             catch (ChannelException)
             {
@@ -231,7 +231,7 @@ namespace Firmware.Flashing
                 // flagged as final.
                 int Amount = (TotalBytes > 1024) ? 1024 : TotalBytes;
 
-                byte[] Buffer = (byte[])((DeviceTransport)Programmer).BuildWritePacket((DevDescr)DeviceDescr, FwBody, Offset.Value, Amount, Amount == TotalBytes);
+                byte[] Buffer = Programmer.BuildWritePacket(DeviceDescr, FwBody, Offset.Value, Amount, Amount == TotalBytes);
 
                 FlashResult Step = SendPacket(Buffer, ref Offset);
 
@@ -284,7 +284,7 @@ namespace Firmware.Flashing
 
             do
             {
-                ((CommChannel)Com).Write(Buffer);
+                Com.Write(Buffer);
 
                 int Attempts = 5;
 
@@ -292,9 +292,9 @@ namespace Firmware.Flashing
                 {
                     // A USB device with a SPLIT block gets 10000 for the read, every other case
                     // gets 2000.
-                    int ReadTimeout = (((DevDescr)DeviceDescr).MediaType == DevMediaType.Usb && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
+                    int ReadTimeout = (DeviceDescr.MediaType == DevMediaType.Usb && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
 
-                    byte[] Response = (byte[])((CommChannel)Com).Read(ReadTimeout);
+                    byte[] Response = Com.Read(ReadTimeout);
 
                     int Length = (Response != null) ? Response.Length : 0;
 
@@ -306,7 +306,7 @@ namespace Firmware.Flashing
                         break;
                     }
 
-                    Reply = ((DeviceTransport)Programmer).ParseResponse((DevDescr)DeviceDescr, PacketCode, Response);
+                    Reply = Programmer.ParseResponse(DeviceDescr, PacketCode, Response);
 
                     if (Reply is FlashResult)
                     {
@@ -352,7 +352,7 @@ namespace Firmware.Flashing
         {
             if (CompletedHandler != null)
             {
-                CompletedHandler((DevDescr)DeviceDescr, ResultCode == FlashResult.NULL, Message);
+                CompletedHandler(DeviceDescr, ResultCode == FlashResult.NULL, Message);
             }
         }
     }
