@@ -21,7 +21,7 @@ namespace DeviceFlashing.Descriptors
 		{
 			return null;
 		}
-		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool first_pkt)
+		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool last_pkt)
 		{
 			return null;
 		}

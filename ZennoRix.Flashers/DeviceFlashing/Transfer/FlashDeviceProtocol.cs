@@ -41,7 +41,7 @@ namespace DeviceFlashing.Transfer
 			return RefCmd(BlockMode.CMD_VERSION);
 		}
 		
-		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool first_pkt)
+		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool last_pkt)
 		{
 			// Frame layout: 4-byte constant 2, 4-byte offset, 4-byte checksum, then the payload,
 			// so 12 header bytes precede the data.
@@ -55,9 +55,9 @@ namespace DeviceFlashing.Transfer
 			// The checksum covers only the payload, not the header.
 			uint crc = (uint)checksums.crctablefast(buf, 12, size);
 
-			// The top bit marks the first packet, so a checksum already using bit 31 would be
+			// The top bit marks the last packet, so a checksum already using bit 31 would be
 			// indistinguishable from the flag.
-			if(first_pkt)
+			if(last_pkt)
 			crc |= 0x80000000;
 			Convertor.UInt32ToArray(crc, buf, 8);
 			return buf;
