@@ -60,7 +60,7 @@ namespace UdpTransport
             m_UDP.set_read_timeout(t);
             try
             {
-                Byte[] result = (Byte[])m_UDP.read();
+                Byte[] result = m_UDP.read();
                 if (result == null)
                     throw new ChannelException();
                 return result;
@@ -158,11 +158,11 @@ namespace UdpBroadcast
                 // Replies from any sender are accepted. Only packets that m_Checker.parse accepts
                 // are returned, and a null result is treated like a timeout so the caller reads
                 // again.
-                Object res = m_Checker.parse(m_UDP.Receive(ref ep));
+                Byte[] res = m_Checker.parse(m_UDP.Receive(ref ep));
                 if (res == null)
                     throw new CommTimeoutException();
 
-                return (Byte[])res;
+                return res;
             }
             catch (SocketException)
             {

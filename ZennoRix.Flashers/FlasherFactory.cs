@@ -52,7 +52,7 @@ namespace ZennoRix.Flashers
 			if(uart_device.Family == DevFamily.CDPLog)
 				return DiscoveryUSB.Search(0x403, 0x8961, uart_device.Family).SingleOrDefault(device => device.Equals(uart_device, true));
 
-			return (DevDescr)DiscoveryUART.Search(uart_device.Family, uart_device.PortName);
+			return DiscoveryUART.Search(uart_device.Family, uart_device.PortName);
 		}
 
  		///<summary>Device enumeration for FTDI devices.</summary>
@@ -112,7 +112,7 @@ namespace ZennoRix.Flashers
 						if(device.MediaType == DevMediaType.FTDI)
 						{
 							FtdiDevice ftdi = new FtdiDevice();
-							ftdi.SetPayload((string)device.SerialStr);
+							ftdi.SetPayload(device.SerialStr);
 							if(ftdi.Initialize())
 							{
 								((FTDIDevDescr)a_device).BLMode = true;
@@ -173,7 +173,7 @@ namespace ZennoRix.Flashers
 				if(flash_media == DevMediaType.UDP)
 					flash_channel = new UdpTransport.UdpChannel(((IPDevDescr)device).Address);
 				else
-					flash_channel = new UsbChannel(((USBDevDescr)device).VID, ((USBDevDescr)device).PID, (string)device.SerialStr);
+					flash_channel = new UsbChannel(((USBDevDescr)device).VID, ((USBDevDescr)device).PID, device.SerialStr);
 				break;
 
 			case 3:

@@ -104,7 +104,7 @@ namespace DeviceFlashing.Transfer
 
 		private static string ResolveText(int id)
 		{
-			return (string)Converter.GetResource(id);
+			return Converter.GetResource(id);
 		}
 
 		#endregion

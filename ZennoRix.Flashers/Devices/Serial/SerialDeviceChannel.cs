@@ -65,10 +65,9 @@ namespace Devices.Serial {
             catch (TimeoutException) {
                 Byte[] received = new byte[count];
                 Array.Copy(buffer, received, count);
-                Object parsed = checker.parse(received);
+                Byte[] parsed = checker.parse(received);
                 if (parsed == null) throw new ChannelException();
-                Byte[] result = (byte[])parsed;
-                return result;
+                return parsed;
             }
             catch {
                 throw new ChannelException();

@@ -46,7 +46,7 @@ namespace Devices.Usb {
         public byte[] Read(int timeout) {
             usb.set_read_timeout(timeout);
             try {
-                byte[] data = (byte[])usb.read();
+                byte[] data = usb.read();
                 if (data != null) return data;
                 throw new ChannelException();
             }

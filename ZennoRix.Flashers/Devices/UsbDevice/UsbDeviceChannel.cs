@@ -37,7 +37,7 @@ namespace Devices.UsbDevice {
         public byte[] Read(int timeout) {
             usb.set_read_timeout(timeout);
             try {
-                byte[] data = (byte[])usb.read();
+                byte[] data = usb.read();
                 if (data != null) return data;
                 throw new ChannelException();
             }
