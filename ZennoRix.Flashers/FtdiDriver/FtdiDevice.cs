@@ -19,7 +19,7 @@ namespace FtdiDriver {
 		private DeviceHandle handle;
 		private object deviceDescriptions;
 		private object deviceSerials;
-		private object serialNumber;
+		private string serialNumber;
 
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_ListDevices")]
 		private static extern unsafe uint FT_ListDevices(uint p0, void* p1, uint p2);
@@ -99,7 +99,7 @@ namespace FtdiDriver {
 			if (IsOpen()) {
 				CloseDevice();
 			}
-			string serial = (string)serialNumber;
+			string serial = serialNumber;
 			int length = serial.Length;
 			// At least 64 bytes, and always room for the terminating zero; each char is narrowed
 			// to one byte, so only single-byte serials survive intact.

@@ -3,7 +3,7 @@ using ZennoRix.Devices;
 using ZennoRix.Tools;
 namespace Devices.Packets {
     class DevicePacketChecker : IPacketChecker {
-        object descriptor = null;
+        DevDescr descriptor = null;
         public DevicePacketChecker(DevDescr device) {
             descriptor = device;
         }
@@ -16,7 +16,7 @@ namespace Devices.Packets {
             if (packet.Length >= 8) type = (DevTypes)packet[3]; else return null;
             // Only the low 24 bits of the first four bytes are compared with the serial, since
             // byte 3 carries the type.
-            if (type != ((DevDescr)descriptor).Type) return null; else if ((Convertor.ToUInt32(packet, 0) & 0x00FFFFFF) != (((DevDescr)descriptor).Serial & 0x00FFFFFF)) return null;
+            if (type != descriptor.Type) return null; else if ((Convertor.ToUInt32(packet, 0) & 0x00FFFFFF) != (descriptor.Serial & 0x00FFFFFF)) return null;
             return packet;
         }
     }

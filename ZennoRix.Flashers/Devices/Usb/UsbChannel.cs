@@ -9,7 +9,7 @@ namespace Devices.Usb {
     class UsbChannel : CommChannel {
         CommUSB usb = null;
         UInt16 vendorId, productId;
-        Object serial;
+        string serial;
         public UsbChannel(UInt16 vid, UInt16 pid, string serialStr) {
             usb = new CommUSB();
             vendorId = vid;
@@ -20,7 +20,7 @@ namespace Devices.Usb {
         /// The write timeout is set after opening and regardless of whether opening succeeded.
         /// </summary>
         public bool Open() {
-            bool opened = usb.open(vendorId, productId, (string)serial);
+            bool opened = usb.open(vendorId, productId, serial);
             usb.set_write_timeout(300);
             return opened;
         }

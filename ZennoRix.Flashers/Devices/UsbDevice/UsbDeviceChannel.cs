@@ -9,7 +9,8 @@ namespace Devices.UsbDevice {
     class UsbDeviceChannel : CommChannel {
         CommUSB usb = null;
         UInt16 vendorId, productId;
-        Object serial, checker;
+        string serial;
+        IPacketChecker checker;
         public UsbDeviceChannel(DevDescr descriptor) {
             // Assumes a USBDevDescr; any other descriptor gives null and the next line throws.
             USBDevDescr usbDescriptor = descriptor as USBDevDescr;
@@ -20,7 +21,7 @@ namespace Devices.UsbDevice {
             checker = new DevicePacketChecker(descriptor);
         }
         public bool Open() {
-            bool opened = usb.open(vendorId, productId, (string)serial);
+            bool opened = usb.open(vendorId, productId, serial);
             usb.set_write_timeout(300);
             return opened;
         }
