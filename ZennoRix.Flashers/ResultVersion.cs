@@ -1,0 +1,11 @@
+using ZennoRix.Devices;
+
+namespace ZennoRix.Flashers
+{
+    public class ResultVersion
+    {
+        public FlashVer version;
+
+
+    }
+}

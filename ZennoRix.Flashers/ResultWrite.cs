@@ -1,0 +1,9 @@
+using System;
+
+namespace ZennoRix.Flashers
+{
+    public class ResultWrite
+    {
+        public UInt32 next_offset; 
+    }
+}
