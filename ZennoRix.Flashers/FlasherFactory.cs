@@ -112,7 +112,7 @@ namespace ZennoRix.Flashers
 						if(device.MediaType == DevMediaType.FTDI)
 						{
 							FtdiDevice ftdi = new FtdiDevice();
-							ftdi.SetPayload(device.SerialStr);
+							ftdi.SetSerial(device.SerialStr);
 							if(ftdi.Initialize())
 							{
 								((FTDIDevDescr)a_device).BLMode = true;

@@ -57,13 +57,13 @@ namespace FtdiDriver {
 			handle.Pointer = null;
 		}
 
-		public void SetPayloadByKey(string key) {
+		public void SetSerialByKey(string key) {
 			// Maps a key built by FormatEntry back to its serial; an unmatched key stores the
 			// fallback string from FindSerial instead.
 			serialNumber = FindSerial(key);
 		}
 
-		public void SetPayload(string serial) {
+		public void SetSerial(string serial) {
 			serialNumber = serial;
 		}
 
