@@ -43,9 +43,9 @@ namespace ZennoRix.Flashers
 		}
 
 		///<summary>Device enumeration for UART devices.</summary>
-		private static DevDescr Discovery_UART(object o)
+		private static DevDescr Discovery_UART(object a_device)
 		{
-			UARTDevDescr uart_device = (UARTDevDescr)o;
+			UARTDevDescr uart_device = (UARTDevDescr)a_device;
 
 			// CDPLog devices are found by the USB search with VID 0x403 and PID 0x8961 instead of
 			// by port name.
