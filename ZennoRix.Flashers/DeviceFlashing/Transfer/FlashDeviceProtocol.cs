@@ -20,7 +20,7 @@ namespace DeviceFlashing.Transfer
 			checksums.Init(CRCTool.CRCCode.CRC16_CCITT_1);
 		}
 
-		private byte[] RefCmd(BlockMode cmd)
+		private byte[] BuildRequest(BlockMode cmd)
 		{
 			byte[] result = new byte[] { (byte)cmd, 0, 0, 0 };
 			return result;
@@ -28,17 +28,17 @@ namespace DeviceFlashing.Transfer
 
 		public override byte[] BuildStartRequest(DevDescr device)
 		{
-			return RefCmd(BlockMode.CMD_EXIT);
+			return BuildRequest(BlockMode.CMD_EXIT);
 		}
 
 		public override byte[] BuildResetRequest(DevDescr device)
 		{
-			return RefCmd(BlockMode.CMD_ERASE);
+			return BuildRequest(BlockMode.CMD_ERASE);
 		}
 
 		public byte[] CreateVersionRequest(DevDescr device)
 		{
-			return RefCmd(BlockMode.CMD_VERSION);
+			return BuildRequest(BlockMode.CMD_VERSION);
 		}
 		
 		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool last_pkt)
