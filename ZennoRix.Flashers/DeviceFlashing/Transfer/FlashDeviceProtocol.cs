@@ -22,8 +22,7 @@ namespace DeviceFlashing.Transfer
 
 		private byte[] BuildRequest(BlockMode cmd)
 		{
-			byte[] result = new byte[] { (byte)cmd, 0, 0, 0 };
-			return result;
+			return new byte[] { (byte)cmd, 0, 0, 0 };
 		}
 
 		public override byte[] BuildStartRequest(DevDescr device)
