@@ -34,9 +34,9 @@ namespace UdpTransport
         /// A null read or a timeout both become ChannelException, while other communication errors
         /// become FlasherException.
         /// </summary>
-        public Byte[] Read(Int32 t)
+        public Byte[] Read(Int32 timeout)
         {
-            m_UDP.set_read_timeout(t);
+            m_UDP.set_read_timeout(timeout);
             try
             {
                 Byte[] result = m_UDP.read();

@@ -68,11 +68,11 @@ namespace DeviceFlashing.Transfer
 			// zero means none was found.
 			if (response.Length != 16)
 			{
-				string temp = Encoding.ASCII.GetString(response, 0, response.Length);
+				string text = Encoding.ASCII.GetString(response, 0, response.Length);
 				ResultVersion version = new ResultVersion();
-				version.version = FlashVer.Find(temp);
+				version.version = FlashVer.Find(text);
 				if (version.version.VerInt == 0)
-					throw new FlasherException(ResolveText(2096) + temp + ResolveText(2188));
+					throw new FlasherException(ResolveText(2096) + text + ResolveText(2188));
 				return version;
 			}
 
