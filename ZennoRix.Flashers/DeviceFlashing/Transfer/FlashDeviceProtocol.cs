@@ -20,28 +20,27 @@ namespace DeviceFlashing.Transfer
 			checksums.Init(CRCTool.CRCCode.CRC16_CCITT_1);
 		}
 
-		private byte[] RefCmd(BlockMode cmd)
+		private byte[] BuildRequest(BlockMode cmd)
 		{
-			byte[] result = new byte[] { (byte)cmd, 0, 0, 0 };
-			return result;
+			return new byte[] { (byte)cmd, 0, 0, 0 };
 		}
 
 		public override byte[] BuildStartRequest(DevDescr device)
 		{
-			return RefCmd(BlockMode.CMD_EXIT);
+			return BuildRequest(BlockMode.CMD_EXIT);
 		}
 
 		public override byte[] BuildResetRequest(DevDescr device)
 		{
-			return RefCmd(BlockMode.CMD_ERASE);
+			return BuildRequest(BlockMode.CMD_ERASE);
 		}
 
 		public byte[] CreateVersionRequest(DevDescr device)
 		{
-			return RefCmd(BlockMode.CMD_VERSION);
+			return BuildRequest(BlockMode.CMD_VERSION);
 		}
 		
-		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool first_pkt)
+		public override byte[] BuildWritePacket(DevDescr device, byte[] data, uint offset, int size, bool last_pkt)
 		{
 			// Frame layout: 4-byte constant 2, 4-byte offset, 4-byte checksum, then the payload,
 			// so 12 header bytes precede the data.
@@ -55,9 +54,9 @@ namespace DeviceFlashing.Transfer
 			// The checksum covers only the payload, not the header.
 			uint crc = (uint)checksums.crctablefast(buf, 12, size);
 
-			// The top bit marks the first packet, so a checksum already using bit 31 would be
+			// The top bit marks the last packet, so a checksum already using bit 31 would be
 			// indistinguishable from the flag.
-			if(first_pkt)
+			if(last_pkt)
 			crc |= 0x80000000;
 			Convertor.UInt32ToArray(crc, buf, 8);
 			return buf;
@@ -69,11 +68,11 @@ namespace DeviceFlashing.Transfer
 			// zero means none was found.
 			if (response.Length != 16)
 			{
-				string temp = Encoding.ASCII.GetString(response, 0, response.Length);
+				string text = Encoding.ASCII.GetString(response, 0, response.Length);
 				ResultVersion version = new ResultVersion();
-				version.version = FlashVer.Find(temp);
+				version.version = FlashVer.Find(text);
 				if (version.version.VerInt == 0)
-					throw new FlasherException(ResolveText(2096) + temp + ResolveText(2188));
+					throw new FlasherException(ResolveText(2096) + text + ResolveText(2188));
 				return version;
 			}
 
@@ -104,7 +103,7 @@ namespace DeviceFlashing.Transfer
 
 		private static string ResolveText(int id)
 		{
-			return (string)Converter.GetResource(id);
+			return Converter.GetResource(id);
 		}
 
 		#endregion

@@ -9,7 +9,7 @@ namespace Devices.Usb {
     class UsbChannel : CommChannel {
         CommUSB usb = null;
         UInt16 vendorId, productId;
-        Object serial;
+        string serial;
         public UsbChannel(UInt16 vid, UInt16 pid, string serialStr) {
             usb = new CommUSB();
             vendorId = vid;
@@ -20,7 +20,7 @@ namespace Devices.Usb {
         /// The write timeout is set after opening and regardless of whether opening succeeded.
         /// </summary>
         public bool Open() {
-            bool opened = usb.open(vendorId, productId, (string)serial);
+            bool opened = usb.open(vendorId, productId, serial);
             usb.set_write_timeout(300);
             return opened;
         }
@@ -46,7 +46,7 @@ namespace Devices.Usb {
         public byte[] Read(int timeout) {
             usb.set_read_timeout(timeout);
             try {
-                byte[] data = (byte[])usb.read();
+                byte[] data = usb.read();
                 if (data != null) return data;
                 throw new ChannelException();
             }

@@ -16,9 +16,9 @@ namespace Firmware.Flashing
             this.Programmer = Programmer;
         }
 
-        private object DeviceDescr;
-        private object Com;
-        private object Programmer;
+        private DevDescr DeviceDescr;
+        private CommChannel Com;
+        private DeviceTransport Programmer;
         private FlasherProgress ProgressHandler;
 
         public event FlasherProgress OnProgress
@@ -84,13 +84,13 @@ namespace Firmware.Flashing
         }
 
         /// <summary>
-        /// Returns at once. The work runs on a thread-pool delegate, and CompletedThree closes the
+        /// Returns at once. The work runs on a thread-pool delegate, and FlashCompleted closes the
         /// channel once it ends.
         /// </summary>
         public void Program(byte[] FwBody)
         {
-            WriteCallback Async = BoostThree;
-            AsyncCallback Completed = CompletedThree;
+            WriteCallback Async = Flash;
+            AsyncCallback Completed = FlashCompleted;
 
             Async.BeginInvoke(FwBody, Completed, null);
         }
@@ -100,70 +100,70 @@ namespace Firmware.Flashing
         /// when the final code is NULL. Other exception types are not caught and leave the handler
         /// uncalled.
         /// </summary>
-        private bool BoostThree(byte[] FwBody)
+        private bool Flash(byte[] FwBody)
         {
-            FlashResult Boost = 0;
+            FlashResult Result = FlashResult.NULL;
             try
             {
-                ((CommChannel)Com).Open();
+                Com.Open();
 
-                Boost = Concatenate();
+                Result = Reset();
 
-                if (Boost != 0)
+                if (Result != FlashResult.NULL)
                 {
-                    ThrowException(Boost, "Could not open port");
+                    ReportCompleted(Result, "Could not open port");
                     return false;
                 }
 
-                Boost = Steps(FwBody);
+                Result = WriteFirmware(FwBody);
 
-                if (Boost != 0)
+                if (Result != FlashResult.NULL)
                 {
-                    ThrowException(Boost, "Could not load firmware");
+                    ReportCompleted(Result, "Could not load firmware");
                     return false;
                 }
 
-                Boost = Call2();
+                Result = Start();
 
-                if (Boost == FlashResult.REBOOT)
-                    Boost = 0;
+                if (Result == FlashResult.REBOOT)
+                    Result = FlashResult.NULL;
 
-                if (Boost != 0)
+                if (Result != FlashResult.NULL)
                 {
-                    ThrowException(Boost, "Could not start firmware");
+                    ReportCompleted(Result, "Could not start firmware");
                     return false;
                 }
 
-                ThrowException();
+                ReportCompleted();
                 return true;
             }
             catch (FlasherException FlasherEx)
             {
                 // A FlasherException before any step has set a code is reported as UNKNOWN_ERROR.
-                FlashResult BoostThree = (Boost != 0) ? Boost : FlashResult.UNKNOWN_ERROR;
-                ThrowException(BoostThree, FlasherEx.Message);
+                FlashResult ResultCode = (Result != FlashResult.NULL) ? Result : FlashResult.UNKNOWN_ERROR;
+                ReportCompleted(ResultCode, FlasherEx.Message);
 
                 return false;
             }
             catch (IOException IOEx)
             {
-                FlashResult Exception = (Boost != 0) ? Boost : FlashResult.UNKNOWN_ERROR;
-                ThrowException(Exception, IOEx.Message);
+                FlashResult ResultCode = (Result != FlashResult.NULL) ? Result : FlashResult.UNKNOWN_ERROR;
+                ReportCompleted(ResultCode, IOEx.Message);
 
                 return false;
             }
         }
 
-        private void CompletedThree(IAsyncResult Result)
+        private void FlashCompleted(IAsyncResult Result)
         {
-            ((CommChannel)Com).Close();
+            Com.Close();
         }
 
         /// <summary>
         /// If the first reset request fails on the channel, it waits 500 ms and tries once more.
         /// Any error on that second try is reported as TIMEOUT.
         /// </summary>
-        private FlashResult Concatenate()
+        private FlashResult Reset()
         {
             UInt32? Offset = null;
 
@@ -172,7 +172,7 @@ namespace Firmware.Flashing
 
             try
             {
-                Result = Assert((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
+                Result = SendPacket(Programmer.BuildResetRequest(DeviceDescr), ref Offset);
             }
             catch (ChannelException)
             {
@@ -184,9 +184,9 @@ namespace Firmware.Flashing
             {
                 try
                 {
-                    Result = Assert((byte[])((DeviceTransport)Programmer).BuildResetRequest((DevDescr)DeviceDescr), ref Offset);
+                    Result = SendPacket(Programmer.BuildResetRequest(DeviceDescr), ref Offset);
                 }
-                catch (Exception E2)
+                catch (Exception)
                 {
                     Result = FlashResult.TIMEOUT;
                     return Result;
@@ -196,13 +196,13 @@ namespace Firmware.Flashing
             return Result;
         }
 
-        private FlashResult Call2()
+        private FlashResult Start()
         {
-            UInt32? Call = default(UInt32?);
+            UInt32? Offset = default(UInt32?);
 
             try
             {
-                return Assert((byte[])((DeviceTransport)Programmer).BuildStartRequest((DevDescr)DeviceDescr), ref Call);
+                return SendPacket(Programmer.BuildStartRequest(DeviceDescr), ref Offset);
             }
             catch (ChannelException)
             {
@@ -214,11 +214,11 @@ namespace Firmware.Flashing
         /// Writes the image in chunks of at most 1024 bytes. The device's reply gives the next
         /// offset, so a chunk it did not take is sent again from where it stopped.
         /// </summary>
-        private FlashResult Steps(byte[] FwBody)
+        private FlashResult WriteFirmware(byte[] FwBody)
         {
             int TotalBytes = FwBody.Length;
-            // Starts at 0 rather than null so that Assert updates it from each reply.
-            UInt32? Fiends = 0;
+            // Starts at 0 rather than null so that SendPacket updates it from each reply.
+            UInt32? Offset = 0;
 
             while (TotalBytes > 0)
             {
@@ -231,17 +231,17 @@ namespace Firmware.Flashing
                 // flagged as final.
                 int Amount = (TotalBytes > 1024) ? 1024 : TotalBytes;
 
-                byte[] Buffer = (byte[])((DeviceTransport)Programmer).BuildWritePacket((DevDescr)DeviceDescr, FwBody, Fiends.Value, Amount, Amount == TotalBytes);
+                byte[] Buffer = Programmer.BuildWritePacket(DeviceDescr, FwBody, Offset.Value, Amount, Amount == TotalBytes);
 
-                FlashResult Step = Assert(Buffer, ref Fiends);
+                FlashResult Step = SendPacket(Buffer, ref Offset);
 
-                if (Step != 0)
+                if (Step != FlashResult.NULL)
                 {
                     return Step;
                 }
 
                 // If the reply moves no offset forward, the same chunk is sent again.
-                TotalBytes = (int)(FwBody.Length - Fiends.Value);
+                TotalBytes = (int)(FwBody.Length - Offset.Value);
             }
 
             // Always reports zero remaining, which also covers an empty image that never enters
@@ -260,14 +260,14 @@ namespace Firmware.Flashing
         /// NULL. When Offset has a value and the reply is a ResultWrite, Offset becomes its
         /// next_offset.
         /// </summary>
-        private FlashResult Assert(byte[] Buffer, ref UInt32? Offset)
+        private FlashResult SendPacket(byte[] Buffer, ref UInt32? Offset)
         {
             BlockMode PacketCode;
 
-            object CalcLength = null;
+            object Reply = null;
             FlashResult ResultCode = FlashResult.NULL;
 
-            ResultWrite CalculateHeader = null;
+            ResultWrite WriteReply = null;
 
             int Retries = 3;
 
@@ -284,7 +284,7 @@ namespace Firmware.Flashing
 
             do
             {
-                ((CommChannel)Com).Write(Buffer);
+                Com.Write(Buffer);
 
                 int Attempts = 5;
 
@@ -292,9 +292,9 @@ namespace Firmware.Flashing
                 {
                     // A USB device with a SPLIT block gets 10000 for the read, every other case
                     // gets 2000.
-                    int Amount = (((DevDescr)DeviceDescr).MediaType == DevMediaType.Usb && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
+                    int ReadTimeout = (DeviceDescr.MediaType == DevMediaType.Usb && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
 
-                    byte[] Response = (byte[])((CommChannel)Com).Read(Amount);
+                    byte[] Response = Com.Read(ReadTimeout);
 
                     int Length = (Response != null) ? Response.Length : 0;
 
@@ -306,11 +306,11 @@ namespace Firmware.Flashing
                         break;
                     }
 
-                    CalcLength = ((DeviceTransport)Programmer).ParseResponse((DevDescr)DeviceDescr, PacketCode, Response);
+                    Reply = Programmer.ParseResponse(DeviceDescr, PacketCode, Response);
 
-                    if (CalcLength is FlashResult)
+                    if (Reply is FlashResult)
                     {
-                        ResultCode = (FlashResult)CalcLength;
+                        ResultCode = (FlashResult)Reply;
 
                         // UART_TIMEOUT stops reading and goes straight to resending the packet.
                         if (ResultCode == FlashResult.UART_TIMEOUT)
@@ -324,11 +324,11 @@ namespace Firmware.Flashing
 
                         if (Offset.HasValue)
                         {
-                            CalculateHeader = CalcLength as ResultWrite;
+                            WriteReply = Reply as ResultWrite;
 
-                            if (CalculateHeader != null)
+                            if (WriteReply != null)
                             {
-                                Offset = CalculateHeader.next_offset;
+                                Offset = WriteReply.next_offset;
                             }
                         }
 
@@ -348,11 +348,11 @@ namespace Firmware.Flashing
         /// <summary>
         /// Reports completion, not an error; success means ResultCode is NULL.
         /// </summary>
-        private void ThrowException(FlashResult ResultCode = FlashResult.NULL, string Exception = null)
+        private void ReportCompleted(FlashResult ResultCode = FlashResult.NULL, string Message = null)
         {
             if (CompletedHandler != null)
             {
-                CompletedHandler((DevDescr)DeviceDescr, ResultCode == FlashResult.NULL, Exception);
+                CompletedHandler(DeviceDescr, ResultCode == FlashResult.NULL, Message);
             }
         }
     }

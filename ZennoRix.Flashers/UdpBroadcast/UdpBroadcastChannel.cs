@@ -9,74 +9,6 @@ using ZennoRix.Flashers;
 
 using Devices.Packets;
 
-namespace ZennoRix.Flashers
-{
-    public class EFTDIException : Exception { public EFTDIException(string message) : base(message) { } }
-
-    public class ResultVersion
-    {
-        public FlashVer version;
-
-
-    }
-    public class ResultWrite
-    {
-        public UInt32 next_offset; 
-    }
-
-}
-namespace UdpTransport
-{
-    class UdpChannel : CommChannel
-    {
-        private CommUDP m_UDP;
-        private IPAddress m_IPAddress;
-
-        public UdpChannel(IPAddress addr)
-        {
-            m_UDP = new CommUDP();
-            m_IPAddress = addr;
-        }
-        public bool Open()
-        {
-            return m_UDP.open(m_IPAddress.ToString(), 5002);
-        }
-        public void Close()
-        {
-            m_UDP.close();
-        }
-
-        public void Write(Byte[] request)
-        {
-            m_UDP.send(request);
-        }
-
-        /// <summary>
-        /// A null read or a timeout both become ChannelException, while other communication errors
-        /// become FlasherException.
-        /// </summary>
-        public Byte[] Read(Int32 t)
-        {
-            m_UDP.set_read_timeout(t);
-            try
-            {
-                Byte[] result = (Byte[])m_UDP.read();
-                if (result == null)
-                    throw new ChannelException();
-                return result;
-            }
-            catch (CommTimeoutException)
-            {
-                throw new ChannelException();
-            }
-            catch (CommException ex)
-            {
-                throw new FlasherException(ex.ToString());
-            }
-        }
-
-    }
-}
 namespace UdpBroadcast
 {
     class UdpBroadcastChannel : CommChannel
@@ -158,11 +90,11 @@ namespace UdpBroadcast
                 // Replies from any sender are accepted. Only packets that m_Checker.parse accepts
                 // are returned, and a null result is treated like a timeout so the caller reads
                 // again.
-                Object res = m_Checker.parse(m_UDP.Receive(ref ep));
+                Byte[] res = m_Checker.parse(m_UDP.Receive(ref ep));
                 if (res == null)
                     throw new CommTimeoutException();
 
-                return (Byte[])res;
+                return res;
             }
             catch (SocketException)
             {
