@@ -160,7 +160,7 @@ namespace DalroRa
 							// wait, the state reply is read to learn a firmware version. Ports
 							// that throw EMediaException are skipped, and finally always closes
 							// the port again.
-							this.mMedia.Connect( new DevDescr (DevTypes.CYDEZO23FT, DevMediaType.MEDIA_FTDI, new FlashVer (0), port, false), null);
+							this.mMedia.Connect( new DevDescr (DevTypes.CYDEZO23FT, DevMediaType.FTDI, new FlashVer (0), port, false), null);
 							this.mMedia.SendPacket (parser.CreateReset(0, null, null, null, 0, 0));
 							Thread.Sleep(200);
 							byte[] data=this.mMedia.PeekPacket();
@@ -237,25 +237,25 @@ namespace DalroRa
 						// For PLCME3, PLC230 and CYDEZO4TITAN_ETH, any other media type leaves
 						// mMedia as it is. Disconnect has just set it to null, so Connect then
 						// returns false.
-						if ( media==DevMediaType.MEDIA_USB )
+						if ( media==DevMediaType.USB )
 							this.mMedia=new DevMediaCtl(new DevMediaUSB());
-						else if ( media==DevMediaType.MEDIA_UDP )
+						else if ( media==DevMediaType.UDP )
 							this.mMedia=new DevMediaCtl(new DevMediaUDP());
 						this.mParser=new Parser_PLCME3();
 						break;
 					case DevTypes.PLC230:
 						media=this.SelectedDev.MediaType;
-						if ( media==DevMediaType.MEDIA_USB )
+						if ( media==DevMediaType.USB )
 							this.mMedia=new DevMediaCtl(new DevMediaUSB());
-						else if ( media==DevMediaType.MEDIA_UDP )
+						else if ( media==DevMediaType.UDP )
 							this.mMedia=new DevMediaCtl(new DevMediaUDP());
 						this.mParser=new Parser_PLC230();
 						break;
 					case DevTypes.CYDEZO4TITAN_ETH:
 						media=this.SelectedDev.MediaType;
-						if ( media==DevMediaType.MEDIA_USB )
+						if ( media==DevMediaType.USB )
 							this.mMedia=new DevMediaCtl(new DevMediaUSB());
-						else if ( media==DevMediaType.MEDIA_UDP )
+						else if ( media==DevMediaType.UDP )
 							this.mMedia=new DevMediaCtl(new DevMediaUDP());
 						this.mParser=new Parser_CYDEZO4x();
 						break;
@@ -721,7 +721,7 @@ namespace DalroRa
 					}
 				}
 				else if ( (this.mSelectedDev != null) &&
-					(this.mSelectedDev.MediaType == DevMediaType.MEDIA_UDP) )
+					(this.mSelectedDev.MediaType == DevMediaType.UDP) )
 				{
 					BroadcastPacket(new Parser_CYDEZO4x().CreateEthParamsBCast
 						( this.mSelectedDev.Serial, IPAddr, IPMask, IPGate ), DevMediaUDP.cPort );

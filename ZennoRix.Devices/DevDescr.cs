@@ -33,8 +33,7 @@ namespace ZennoRix.Devices
 
 	public enum DevMediaType
 	{
-		UART, UDP, USB, FTDI,
-		MEDIA_UDP = UDP, MEDIA_USB = USB, MEDIA_FTDI = FTDI, Usb = USB
+		UART, UDP, USB, FTDI
 	}
 
 	public enum EventType { Insertion, Removal, ConfigurationChanged }

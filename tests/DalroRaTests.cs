@@ -116,7 +116,7 @@ namespace Tests
         public void ConnectHasItsLogReadyWhenItReturns()
         {
             DevCtl dc = new DevCtl("1.0", null);
-            dc.SelectDevice(new DevDescr(DevTypes.DEV_ARM_DUE_USB, DevMediaType.MEDIA_USB, null, "NONE", false));
+            dc.SelectDevice(new DevDescr(DevTypes.DEV_ARM_DUE_USB, DevMediaType.USB, null, "NONE", false));
             // the log is made on a thread of its own; the tries show one that comes late
             for (int i = 0; i < 10; i++)
             {

@@ -292,7 +292,7 @@ namespace Firmware.Flashing
                 {
                     // A USB device with a SPLIT block gets 10000 for the read, every other case
                     // gets 2000.
-                    int ReadTimeout = (DeviceDescr.MediaType == DevMediaType.Usb && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
+                    int ReadTimeout = (DeviceDescr.MediaType == DevMediaType.USB && PacketCode == BlockMode.SPLIT) ? 10000 : 2000;
 
                     byte[] Response = Com.Read(ReadTimeout);
 
