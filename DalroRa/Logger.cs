@@ -317,17 +317,17 @@ namespace DalroRa
 		/// <summary>
 		/// Index is placeholder {2} and length {1}, so the index prints first and the length after.
 		/// </summary>
-		private void LogCommandHeader(byte[] o, string v)
+		private void LogCommandHeader(byte[] aPacket, string aName)
 		{
 			m_sw.Write(string.Format("CMD_{0} #{2} ({1} bytes)", new object[]
 			{
-				v,
-				m_parser.GetLength(o),
-				m_parser.GetIndex(o)
+				aName,
+				m_parser.GetLength(aPacket),
+				m_parser.GetIndex(aPacket)
 			}));
 		}
 
-		private void LogDelay(byte[] o)
+		private void LogDelay(byte[] aPacket)
 		{
 			DateTime now = DateTime.Now;
 			// Ticks are 100 ns, so dividing by 10000 gives milliseconds. Example: 25,000,000 ticks
@@ -339,15 +339,15 @@ namespace DalroRa
 			m_sw.WriteLine(string.Format("CMD_PING ({0} PROC_DELAY)", delay));
 		}
 
-		private void LogTrajectoryPoints(byte[] o)
+		private void LogTrajectoryPoints(byte[] aPacket)
 		{
 			byte index;
 			int i;
 
 			// The point count is written to the text log even when trajectory logging is off or
 			// the packet is skipped.
-			m_sw.Write(string.Format("CMD_TRAJECTORY [{0} POINTS]", o[4]));
-			index = m_parser.GetIndex(o);
+			m_sw.Write(string.Format("CMD_TRAJECTORY [{0} POINTS]", aPacket[4]));
+			index = m_parser.GetIndex(aPacket);
 			if (!m_logTraj)
 				return;
 			// Checks the packet index with byte wrap-around. It is accepted only if it is 1 to 127
@@ -362,122 +362,122 @@ namespace DalroRa
 			m_trajOffset = index;
 			if (m_fs == null)
 				return;
-			for (i = 0; i < o[4]; i++)
-				m_fs.Write(o, 8 + i * 24, 12);
+			for (i = 0; i < aPacket[4]; i++)
+				m_fs.Write(aPacket, 8 + i * 24, 12);
 			m_fs.Flush();
 		}
 
-		private void LogThcOffsets(byte[] o)
+		private void LogThcOffsets(byte[] aPacket)
 		{
 			// Casting to int shows offsets with the high bit set as negative values.
 			m_sw.Write(string.Format("CMD_THC_OFFSETS [U:{0}, Ul:{1}, Ll:{2}]", new object[]
 			{
-				(int)Convertor.ToUInt32(o, 4),
-				(int)Convertor.ToUInt32(o, 8),
-				(int)Convertor.ToUInt32(o, 12)
+				(int)Convertor.ToUInt32(aPacket, 4),
+				(int)Convertor.ToUInt32(aPacket, 8),
+				(int)Convertor.ToUInt32(aPacket, 12)
 			}));
 		}
 
-		private void LogSoftLimitConfig(byte[] o)
+		private void LogSoftLimitConfig(byte[] aPacket)
 		{
 			m_sw.Write(string.Format(" [{0}, {1}, {2}]", new object[]
 			{
-				o[12],
-				(int)Convertor.ToUInt32(o, 4),
-				(int)Convertor.ToUInt32(o, 8)
+				aPacket[12],
+				(int)Convertor.ToUInt32(aPacket, 4),
+				(int)Convertor.ToUInt32(aPacket, 8)
 			}));
 		}
 
-		private void LogPin(byte o, string v)
+		private void LogPin(byte aPin, string aName)
 		{
 			// 255 marks an unassigned pin and prints nothing. Bit 7 flags active-low and the low 7
 			// bits are the pin number. Example: 0x83 prints pin 3 "low".
-			if (o != 255)
+			if (aPin != 255)
 			{
 				m_sw.WriteLine(string.Format("{0} PIN: {1} => {2}", new object[]
 				{
-					v.PadLeft(23),
-					o & 127,
-					((o & 128) != 0) ? "low" : ""
+					aName.PadLeft(23),
+					aPin & 127,
+					((aPin & 128) != 0) ? "low" : ""
 				}));
 			}
 		}
 
-		private void LogPinConfig(byte[] o)
+		private void LogPinConfig(byte[] aPacket)
 		{
-			LogPin(o[5], "ESTOP");
-			LogPin(o[6], "HARD_LIM_OFF");
-			LogPin(o[7], "OVERSHOOT");
-			LogPin(o[8], "MAX_SPD[0]");
-			LogPin(o[9], "MAX_SPD[1]");
-			LogPin(o[10], "MAX_SPD[2]");
-			LogPin(o[11], "MAX_SPD[3]");
-			LogPin(o[12], "SCALE[0]");
-			LogPin(o[13], "SCALE[1]");
-			LogPin(o[14], "SCALE[2]");
-			LogPin(o[15], "SCALE[3]");
-			LogPin(o[16], "MAX_ACCEL[0]");
-			LogPin(o[17], "MAX_ACCEL[1]");
-			LogPin(o[18], "MAX_ACCEL[2]");
-			LogPin(o[19], "MAX_ACCEL[3]");
-			LogPin(o[20], "ZERO_POSITION[0]");
-			LogPin(o[21], "ZERO_POSITION[1]");
-			LogPin(o[22], "ZERO_POSITION[2]");
-			LogPin(o[23], "ZERO_POSITION[3]");
-			LogPin(o[24], "PROBE");
-			LogPin(o[25], "BAUD");
-			LogPin(o[26], "THC_CHANNEL");
-			LogPin(o[27], "HOME_SPD[0]");
-			LogPin(o[28], "HOME_SPD[1]");
-			LogPin(o[29], "HOME_SPD[2]");
-			LogPin(o[30], "HOME_SPD[3]");
-			LogPin(o[31], "PROBE_SPD[0]");
-			LogPin(o[32], "PROBE_SPD[1]");
-			LogPin(o[33], "PROBE_SPD[2]");
-			LogPin(o[34], "PROBE_SPD[3]");
-			LogPin(o[35], "TJUMP_OFS");
-			LogPin(o[36], "IO_SETTINGS");
-			LogPin(o[37], "MAIN_AXIS");
-			LogPin(o[38], "AXIS[2]");
-			LogPin(o[39], "AXIS[3]");
-			LogPin(o[40], "LIM_POSITIVE_LOGIC");
-			LogPin(o[41], "LIM_ENABLE");
-			LogPin(o[42], "THC_CONFIG");
-			LogPin(o[43], "ETHERNET_ADDRESS");
-			LogPin(o[44], "MAX_JOG_SPEED");
-			LogPin(o[45], "MAX_JOG_NUDGE");
-			LogPin(o[46], "SLOW_PROBE_SPEED");
-			LogPin(o[47], "JERK");
-			LogPin(o[48], "MAX_FEEDRATE");
-			LogPin(o[49], "SL_ENABLE");
-			LogPin(o[50], "SL_NEGATIVE[0]");
-			LogPin(o[51], "SL_NEGATIVE[1]");
+			LogPin(aPacket[5], "ESTOP");
+			LogPin(aPacket[6], "HARD_LIM_OFF");
+			LogPin(aPacket[7], "OVERSHOOT");
+			LogPin(aPacket[8], "MAX_SPD[0]");
+			LogPin(aPacket[9], "MAX_SPD[1]");
+			LogPin(aPacket[10], "MAX_SPD[2]");
+			LogPin(aPacket[11], "MAX_SPD[3]");
+			LogPin(aPacket[12], "SCALE[0]");
+			LogPin(aPacket[13], "SCALE[1]");
+			LogPin(aPacket[14], "SCALE[2]");
+			LogPin(aPacket[15], "SCALE[3]");
+			LogPin(aPacket[16], "MAX_ACCEL[0]");
+			LogPin(aPacket[17], "MAX_ACCEL[1]");
+			LogPin(aPacket[18], "MAX_ACCEL[2]");
+			LogPin(aPacket[19], "MAX_ACCEL[3]");
+			LogPin(aPacket[20], "ZERO_POSITION[0]");
+			LogPin(aPacket[21], "ZERO_POSITION[1]");
+			LogPin(aPacket[22], "ZERO_POSITION[2]");
+			LogPin(aPacket[23], "ZERO_POSITION[3]");
+			LogPin(aPacket[24], "PROBE");
+			LogPin(aPacket[25], "BAUD");
+			LogPin(aPacket[26], "THC_CHANNEL");
+			LogPin(aPacket[27], "HOME_SPD[0]");
+			LogPin(aPacket[28], "HOME_SPD[1]");
+			LogPin(aPacket[29], "HOME_SPD[2]");
+			LogPin(aPacket[30], "HOME_SPD[3]");
+			LogPin(aPacket[31], "PROBE_SPD[0]");
+			LogPin(aPacket[32], "PROBE_SPD[1]");
+			LogPin(aPacket[33], "PROBE_SPD[2]");
+			LogPin(aPacket[34], "PROBE_SPD[3]");
+			LogPin(aPacket[35], "TJUMP_OFS");
+			LogPin(aPacket[36], "IO_SETTINGS");
+			LogPin(aPacket[37], "MAIN_AXIS");
+			LogPin(aPacket[38], "AXIS[2]");
+			LogPin(aPacket[39], "AXIS[3]");
+			LogPin(aPacket[40], "LIM_POSITIVE_LOGIC");
+			LogPin(aPacket[41], "LIM_ENABLE");
+			LogPin(aPacket[42], "THC_CONFIG");
+			LogPin(aPacket[43], "ETHERNET_ADDRESS");
+			LogPin(aPacket[44], "MAX_JOG_SPEED");
+			LogPin(aPacket[45], "MAX_JOG_NUDGE");
+			LogPin(aPacket[46], "SLOW_PROBE_SPEED");
+			LogPin(aPacket[47], "JERK");
+			LogPin(aPacket[48], "MAX_FEEDRATE");
+			LogPin(aPacket[49], "SL_ENABLE");
+			LogPin(aPacket[50], "SL_NEGATIVE[0]");
+			LogPin(aPacket[51], "SL_NEGATIVE[1]");
 		}
 
-		private void LogThcSettings(byte[] o)
+		private void LogThcSettings(byte[] aPacket)
 		{
 			m_sw.Write(string.Concat(new string[]
 			{
 				"CMD_HOMING #",
-				BitConverter.ToInt32(o, 4).ToString(),
+				BitConverter.ToInt32(aPacket, 4).ToString(),
 				" AXES_VALID #",
-				BitConverter.ToInt32(o, 12).ToString(),
+				BitConverter.ToInt32(aPacket, 12).ToString(),
 				" FEATURES ",
-				BitConverter.ToInt32(o, 8).ToString()
+				BitConverter.ToInt32(aPacket, 8).ToString()
 			}));
 		}
 
-		private void LogThcVoltage(byte[] o)
+		private void LogThcVoltage(byte[] aPacket)
 		{
-			int mode = BitConverter.ToInt32(o, 4);
+			int mode = BitConverter.ToInt32(aPacket, 4);
 			// Value is 16.16 fixed point, so 65536 reads as 1.0 and 98304 as 1.5.
 			double rpm = mode / 65536.0;
-			uint speed = BitConverter.ToUInt32(o, 8);
-			uint accel = BitConverter.ToUInt32(o, 12);
-			uint features = BitConverter.ToUInt32(o, 16);
-			double spindle = BitConverter.ToUInt32(o, 20);
-			double start_scale = BitConverter.ToUInt32(o, 24);
-			double end_scale = BitConverter.ToUInt32(o, 28);
+			uint speed = BitConverter.ToUInt32(aPacket, 8);
+			uint accel = BitConverter.ToUInt32(aPacket, 12);
+			uint features = BitConverter.ToUInt32(aPacket, 16);
+			double spindle = BitConverter.ToUInt32(aPacket, 20);
+			double start_scale = BitConverter.ToUInt32(aPacket, 24);
+			double end_scale = BitConverter.ToUInt32(aPacket, 28);
 			m_sw.Write(string.Concat(new string[]
 			{
 				"CMD_JOG ",
@@ -499,15 +499,15 @@ namespace DalroRa
 			}));
 		}
 
-		private void LogPacketData(byte[] o)
+		private void LogPacketData(byte[] aPacket)
 		{
-			if (o.Length >= 6)
+			if (aPacket.Length >= 6)
 			{
 				// Skips the 4 header bytes and the last 2 bytes. Packets shorter than 6 bytes
 				// print only "}".
-				for (int i = 4; i < o.Length - 2; i++)
+				for (int i = 4; i < aPacket.Length - 2; i++)
 				{
-					m_sw.Write(string.Format("\t, {0}", o[i]));
+					m_sw.Write(string.Format("\t, {0}", aPacket[i]));
 				}
 			}
 			else
