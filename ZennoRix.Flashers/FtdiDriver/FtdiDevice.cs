@@ -22,31 +22,31 @@ namespace FtdiDriver {
 		private string serialNumber;
 
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_ListDevices")]
-		private static extern unsafe uint FT_ListDevices(uint p0, void* p1, uint p2);
+		private static extern unsafe uint FT_ListDevices(uint pvArg1, void* pvArg2, uint dwFlags);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_ListDevices")]
-		private static extern unsafe uint FT_ListDevices(void* p0, void* p1, uint p2);
+		private static extern unsafe uint FT_ListDevices(void* pvArg1, void* pvArg2, uint dwFlags);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_Open")]
-		private static extern unsafe uint FT_Open(int p0, void** p1);
+		private static extern unsafe uint FT_Open(int iDevice, void** ftHandle);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_OpenEx")]
-		private static extern unsafe uint FT_OpenEx(void* p0, uint p1, void** p2);
+		private static extern unsafe uint FT_OpenEx(void* pArg1, uint Flags, void** ftHandle);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_Close")]
-		private static extern unsafe uint FT_Close(void* p0);
+		private static extern unsafe uint FT_Close(void* ftHandle);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_Read")]
-		private static extern unsafe uint FT_Read(void* p0, void* p1, uint p2, uint* p3);
+		private static extern unsafe uint FT_Read(void* ftHandle, void* lpBuffer, uint dwBytesToRead, uint* lpdwBytesReturned);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_Write")]
-		private static extern unsafe uint FT_Write(void* p0, void* p1, uint p2, uint* p3);
+		private static extern unsafe uint FT_Write(void* ftHandle, void* lpBuffer, uint dwBytesToWrite, uint* lpdwBytesWritten);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_GetQueueStatus")]
-		private static extern unsafe uint FT_GetQueueStatus(void* p0, uint* p1);
+		private static extern unsafe uint FT_GetQueueStatus(void* ftHandle, uint* dwRxBytes);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_SetTimeouts")]
-		private static extern unsafe uint FT_SetTimeouts(void* p0, uint p1, uint p2);
+		private static extern unsafe uint FT_SetTimeouts(void* ftHandle, uint ReadTimeout, uint WriteTimeout);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_SetBaudRate")]
-		private static extern unsafe uint FT_SetBaudRate(void* p0, uint p1);
+		private static extern unsafe uint FT_SetBaudRate(void* ftHandle, uint dwBaudRate);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_Purge")]
-		private static extern unsafe uint FT_Purge(void* p0, uint p1);
+		private static extern unsafe uint FT_Purge(void* ftHandle, uint dwMask);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_SetLatencyTimer")]
-		private static extern unsafe uint FT_SetLatencyTimer(void* p0, byte p1);
+		private static extern unsafe uint FT_SetLatencyTimer(void* ftHandle, byte ucLatency);
 		[DllImport("FTD2XX.dll", EntryPoint = "FT_SetUSBParameters")]
-		private static extern unsafe uint FT_SetUSBParameters(void* p0, uint p1, uint p2);
+		private static extern unsafe uint FT_SetUSBParameters(void* ftHandle, uint ulInTransferSize, uint ulOutTransferSize);
 
 		static FtdiDevice() {
 			// Runs once before any instance or native call of this type.
